@@ -1,0 +1,6 @@
+namespace JalriNia.Helper
+{
+    public static partial class PresentationHelper
+    {
+    }
+}
