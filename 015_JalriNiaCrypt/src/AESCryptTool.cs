@@ -1,0 +1,1 @@
+namespace JalriNia.Crypt { public static class AESCryptTool { static void Main() { } } }
