@@ -411,7 +411,9 @@ namespace JalriNia.Settings
 
         public enum MasterSectionType
         {
-            NoMaster, ReportDefault, TitleMaster, SlideMaster
+            NoMaster, ReportDefault, TitleMaster, SlideMaster,
+            // A section that names no master goes on with the report's setting.
+            Continuous = ReportDefault
         }
 
         public enum MasterType

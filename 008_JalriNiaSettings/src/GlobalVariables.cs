@@ -109,7 +109,6 @@ namespace JalriNia.Settings
         }
 
         object _ffMutex = new object();
-        Dictionary<string, System.Windows.Media.FontFamily> _fontFamilies = null;
         /// <summary>
         /// Font families are cached per name for the process lifetime. Lookup and insert happen
         /// under one lock, so concurrent callers never add the same key twice.
@@ -118,26 +117,25 @@ namespace JalriNia.Settings
         {
             lock (_ffMutex)
             {
-                if (_fontFamilies == null)
+                if (WpfFonts._fontFamilies == null)
                 {
-                    _fontFamilies = new Dictionary<string, System.Windows.Media.FontFamily>();
+                    WpfFonts._fontFamilies = new Dictionary<string, System.Windows.Media.FontFamily>();
                 }
-                if (_fontFamilies.ContainsKey(fontName))
+                if (WpfFonts._fontFamilies.ContainsKey(fontName))
                 {
-                    return _fontFamilies[fontName];
+                    return WpfFonts._fontFamilies[fontName];
                 }
                 else
                 {
                     System.Windows.Media.FontFamily newFont =
                         new System.Windows.Media.FontFamily(fontName);
-                    _fontFamilies.Add(fontName, newFont);
+                    WpfFonts._fontFamilies.Add(fontName, newFont);
                     return newFont;
                 }
             }
         }
 
         object _fgMutex = new object();
-        Dictionary<string, System.Windows.Media.GlyphTypeface> _fontGlyphs = null;
         /// <summary>
         /// Glyph typefaces are cached per face, italic and bold combination. FontFamily takes
         /// _ffMutex while _fgMutex is held, so code holding _ffMutex must never wait for _fgMutex.
@@ -151,13 +149,13 @@ namespace JalriNia.Settings
 
             lock (_fgMutex)
             {
-                if (_fontGlyphs == null)
+                if (WpfFonts._fontGlyphs == null)
                 {
-                    _fontGlyphs = new Dictionary<string, System.Windows.Media.GlyphTypeface>();
+                    WpfFonts._fontGlyphs = new Dictionary<string, System.Windows.Media.GlyphTypeface>();
                 }
-                if (_fontGlyphs.ContainsKey(gi))
+                if (WpfFonts._fontGlyphs.ContainsKey(gi))
                 {
-                    gf = _fontGlyphs[gi];
+                    gf = WpfFonts._fontGlyphs[gi];
                 }
                 else
                 {
@@ -168,13 +166,13 @@ namespace JalriNia.Settings
                     System.Windows.Media.Typeface type = new System.Windows.Media.Typeface(ff, fs, fw, System.Windows.FontStretches.Normal);
                     if (type.TryGetGlyphTypeface(out gf))
                     {
-                        _fontGlyphs.Add(gi, gf);
+                        WpfFonts._fontGlyphs.Add(gi, gf);
                     }
                     else
                     {
                         // A null is cached when no glyph typeface exists, so the lookup is not
                         // retried and every later call for this key returns null.
-                        _fontGlyphs.Add(gi, null);
+                        WpfFonts._fontGlyphs.Add(gi, null);
                     }
                 }
             }
@@ -217,23 +215,33 @@ namespace JalriNia.Settings
                     {
                         log.WarnFormat("Could not read font '{0}', this could be an OpenType font. Trying OpenType font reader.", fontName);
 
-                        // WPF reports FontFamily.LineSpacing already in em units, so this value
-                        // has the same meaning as the GDI+ ratio. It is stored only if the family
-                        // has a normal-style, normal-weight face.
-                        System.Windows.Media.FontFamily family = new System.Windows.Media.FontFamily(fontName);
-                        foreach (System.Windows.Media.FamilyTypeface tf in family.FamilyTypefaces)
-                        {
-                            if (tf.Style == System.Windows.FontStyles.Normal && tf.Weight == System.Windows.FontWeights.Normal)
-                            {
-                                currMetrics.Add("FM_FACTOR", family.LineSpacing);
-                                break;
-                            }
-                        }                        
+                        WpfLineSpacing(fontName, currMetrics);
                     }
                 }
                 retValue = currMetrics[property];
             }
             return retValue;
+        }
+
+        /// <summary>
+        /// The WPF fallback of FontMetric, in a method of its own (never inlined) so that FontMetric
+        /// compiles and runs its GDI+ path where WPF is missing.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void WpfLineSpacing(string fontName, Dictionary<string, double> currMetrics)
+        {
+            // WPF reports FontFamily.LineSpacing already in em units, so this value
+            // has the same meaning as the GDI+ ratio. It is stored only if the family
+            // has a normal-style, normal-weight face.
+            System.Windows.Media.FontFamily family = new System.Windows.Media.FontFamily(fontName);
+            foreach (System.Windows.Media.FamilyTypeface tf in family.FamilyTypefaces)
+            {
+                if (tf.Style == System.Windows.FontStyles.Normal && tf.Weight == System.Windows.FontWeights.Normal)
+                {
+                    currMetrics.Add("FM_FACTOR", family.LineSpacing);
+                    break;
+                }
+            }
         }
 
         object _rgbMutex = new object();
@@ -311,5 +319,15 @@ namespace JalriNia.Settings
             }
         }
         #endregion
+
+        /// <summary>
+        /// The WPF-typed caches sit in this nested class, so that GlobalVariables itself loads where
+        /// WPF (PresentationCore) is missing, as on Mono; only FontFamily and FontGlyph touch them.
+        /// </summary>
+        private static class WpfFonts
+        {
+            internal static Dictionary<string, System.Windows.Media.FontFamily> _fontFamilies = null;
+            internal static Dictionary<string, System.Windows.Media.GlyphTypeface> _fontGlyphs = null;
+        }
     }
 }

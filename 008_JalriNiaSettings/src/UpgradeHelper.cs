@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using log4net;
 using log4net.Config;
 using JalriNia.Utility;
-using JalriNia.Utility.Configuration.Patch;
 
 namespace JalriNia.Settings
 {

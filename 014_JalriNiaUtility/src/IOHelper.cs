@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+
+namespace JalriNia.Utility
+{
+    /// <summary>
+    /// File system helpers.
+    /// </summary>
+    public static class IOHelper
+    {
+        /// <summary>
+        /// Joins a folder and a relative part. Unlike Path.Combine, a part starting with '/' or '\'
+        /// is still put under the folder ("C:\cfg\" + "/Output/" gives "C:\cfg\Output/"), and a
+        /// trailing separator on the part is kept. A part that is already a full path (a drive
+        /// letter, a UNC name, or one that already starts with the folder) is returned as it is.
+        /// </summary>
+        public static string PathCombine(string path1, string path2)
+        {
+            if (string.IsNullOrEmpty(path1)) return path2;
+            if (string.IsNullOrEmpty(path2)) return path1;
+
+            string folder = path1.Replace('\\', '/').TrimEnd('/');
+            string part = path2.Replace('\\', '/');
+            if ((path2.Length > 1 && path2[1] == ':') || part.StartsWith("//") ||
+                (folder.Length > 0 && part.StartsWith(folder + "/")))
+            {
+                return path2;
+            }
+
+            return path1.TrimEnd('/', '\\') + Path.DirectorySeparatorChar + path2.TrimStart('/', '\\');
+        }
+    }
+}
