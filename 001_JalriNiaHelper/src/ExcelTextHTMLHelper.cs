@@ -8,6 +8,7 @@ using HtmlAgilityPack;
 using System.Xml;
 using System.Web;
 using log4net;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using JalriNia.Domain.RD;
@@ -35,10 +36,10 @@ namespace JalriNia.Helper
             doc.LoadHtml(htmlText);
             doc.OptionOutputAsXml = true;
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
-            using (XmlWriter writer = XmlWriter.Create(stream))
             {
-                StringWriter sw = new StringWriter();
-                doc.Save(writer);
+                // The writer is closed before reading: ParseHTML closes the stream.
+                using (XmlWriter writer = XmlWriter.Create(stream))
+                    doc.Save(writer);
                 stream.Position = 0;
                 ParseHTML(stream, drarovioTextComp, partWorkbook, partWorksheet, shtData, ref isFirst, reportDetails, resourceCache, imageParts, msApps);
             }
@@ -220,7 +221,7 @@ namespace JalriNia.Helper
                                         Match m = _RXNums.Match(attributes["width"]);
                                         if (m.Success)
                                         {
-                                            sizeX = MeasureConverter.PixelsToEMU(double.Parse(m.Value));
+                                            sizeX = (long)MeasureConverter.PixelsToEMU(double.Parse(m.Value));
                                         }
                                         else
                                         {
@@ -231,7 +232,7 @@ namespace JalriNia.Helper
                                         m = _RXNums.Match(attributes["height"]);
                                         if (m.Success)
                                         {
-                                            sizeY = MeasureConverter.PixelsToEMU(double.Parse(m.Value));
+                                            sizeY = (long)MeasureConverter.PixelsToEMU(double.Parse(m.Value));
                                         }
                                         else
                                         {
@@ -449,7 +450,7 @@ namespace JalriNia.Helper
             //Create the cell
             Cell cell = SpreadsheetHelper.InsertSingleCell(partWorksheet, "", r1, 1, 1, cellFormatId, "text");
             cell.StyleIndex = (UInt32)cellFormatId;
-            cell.DataType = CellValues.String;
+            cell.DataType = CellValues.SharedString;
             cell.CellValue = new CellValue();
 
             //Create an index and add it to the SS Table

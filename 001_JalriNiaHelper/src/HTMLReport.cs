@@ -511,7 +511,8 @@ namespace JalriNia.Helper
 			/// <summary>Component type- PagePerSection.</summary>
 			PagePerSection,
 			/// <summary>Component type- PagePerReport.</summary>
-			PagePerReport
+			PagePerReport,
+			SinglePage = PagePerComponent, BySection = PagePerSection, BySectionAndFacingPages = PagePerReport
 		}
 
     }

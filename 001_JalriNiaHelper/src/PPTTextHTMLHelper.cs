@@ -38,10 +38,10 @@ namespace JalriNia.Helper
             htmlDoc.LoadHtml(htmlText);
             htmlDoc.OptionOutputAsXml = true;    //prints out valid XML 
             using (MemoryStream ms = new MemoryStream())
-            using (XmlWriter xmlWriter = XmlWriter.Create(ms))
             {
-                TextWriter htmlWriter = new StringWriter();
-                htmlDoc.Save(xmlWriter);
+                // The writer is closed before reading: ParseHTML closes the stream.
+                using (XmlWriter xmlWriter = XmlWriter.Create(ms))
+                    htmlDoc.Save(xmlWriter);
                 ms.Position = 0;
 
                 ParseHTML(ms, drarovioTextComp, partSlide, textBody, reportDetails, resourceCache, imageParts, existingPara, partNo, msApps);

@@ -56,10 +56,10 @@ namespace JalriNia.Helper
                             }
                             break;
                         default:
-                            using (var image = new Bitmap(IOHelper.PathCombine(filePath, fileName)))
+                            using (var bmp = new Bitmap(IOHelper.PathCombine(filePath, fileName)))
                             {
-                                widthEMU = MeasureConverter.PixelsToEMU(image.Width, image.HorizontalResolution) * scale;
-                                heightEMU = MeasureConverter.PixelsToEMU(image.Height, image.VerticalResolution) * scale;
+                                widthEMU = MeasureConverter.PixelsToEMU(bmp.Width, bmp.HorizontalResolution) * scale;
+                                heightEMU = MeasureConverter.PixelsToEMU(bmp.Height, bmp.VerticalResolution) * scale;
                             }
                             break;
                     }

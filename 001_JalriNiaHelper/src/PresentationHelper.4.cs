@@ -29,12 +29,12 @@ namespace JalriNia.Helper
             // parsed text. If no text holds a system variable, the result stays -999.
             int timesSoFar = -999;
             // recursive search to replace all memos of the system variable
-            List<DocumentFormat.OpenXml.Drawing.Text> openXmlTexts = root.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Where(t => Utility.UtilityHelper.Contains(t.Text, Utility.UtilityHelper.SysVars)).ToList();
+            List<DocumentFormat.OpenXml.Drawing.Text> openXmlTexts = root.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Where(t => UtilityHelper.Contains(t.Text, UtilityHelper.SysVars)).ToList();
             // The matches are copied to a list first because the loop removes each Text and
             // inserts runs next to it, which would disturb a live Descendants enumeration.
             foreach (DocumentFormat.OpenXml.Drawing.Text openXmlText in openXmlTexts)
             {
-                List<RunProps> runPropsList = Utility.UtilityHelper.ParseTextForVariables(openXmlText.Text, ref timesSoFar);
+                List<RunProps> runPropsList = UtilityHelper.ParseTextForVariables(openXmlText.Text, ref timesSoFar);
                 // The matched Text must sit directly inside a Drawing.Run, since that run is
                 // cloned and removed below.
                 DocumentFormat.OpenXml.Drawing.Run currEle = openXmlText.Parent as DocumentFormat.OpenXml.Drawing.Run;

@@ -17,10 +17,7 @@ using ROpenXml = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 
 using JalriNia.Settings;
 using JalriNia.Utility;
-using JalriNia.Utility.OpenXml;
-using JalriNia.Integration.PPTtoIDML;
 
-using Components = JalriNia.Integration.PPTtoIDML.PPTToIdmlConverter;
 using Microsoft.XmlDiffPatch;
 
 namespace JalriNia.Helper

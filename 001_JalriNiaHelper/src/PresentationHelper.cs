@@ -12,7 +12,6 @@ using DocumentFormat.OpenXml.Presentation;
 using HtmlAgilityPack;
 
 using JalriNia.Domain;
-using JalriNia.Domain.DC;
 using JalriNia.Domain.RD;
 using JalriNia.Settings;
 using JalriNia.Utility;
@@ -120,14 +119,14 @@ namespace JalriNia.Helper
         /// applied.
         /// </summary>
         public static SlidePart AddSlideToPresentation(PresentationPart partPresentation, DRAROVIOReport drarovioReport, DRAROVIOSection drarovioSection,
-                                                       bool useSlideMaster, out string masterSlideType,
+                                                       bool useSlideMaster, ref string masterSlideType,
                                                        UInt32Value slideId, bool first, bool last)
         {
             masterSlideType = null;
             SlidePart partSlideSlide = partPresentation.AddNewPart<SlidePart>();
 
             partSlideSlide.Slide = new Slide(
-                                    new StandardCommonSlideData(),
+                                    new CommonSlideData(new StandardCommonSlideData().OuterXml),
                                     new ColorMapOverride(
                                         new MasterColorMapping()
                                     )

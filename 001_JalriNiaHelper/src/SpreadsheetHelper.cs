@@ -410,7 +410,7 @@ namespace JalriNia.Helper
         }
 
         public static CDrawing.NumberingCache CreateNumberingCache(
-            List<string> cacheVals, string format)
+            List<string> cacheVals, string format = null)
         {
             CDrawing.NumberingCache numCache =
                 new CDrawing.NumberingCache()

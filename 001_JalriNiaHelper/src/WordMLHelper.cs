@@ -10,7 +10,7 @@ using log4net;
 using JalriNia.Utility;
 using JalriNia.Domain;
 using JalriNia.Domain.RD;
-using JalriNia.Domain.WordML;
+using static JalriNia.Domain.WordML;
 using JalriNia.Settings;
 using System.Linq;
 using System.Web;

@@ -23,7 +23,6 @@ using JalriNia.Domain.Layout;
 using DocumentFormat.OpenXml.Office2010.Word.DrawingShape;
 using JalriNia.Utility;
 using JalriNia.Settings;
-using JalriNia.Helper.RD;
 using System.Data;
 
 using log4net;
@@ -187,7 +186,7 @@ namespace JalriNia.Helper
                 // Widow control is turned off only when paginating the main region across more
                 // than one space.
                 bool flowAreas = false;
-                if (isPagination && regType == CommonConstants.RegionType.Main && spaceList.Count > 1)
+                if (isPagination && regType == CommonConstants.RegionType.Main && spaceList != null && spaceList.Count > 1)
                 {
                     flowAreas = true;
                 }
@@ -1215,7 +1214,7 @@ namespace JalriNia.Helper
                            - drarovioTextStyle.ComponentLIndTwips - drarovioTextStyle.ComponentRIndTwips;
                         renderLog.LogComponent(drarovioTextComp, xHTMLIn, -1,
                             contentWidthTwips, drarovioTextStyle.Default.LIndTwips, 0, 0,
-                            0, 0, 0, 0, null, partNo, hfType, regType);
+                            0, 0, 0, null, partNo, hfType, regType);
 
                         // The start mark comes after the break, so the next part's log covers only
                         // what follows.
@@ -1651,7 +1650,7 @@ namespace JalriNia.Helper
 
             Paragraph para = new WordprocessingHelper.JALVOROParagraph()
             {
-                ParagraphProperties = new WordprocessingHelper.JALVOROParagraphProperties()
+                ParagraphProperties = new ParagraphProperties()
                 {
                     Indentation = new Indentation()
                     {

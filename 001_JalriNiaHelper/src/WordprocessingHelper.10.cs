@@ -294,7 +294,7 @@ namespace JalriNia.Helper
             {
                 // A size of "2" half-points shrinks the paragraph mark to 1 pt, so the break
                 // paragraph takes almost no height.
-                ParagraphProperties = new JALVOROParagraphProperties
+                ParagraphProperties = new ParagraphProperties
                     {
                         ParagraphMarkRunProperties = new ParagraphMarkRunProperties(
                             new FontSize() { Val = "2" },

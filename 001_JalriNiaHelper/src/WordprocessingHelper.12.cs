@@ -372,7 +372,7 @@ namespace JalriNia.Helper
 
             DocOpenXmlWP.Paragraph paragraph = docRoot.AppendChild(new JALVOROParagraph()
                 {
-                    ParagraphProperties = new JALVOROParagraphProperties()
+                    ParagraphProperties = new DocOpenXmlWP.ParagraphProperties()
                     {
                         ParagraphStyleId = new DocOpenXmlWP.ParagraphStyleId() { Val = "FootnoteText" },
                         ParagraphMarkRunProperties = CreateParagraphMarkRunProperties(drarovioFont,

@@ -197,7 +197,7 @@ namespace JalriNia.Helper
                     text.Remove();
                     // Pieces are chained through lastInsertedChild so they keep their parsed
                     // order: for "Page $X$ of $Y$", the runs come out as text, field, text, field.
-                    OpenXmlElement lastInsertedChild = textParentRun;
+                    Run lastInsertedChild = textParentRun;
                     foreach (RunProps rp in allProps)
                     {
                         Run newRun = textParentRun.CloneNode(true) as Run;

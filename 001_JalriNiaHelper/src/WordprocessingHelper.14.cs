@@ -6,7 +6,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Bit = DocumentFormat.OpenXml.OnOffValue;
 using JalriNia.Settings;
-using JalriNia.Domain.Table;
 using JalriNia.Domain.Layout;
 using JalriNia.DAO;
 

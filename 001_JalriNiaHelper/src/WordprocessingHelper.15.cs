@@ -51,6 +51,11 @@ namespace JalriNia.Helper
                 this.StyleParagraphProperties =
                 new StyleParagraphProperties()
                 {
+                    // No automatic spacing between East Asian and Latin text or numbers, for every
+                    // paragraph (typed getters do not see a ParagraphProperties subclass, so the
+                    // paragraphs themselves carry plain ParagraphProperties).
+                    AutoSpaceDE = new AutoSpaceDE() { Val = false },
+                    AutoSpaceDN = new AutoSpaceDN() { Val = false },
                     SpacingBetweenLines = new SpacingBetweenLines() { After = "0", Line = "240", LineRule = LineSpacingRuleValues.Auto }
                 };
             }
@@ -110,7 +115,7 @@ namespace JalriNia.Helper
                 {
                     // ugly first time 
                     if (p.ParagraphProperties == null)
-                        p.ParagraphProperties = new JALVOROParagraphProperties();
+                        p.ParagraphProperties = new ParagraphProperties();
 
                     result = p.ParagraphProperties;
                 }

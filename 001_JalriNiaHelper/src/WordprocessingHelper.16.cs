@@ -150,10 +150,15 @@ namespace JalriNia.Helper
         {
             public JALVOROParagraph() : base()
             {
-                ParagraphProperties = new JALVOROParagraphProperties();
+                ParagraphProperties = new ParagraphProperties();
             }
         }
 
+        /// <summary>
+        /// OpenXml 2.20's typed getters (Paragraph.ParagraphProperties) match the exact type, so
+        /// they return null for this subclass: use plain ParagraphProperties (Normal carries these
+        /// settings).
+        /// </summary>
         public class JALVOROParagraphProperties : ParagraphProperties
         {
             public JALVOROParagraphProperties() : base()
@@ -229,6 +234,12 @@ namespace JalriNia.Helper
                 PartRoot = partRoot;
                 UseTracker = useTracker;
                 RegionType = regionType;
+            }
+
+            /// <summary>A body root without the paragraph tracker (as for the grid's own file parts).</summary>
+            public void SetRoot(OpenXmlElement root, OpenXmlPart partRoot)
+            {
+                SetRoot(root, partRoot, false, CommonConstants.RegionType.Body);
             }
 
             /// <summary>

@@ -9,7 +9,6 @@ using JalriNia.Domain.RD;
 using DocumentFormat.OpenXml.Wordprocessing;
 using JalriNia.DAO;
 using System.Drawing;
-using JalriNia.Helper.OpenXmlTrackChanges;
 using JalriNia.Utility;
 using HtmlAgilityPack;
 using DocumentFormat.OpenXml.Validation;
@@ -93,7 +92,7 @@ namespace JalriNia.Helper
 
                     if (para.ParagraphProperties == null)
                     {
-                        newPara.ParagraphProperties = new JALVOROParagraphProperties();
+                        newPara.ParagraphProperties = new ParagraphProperties();
                     }
                     else
                     {
@@ -345,7 +344,7 @@ namespace JalriNia.Helper
                 Fill = precHeading.Font().FontBG.A ? "auto" : precHeading.Font().FontBG.GetRGB() };
 
             JALVOROParagraph para = tc.AppendChild<JALVOROParagraph>(new JALVOROParagraph());
-            JALVOROParagraphProperties paragraphProperties = new JALVOROParagraphProperties();
+            ParagraphProperties paragraphProperties = new ParagraphProperties();
 
             // KeepNext keeps the heading on the same page as the content that follows it.
             paragraphProperties.KeepNext = new KeepNext() { };

@@ -139,7 +139,7 @@ namespace JalriNia.Helper
             var paragraphInHeaderFooterCaption = column1.AppendChild(new JALVOROParagraph());
 
             // Now Set the position of the paragraph.    Remember this is within the Caption Table.
-            var pParagraphProperties = new JALVOROParagraphProperties { KeepNext = new KeepNext() };
+            var pParagraphProperties = new ParagraphProperties { KeepNext = new KeepNext() };
 
             // Set the space after.
 

@@ -117,7 +117,7 @@ namespace JalriNia.Helper
                 }
             };
             // Pargraph properties
-            JALVOROParagraphProperties jalvoroParaProp = new JALVOROParagraphProperties();
+            ParagraphProperties jalvoroParaProp = new ParagraphProperties();
             // KeepNext keeps the no-data paragraph on the same page as the paragraph that follows
             // it.
             jalvoroParaProp.KeepNext = new KeepNext();

@@ -16,6 +16,14 @@ using JalriNia.Domain.RD;
 using DocumentFormat.OpenXml.Packaging;
 using JalriNia.Domain;
 using JalriNia.Domain.Layout;
+using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
+using TableRow = DocumentFormat.OpenXml.Wordprocessing.TableRow;
+using TableCell = DocumentFormat.OpenXml.Wordprocessing.TableCell;
+using TableProperties = DocumentFormat.OpenXml.Wordprocessing.TableProperties;
+using TableCellProperties = DocumentFormat.OpenXml.Wordprocessing.TableCellProperties;
+using TableGrid = DocumentFormat.OpenXml.Wordprocessing.TableGrid;
+using GridColumn = DocumentFormat.OpenXml.Wordprocessing.GridColumn;
+using Transform2D = DocumentFormat.OpenXml.Drawing.Transform2D;
 
 namespace JalriNia.Helper
 {

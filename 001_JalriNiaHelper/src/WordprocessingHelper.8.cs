@@ -225,7 +225,7 @@ namespace JalriNia.Helper
             // paragraph takes almost no height.
             JALVOROParagraph para = new JALVOROParagraph()
             {
-                ParagraphProperties = new JALVOROParagraphProperties()
+                ParagraphProperties = new W.ParagraphProperties()
                 {
                     ParagraphMarkRunProperties = new W.ParagraphMarkRunProperties(
                         new W.FontSize() { Val = "2" },
@@ -297,7 +297,7 @@ namespace JalriNia.Helper
             root.AppendChild(
                     new W.Paragraph(run)
                     {
-                        ParagraphProperties = new JALVOROParagraphProperties()
+                        ParagraphProperties = new W.ParagraphProperties()
                         {
                             ParagraphMarkRunProperties = new W.ParagraphMarkRunProperties(
                                  new W.RunFonts()

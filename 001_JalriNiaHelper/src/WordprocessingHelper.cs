@@ -17,10 +17,7 @@ using log4net;
 using DA = DocumentFormat.OpenXml.Drawing;
 using System.Windows;
 using DocumentFormat.OpenXml.Vml;
-using JalriNia.Helpers;
 using DocumentFormat.OpenXml.Vml.Office;
-using CHF = JalriNia.Helpers.CommonHelperFunctions;
-using WAISettings = JalriNia.DAO.SD.WAISettings;
 using JalriNia.Settings;
 using JalriNia.Helper;
 using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
@@ -103,7 +100,7 @@ namespace JalriNia.Helper
 
             footNote.AppendChild(new Paragraph(
 
-                new JALVOROParagraphProperties() { ParagraphStyleId = new ParagraphStyleId() { Val = "Footer" } }
+                new ParagraphProperties() { ParagraphStyleId = new ParagraphStyleId() { Val = "Footer" } }
 
             ));
 
@@ -130,7 +127,7 @@ namespace JalriNia.Helper
             // Sizes are in half-points, so "24" is 12pt. The paragraph mark gets the size too, so
             // a paragraph with null text still takes that line height.
             if (fontSize != null)
-                paragraph.ParagraphProperties = new JALVOROParagraphProperties()
+                paragraph.ParagraphProperties = new ParagraphProperties()
                 {
                     ParagraphMarkRunProperties = new ParagraphMarkRunProperties(
 

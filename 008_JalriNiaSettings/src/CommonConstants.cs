@@ -390,7 +390,12 @@ namespace JalriNia.Settings
 
         public enum PageOrderType
         {
-            First, Odd, Even, Last
+            First, Odd, Even, Last,
+            // The pages of a flowing area, and header and footer shapes of other pages.
+            MultipleColumnsPage, Others,
+            // The pagination code's names: a single page (Typical) and the first page
+            // (EvenNumberedPage) are the first page, Strange and Ceiling the odd and even ones.
+            Typical = First, EvenNumberedPage = First, Strange = Odd, Ceiling = Even
         }
 
         public enum RegionType
@@ -399,26 +404,37 @@ namespace JalriNia.Settings
             Area,
             Header,
             Footer,
-            SideBySide
+            SideBySide,
+            // A flowing area's text box, a part rendered on its own (captions) and a standalone document.
+            TextBox, NONE, DEFAULT,
+            Main = Body, BODY = Body, AREA = Area, HEADER = Header, FOOTER = Footer, PAGEFOOTER = Footer,
+            BodyRegion = Body,
+            // An area's region: its background space, and the area path of the pagination.
+            BACKGROUND = Area,
+            LiabilityCoverages = Area
         }
 
         public enum SectionBreakType
         {
             ComponentStart,
             ComponentEnd,
-            Section
+            Section,
+            // The break kinds of the Word output: continuous keeps the page, nextPage starts one.
+            CONTINUOUS, NEXT_PAGE, continuous = CONTINUOUS, nextPage = NEXT_PAGE
         }
 
         public enum MasterSectionType
         {
             NoMaster, ReportDefault, TitleMaster, SlideMaster,
             // A section that names no master goes on with the report's setting.
-            Continuous = ReportDefault
+            Continuous = ReportDefault,
+            None = NoMaster, Report = ReportDefault, Title = TitleMaster, Mixed = SlideMaster
         }
 
         public enum MasterType
         {
-            Blank, AllSlides, AllExceptTitleFirst, AllExceptTitleLast
+            Blank, AllSlides, AllExceptTitleFirst, AllExceptTitleLast,
+            None = Blank, Mixed = AllSlides, FirstLast = AllExceptTitleFirst, Last = AllExceptTitleLast
         }
 
         /// <summary>
@@ -428,13 +444,26 @@ namespace JalriNia.Settings
         public enum RawFileFormat
         {
             PPT, PPTX, EMF, WMF, GIF, JPG, UNKNOWN,
-            DOC, DOCX, XLS, XLSX, PDF, PNG, EPS
+            DOC, DOCX, XLS, XLSX, PDF, PNG, EPS,
+            Emf = EMF, Wmf = WMF, EnhancedMetafile = EMF, WindowsMetafile = WMF
         }
 
         public enum ReportSpaceType
         {
             Section,
-            Component
+            Component,
+            // The space a section or area offers, behind the components.
+            Background = Section,
+            BackgroundSpace = Section,
+            ComponentSpace = Component
+        }
+
+        /// <summary>
+        /// The view a report space is measured for.
+        /// </summary>
+        public enum ViewType
+        {
+            WEBVIEW
         }
 
         public static class MessageType

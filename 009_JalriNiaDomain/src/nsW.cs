@@ -123,6 +123,8 @@ namespace JalriNia.Domain {
 		public static XName drarovioData = "drarovioData";
 		public static XName drarovioCol = "drarovioCol";
 		public static XName drarovioRow = "drarovioRow";
+		// A real (typical) grid row is one that carries its drarovioRow number.
+		public static XName IsTypicalRow = drarovioRow;
 		public static XName drarovioRecNum = "drarovioRecNum";
 		public static XName drarovioRecField = "drarovioRecField";
 		public static XName drarovioRecData = "drarovioRecData";

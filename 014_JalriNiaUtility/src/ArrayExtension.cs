@@ -45,5 +45,11 @@ namespace JalriNia.Utility
         {
             return list != null && list.Contains(item);
         }
+
+        /// <summary>The first element, or null for an empty sequence.</summary>
+        public static T FirstOrNull<T>(this IEnumerable<T> items) where T : class
+        {
+            return items.FirstOrDefault();
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 
 namespace JalriNia.Utility
@@ -28,6 +29,25 @@ namespace JalriNia.Utility
             }
 
             return path1.TrimEnd('/', '\\') + Path.DirectorySeparatorChar + path2.TrimStart('/', '\\');
+        }
+
+        /// <summary>
+        /// Joins two URL parts with one '/' between them: "/_files/" + "a.png" gives "/_files/a.png".
+        /// </summary>
+        public static string URLCombine(string url1, string url2)
+        {
+            return url1.TrimEnd('/', '\\') + "/" + url2.TrimStart('/', '\\');
+        }
+
+        /// <summary>
+        /// Runs a command file through the shell, as "cmd /c "file" args", and waits for it to end.
+        /// </summary>
+        public static void ExecuteCommand(string file, string[] args)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo("cmd", "/c \"" + file + "\" " + string.Join(" ", args)) { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
         }
     }
 }

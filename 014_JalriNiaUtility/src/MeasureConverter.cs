@@ -29,6 +29,11 @@ namespace JalriNia.Utility
             return points * TwipsPerInch / PointsPerInch;
         }
 
+        public static double TwipsToPoints(double twips)
+        {
+            return twips * PointsPerInch / TwipsPerInch;
+        }
+
         public static double PointsToEMU(double points)
         {
             return points * EmusPerInch / PointsPerInch;
@@ -47,6 +52,70 @@ namespace JalriNia.Utility
         public static double CentimetersToEMU(double centimeters)
         {
             return centimeters * EmusPerInch / CentimetersPerInch;
+        }
+
+        public static long TwipsToEMU(double twips)
+        {
+            return (long)Math.Round(twips * EmusPerInch / TwipsPerInch);
+        }
+
+        public static double EMUToTwips(double emu)
+        {
+            return emu * TwipsPerInch / EmusPerInch;
+        }
+
+        public static double EMUToPoints(double emu)
+        {
+            return emu * PointsPerInch / EmusPerInch;
+        }
+
+        /// <summary>Pixels at the image's own resolution (dots per inch).</summary>
+        public static long PixelsToEMU(double pixels, double dpi)
+        {
+            return (long)Math.Round(pixels * EmusPerInch / dpi);
+        }
+
+        public static double PixelsToTwips(double pixels)
+        {
+            return PixelsToTwips(pixels, PixelsPerInch);
+        }
+
+        public static double PixelsToTwips(double pixels, double dpi)
+        {
+            return pixels * TwipsPerInch / dpi;
+        }
+
+        /// <summary>Whole half-points, as WordprocessingML font sizes are written.</summary>
+        public static int PointsToHalfPoints(double points)
+        {
+            return (int)Math.Round(points * 2);
+        }
+
+        public static double HalfPointsToPoints(double halfPoints)
+        {
+            return halfPoints / 2;
+        }
+
+        public static double PointsToEighthPoints(double points)
+        {
+            return points * 8;
+        }
+
+        public static double EighthPointsToPoints(double eighthPoints)
+        {
+            return eighthPoints / 8;
+        }
+
+        /// <summary>A percentage in fiftieths of a percent (WordprocessingML "pct" widths).</summary>
+        public static double PercentToFiftieths(double percent)
+        {
+            return percent * 50;
+        }
+
+        /// <summary>A measure rounded to a whole number for Int32 attributes.</summary>
+        public static int ToInt32Value(double value)
+        {
+            return (int)Math.Round(value);
         }
     }
 }

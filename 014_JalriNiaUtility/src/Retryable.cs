@@ -24,7 +24,8 @@ namespace JalriNia.Utility
                 }
                 catch (Exception ex)
                 {
-                    if (policy.ThrowOnTypes.Exists(t => t.IsInstanceOfType(ex))) throw;
+                    if (policy.ThrowOnTypes.Exists(t => t.IsInstanceOfType(ex)) ||
+                        (policy.IgnoreOnTypes.Count > 0 && !policy.IgnoreOnTypes.Exists(t => t.IsInstanceOfType(ex)))) throw;
                     if (policy.ExceptionAction != null) policy.ExceptionAction();
                     if (attempt >= policy.Attempts)
                     {
@@ -34,6 +35,16 @@ namespace JalriNia.Utility
                 }
                 Thread.Sleep(policy.IntervalMs);
             }
+        }
+
+        /// <summary>
+        /// As Execute, giving the result of the try that succeeded.
+        /// </summary>
+        public static T Execute<T>(Func<T> action, RetryableFactory policy)
+        {
+            T result = default(T);
+            Execute(() => { result = action(); }, policy);
+            return result;
         }
     }
 }

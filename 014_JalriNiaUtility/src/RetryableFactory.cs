@@ -12,6 +12,7 @@ namespace JalriNia.Utility
         internal int Attempts = 1;
         internal int IntervalMs = 0;
         internal List<Type> ThrowOnTypes = new List<Type>();
+        internal List<Type> IgnoreOnTypes = new List<Type>();
         internal Action ExceptionAction;
         internal Action FailureAction;
 
@@ -44,6 +45,16 @@ namespace JalriNia.Utility
         public RetryableFactory ThrowOn(Type exceptionType)
         {
             ThrowOnTypes.Add(exceptionType);
+            return this;
+        }
+
+        /// <summary>
+        /// An exception of this type (or a subtype) is tried again. Once any type is given this
+        /// way, exceptions of other types are rethrown at once.
+        /// </summary>
+        public RetryableFactory IgnoreOn(Type exceptionType)
+        {
+            IgnoreOnTypes.Add(exceptionType);
             return this;
         }
 

@@ -72,5 +72,11 @@ namespace JalriNia.Utility
             Match number = Regex.Match(value ?? "", @"^\s*[-+]?(\d+\.?\d*|\.\d+)([eE][-+]?\d+)?");
             return number.Success ? double.Parse(number.Value, NumberStyles.Float, CultureInfo.InvariantCulture) : 0;
         }
+
+        /// <summary>First letter upper case, the rest lower case.</summary>
+        public static string ConvertToSentenceCase(this string text)
+        {
+            return text.ApplyFontCase("SentenceCase");
+        }
     }
 }

@@ -132,6 +132,10 @@ namespace JalriNia.Helper.OfficeAutomation
             return _wordApp;
         }
         /// <summary>
+        /// The Word App held by this object, taken from the pool if none is held yet
+        /// </summary>
+        public Word.Application WordApp { get { return GetNewWordApp(); } }
+        /// <summary>
         /// Retrieve a new Excel App from the pool
         /// </summary>
         /// <returns></returns>

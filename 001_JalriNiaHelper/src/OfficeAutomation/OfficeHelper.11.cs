@@ -1,13 +1,7 @@
 using System.Web;
-using JalriNia.DAO.Business;
-using JalriNia.DAO.Exceptions;
-using JalriNia.DAO.VO;
 using JalriNia.Domain;
-using JalriNia.Domain.Component;
 using JalriNia.Domain.Layout;
 using JalriNia.Domain.RD;
-using JalriNia.Domain.RD.Styling;
-using JalriNia.Helper.XML;
 using JalriNia.Settings;
 using JalriNia.Utility;
 using Microsoft.Office.Core;

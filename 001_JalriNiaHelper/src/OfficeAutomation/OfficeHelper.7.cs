@@ -23,7 +23,7 @@ namespace JalriNia.Helper.OfficeAutomation
         /// it is saved, closed and dropped from the cache.
         /// </summary>
         public static void AdjustXLColumns(
-            OfficeHelper.OfficeApps msApps,
+            OfficeApps msApps,
             string inFilePath,
             List<ExcelColumnMap> gridColTypes,
             bool keepOpen)
@@ -210,7 +210,7 @@ namespace JalriNia.Helper.OfficeAutomation
         /// deleted even when a step fails.
         /// </summary>
         public static void SaveWordRangeToPicture(
-            OfficeHelper.OfficeApps msApps,
+            OfficeApps msApps,
             MSWord.Range wordRange,
             string imgFilePath)
         {
@@ -335,7 +335,7 @@ namespace JalriNia.Helper.OfficeAutomation
         /// Grids.pptx in the first entry's folder. The outer finally deletes that file.
         /// </summary>
         public static void SavePPTGridToEMF2(
-            OfficeHelper.OfficeApps msApps,
+            OfficeApps msApps,
             List<RenderLogHelper.RenderLogEntry> docFiles)
         {
             List<RenderLogHelper.RenderLogEntry> logFileList = new List<RenderLogHelper.RenderLogEntry>();
@@ -463,7 +463,7 @@ namespace JalriNia.Helper.OfficeAutomation
         /// from that file, and Grids.docx is deleted afterwards.
         /// </summary>
         public static void SavePPTGridToEMF(
-            OfficeHelper.OfficeApps msApps,
+            OfficeApps msApps,
             List<RenderLogHelper.RenderLogEntry> docFiles)
         {
             if (OfficeHelper.log.IsDebugEnabled)
@@ -659,7 +659,7 @@ namespace JalriNia.Helper.OfficeAutomation
         /// pictures are extracted from it, and the file is then deleted.
         /// </summary>
         public static void SavePPTGridToEMF3(
-            OfficeHelper.OfficeApps msApps,
+            OfficeApps msApps,
             List<RenderLogHelper.RenderLogEntry> docFiles)
         {
             if (OfficeHelper.log.IsDebugEnabled)
@@ -829,7 +829,7 @@ namespace JalriNia.Helper.OfficeAutomation
         /// presentation stays cached in _pptPres, and later calls reuse it without opening filePath
         /// again.
         /// </summary>
-        public static void ActivatePPTGrids(OfficeHelper.OfficeApps msApps, string filePath, bool keepOpen)
+        public static void ActivatePPTGrids(OfficeApps msApps, string filePath, bool keepOpen)
         {
             MSPowerPoint.Presentation presentation = (MSPowerPoint.Presentation)null;
             MSPowerPoint.Presentations presentations = (MSPowerPoint.Presentations)null;
@@ -1036,7 +1036,7 @@ namespace JalriNia.Helper.OfficeAutomation
         /// is always deleted.
         /// </summary>
         public static void SaveEPSFileToEMF(
-            OfficeHelper.OfficeApps msApps,
+            OfficeApps msApps,
             string epsFilePath,
             string imgFilePath)
         {

@@ -5,29 +5,16 @@ using System.IO.Compression;
 
 using InDesignApplication = InDesign.ApplicationClass;
 using InDesignDocument = InDesign.Document;
-using InDesignMasterSpread = InDesign.MasterSpread;
 using InDesignPage = InDesign.Page;
-using InDesignPageItem = InDesign.PageItem;
-using InDesignSwatch = InDesign.Swatch;
 
 using WordApplication = Microsoft.Office.Interop.Word.Application;
 using WordDocument = Microsoft.Office.Interop.Word.Document;
 using WordRange = Microsoft.Office.Interop.Word.Range;
-using WordRevision = Microsoft.Office.Interop.Word.Revision;
 using WordTable = Microsoft.Office.Interop.Word.Table;
-using WordTableOfContents = Microsoft.Office.Interop.Word.TableOfContents;
-using WordTableOfFigures = Microsoft.Office.Interop.Word.TableOfFigures;
-using WordTableOfAuthorities = Microsoft.Office.Interop.Word.TableOfAuthorities;
 using WordCell = Microsoft.Office.Interop.Word.Cell;
 using WordRow = Microsoft.Office.Interop.Word.Row;
-using WordListParagraph = Microsoft.Office.Interop.Word.ListParagraph;
-using WordListTemplate = Microsoft.Office.Interop.Word.ListTemplate;
-using WordListLevel = Microsoft.Office.Interop.Word.ListLevel;
-using WordIndex = Microsoft.Office.Interop.Word.Index;
-using WordIndexes = Microsoft.Office.Interop.Word.Indexes;
 using WordParagraph = Microsoft.Office.Interop.Word.Paragraph;
 using WordParagraphs = Microsoft.Office.Interop.Word.Paragraphs;
-using WordField = Microsoft.Office.Interop.Word.Field;
 
 using ExcelApplication = Microsoft.Office.Interop.Excel.Application;
 using ExcelWorkbook = Microsoft.Office.Interop.Excel.Workbook;
@@ -39,24 +26,14 @@ using ExcelRange = Microsoft.Office.Interop.Excel.Range;
 using PowerPointApplication = Microsoft.Office.Interop.PowerPoint.Application;
 using PowerPointPresentation = Microsoft.Office.Interop.PowerPoint.Presentation;
 using PowerPointSlide = Microsoft.Office.Interop.PowerPoint.Slide;
-using PowerPointLayout = Microsoft.Office.Interop.PowerPoint.CustomLayout;
 using PowerPointSlides = Microsoft.Office.Interop.PowerPoint.Slides;
 
 using JalriNia.Utility;
 using JalriNia.Domain;
 using JalriNia.Domain.Layout;
-using JalriNia.Domain.Regulation;
 using JalriNia.Helper;
-using JalriNia.Helper.Helpers;
-using JalriNia.Helper.ActionDocument;
 using JalriNia.Helper.OfficeAutomation;
-using JalriNia.Helper.Validation;
-using JalriNia.Helper.XML;
-using JalriNia.Helper.WebHelper.ActionDocument;
 using JalriNia.Settings;
-using JalriNia.Settings.FileFormats.PowerPointTemplate;
-using JalriNia.Settings.Layout;
-using Settings = JalriNia.Settings.Settings;
 
 namespace JalriNia.Helper.OfficeAutomation
 {

@@ -22,7 +22,6 @@ using System.IO.Packaging;
 using System.Drawing.Imaging;
 using JalriNia.Domain;
 using System.Web;
-using JalriNia.DAO.Queries;
 using System.Data;
 using log4net;
 using System.Data.SqlClient;
@@ -30,7 +29,7 @@ using System.Messaging;
 
 namespace JalriNia.Helper.OfficeAutomation
 {
-    public static class OfficeHelper
+    public static partial class OfficeHelper
     {
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType);
 

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using JalriNia.Helper;
-using JalriNia.Settings.Exceptions;
 using JalriNia.Settings;
 using log4net;
 

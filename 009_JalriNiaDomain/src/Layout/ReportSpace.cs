@@ -61,7 +61,15 @@ namespace JalriNia.Domain.Layout
 
         public bool HasFootnotes { get; set; }
 
+        /// <summary>True for a space split into several columns (the grid's repeated columns).</summary>
+        public bool HasColumnBreaks { get { return Column > 1; } }
+
         public string AreaCode { get; set; }
+
+        /// <summary>
+        /// WEBVIEW, the only view, unless set.
+        /// </summary>
+        public CommonConstants.ViewType ViewType { get; set; }
 
         public double UsedHeightTwips { get; set; }
 

@@ -30,6 +30,9 @@ namespace JalriNia.Domain.RD
         private string _fnSymbolToUse;
 
 		public string CellRow;
+		public string Row { get { return CellRow; } }
+		/// <summary>1-based place among the grid's footnotes, as @Footnote(n) names it; 0 outside a grid.</summary>
+		public int Index { get { DRAROVIOGridStyle grid = _parent as DRAROVIOGridStyle; return grid == null ? 0 : grid.Footnotes.IndexOf(this) + 1; } }
 		public string CellCol;			//can be a number, "ML" or "Col#ML"
 		public bool RowColsIdxIsML;
 		public uint UID;			//used to attach footnotes to cell, it is unique to the cell

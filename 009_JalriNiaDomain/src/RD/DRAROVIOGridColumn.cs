@@ -8,6 +8,8 @@ namespace JalriNia.Domain.RD
         private const string TOP_TAG = "Col";
 
         public string ColNo;
+        /// <summary>The column's number as the grid WordML's drarovioCol attribute gives it.</summary>
+        public string DRAROVIOCol { get { return ColNo; } }
         public string ColAutoWd;
         public double ColWdFixTwips;
         public double ColSpLOfCelTwips;

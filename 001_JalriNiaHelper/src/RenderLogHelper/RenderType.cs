@@ -1,0 +1,4 @@
+namespace JalriNia.Helper.RenderLogHelper
+{
+    public enum RenderType { COMP, HEADING, TABLEHEAD, TABLECAP, NODATA, AREA, FOOTNOTETEXT, ENDNOTETEXT, TABLEALERT, SECTIONALERT, PPTREPORTLET, PageFootnotes, HTMLImage }
+}
