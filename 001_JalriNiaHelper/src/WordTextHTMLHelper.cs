@@ -103,6 +103,9 @@ namespace JalriNia.Helper
                 htmlText = "<html><p>" + htmlText + "</p></html>";
             }
             
+            // Keeps a <p> inside the wrapping <p> nested and closed, as the parser this code was written
+            // for did; newer HtmlAgilityPack drops the closing tag of the outer one (process-wide setting).
+            HtmlDocument.DisableBehaviorTagP = false;
             HtmlDocument doc = new HtmlDocument();
             doc.LoadHtml(htmlText);
             // Makes HtmlAgilityPack write well-formed XML that XDocument.Parse and XmlTextReader

@@ -79,7 +79,7 @@ namespace JalriNia.Helper
         /// <param name="xMainDoc"></param>
         /// <param name="nsW"></param>
         /// <returns></returns>
-        public static Table ConvertWordMLToTable(XDocument xMainDoc, nsW nsW)
+        public static Table ConvertWordMLToTable(this XDocument xMainDoc, nsW nsW)
         {
             if (log.IsDebugEnabled)
             { log.DebugFormat("Starting {0}", MethodBase.GetCurrentMethod().Name); }

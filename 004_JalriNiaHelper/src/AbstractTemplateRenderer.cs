@@ -34,14 +34,13 @@ namespace JalriNia.Helper {
             bool isFileCached;
             string reportFilePath = null;
             try {
-                // The path is lowercased, so the extension compared below is the template's
-                // extension in lowercase.
-                reportFilePath = UtilityHelper.DownloadTemplateFile(_reportDetails, _reportDetails.RDOStyle.TemplateReportName, null, out isFileCached).ToLower();
+                reportFilePath = UtilityHelper.DownloadTemplateFile(_reportDetails, _reportDetails.RDOStyle.TemplateReportName, null, out isFileCached);
             } catch (System.Exception e) {
                 dao.LogComponentErrToDB(_reportDetails, "Template Report '" + _reportDetails.RDOStyle.TemplateReportName + "' not found.");
                 throw e;
             }
-            FileInfo fi = new FileInfo(reportFilePath);
+            // The extension compared below is the template's extension in lowercase.
+            FileInfo fi = new FileInfo(reportFilePath.ToLower());
             FileInfo fo = new FileInfo(_reportDetails.InFilePath);
             // The working file keeps its folder and name but takes the template's extension, so
             // the copy opens as the template type. For example, "Report.pdf" with a ".pptx"

@@ -4,7 +4,6 @@ using JalriNia.Domain.DS;
 using JalriNia.Domain.RD;
 using JalriNia.Helper.OfficeAutomation;
 using JalriNia.Utility;
-using JalriNia.Utility.XMLUtils;
 using System;
 using System.IO;
 using System.Linq;

@@ -20,13 +20,7 @@ using Data = JalriNia.Domain.Data;
 using DS = JalriNia.Domain.DS;
 using Excel = Microsoft.Office.Interop.Excel;
 using RD = JalriNia.Domain.RD;
-using RDO = JalriNia.Domain.RDO;
-using Box = JalriNia.Domain.RD.DRAROVIOBox;
 using MidalinComponent = JalriNia.Domain.RD.DRAROVIOComponent;
-using MidalinField = JalriNia.Domain.RD.DRAROVIOField;
-using MidalinPage = JalriNia.Domain.RD.DRAROVIOPage;
-using MidalinTable = JalriNia.Domain.RD.DRAROVIOTable;
-using MidalinText = JalriNia.Domain.RD.DRAROVIOText;
 
 using JalriNia.Domain;
 using JalriNia.Helper;
@@ -234,7 +228,7 @@ namespace JalriNia.Helper
                                                                                    RowOffset = new Xdr.RowOffset("0"),
                                                                                    ColumnId = new Xdr.ColumnId(drarovioChartComp.XLLastColumn.ToString ()),
                                                                                    ColumnOffset = new Xdr.ColumnOffset("0")},
-                                                            new Xdr.Extent() { Cx = MeasureConverter.PointsToEMU(drarovioChartStyle.Default.BGWdPts), Cy = MeasureConverter.PointsToEMU(drarovioChartStyle.Default.BGHtPts) });
+                                                            new Xdr.Extent() { Cx = (long)MeasureConverter.PointsToEMU(drarovioChartStyle.Default.BGWdPts), Cy = (long)MeasureConverter.PointsToEMU(drarovioChartStyle.Default.BGHtPts) });
 
             // The id comes from reportDetails and is used for both the drawing id and the name,
             // which keeps them distinct between charts in one report.
@@ -252,6 +246,30 @@ namespace JalriNia.Helper
             onecellAnchor.Append(new Xdr.ClientData());
 
             partDrawings.WorksheetDrawing.Append(onecellAnchor);
+        }
+
+        /// <summary>
+        /// Writes the chart's data grid ("row,col" keys, 1-based) from the next free row on, where
+        /// the series addresses point, and moves the next free row past it.
+        /// </summary>
+        private static void StoreDataSheet(WorksheetPart partWorksheet, Dictionary<string, Data.DataItem> dataRange,
+            Dictionary<string, string> dataTypes, ReportDetails reportDetails)
+        {
+            SheetData shtData = partWorksheet.Worksheet.GetFirstChild<SheetData>();
+            int startRow = reportDetails.CurrrentXLRow, lastRow = 0;
+            foreach (var cells in dataRange.Keys.Select(k => k.Split(',').Select(int.Parse).ToArray())
+                .OrderBy(rc => rc[0]).ThenBy(rc => rc[1]).GroupBy(rc => rc[0]))
+            {
+                Row row = shtData.AppendChild(new Row { RowIndex = (UInt32)(cells.Key + startRow - 1) });
+                foreach (int[] rc in cells)
+                {
+                    string key = rc[0] + "," + rc[1];
+                    SpreadsheetHelper.InsertCellValue(row, SpreadsheetHelper.A1Address(key, startRow), dataRange[key],
+                        dataTypes.ContainsKey(key) ? dataTypes[key] : "string");
+                }
+                lastRow = cells.Key;
+            }
+            reportDetails.CurrrentXLRow = startRow + lastRow;
         }
 
         /// <summary>

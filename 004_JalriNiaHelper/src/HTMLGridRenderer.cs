@@ -12,11 +12,7 @@ using log4net;
 using JalriNia.Domain;
 using JalriNia.Domain.RD;
 using JalriNia.Utility;
-using JalriNia.Settings.Constants;
-using JalriNia.Settings.ConstantMessages;
-using JalriNia.Settings.FileSystem;
 using JalriNia.Settings;
-using JalriNia.Exceptions;
 using JalriNia.DAO;
 using JalriNia.Helper.OfficeAutomation;
 

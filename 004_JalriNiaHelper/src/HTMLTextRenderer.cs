@@ -10,7 +10,6 @@ using HtmlAgilityPack;
 using JalriNia.Domain;
 using JalriNia.Domain.DS;
 using JalriNia.Domain.RD;
-using JalriNia.Domain.Translation;
 using JalriNia.FTP;
 using JalriNia.Settings;
 using JalriNia.Utility;

@@ -13,19 +13,16 @@ using JalriNia.Domain.RD;
 using JalriNia.Settings;
 using JalriNia.Utility;
 using JalriNia.Domain.Layout;
-using JalriNia.Layout;
+using RD = JalriNia.Domain.RD;
 using Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
 using System.Drawing;
 using JalriNia.Helper.OfficeAutomation;
 using System.Runtime.InteropServices;
-using JalriNia.Helper.UnitConversion;
-using System.Data.Linq;
 using System.Reflection;
 
 using log4net;
 using System.IO.Packaging;
-using JalriNia.Renderer;
 
 
 namespace JalriNia.Helper

@@ -13,8 +13,6 @@ using JalriNia.Utility;
 using Application = Microsoft.Office.Interop.PowerPoint.Application;
 using JalriNia.Helper.OfficeAutomation;
 using JalriNia.Helper;
-using JalriNia.Helper.Spreadsheet;
-using JalriNia.Helper.Word;
 using log4net;
 using System.Threading;
 

@@ -21,10 +21,8 @@ using JalriNia.Settings;
 using JalriNia.Helper.OfficeAutomation;
 using JalriNia.Utility;
 using JalriNia.PDFConverter;
-using JalriNia.Helper.Layout;
 using JalriNia.DAO;
 using P=DocumentFormat.OpenXml.Presentation;
-using IP=JalriNia.Helper.ImageProcess;
 
 using Microsoft.Office.Interop.Word;
 
@@ -1005,7 +1003,7 @@ namespace JalriNia.Helper
                     RenderLogHelper.RenderLogEntry rle = renderLog.GetEntry(i);
                     if (rle.Position.yTwips != -1 && rle.Position.hTwips != -1 && rle.Position.yTwips + rle.Position.hTwips > height)
                     {
-                        height = rle.Position.yTwips + rle.Position.hTwips;
+                        height = (long)(rle.Position.yTwips + rle.Position.hTwips);
                     }
                 }
             }

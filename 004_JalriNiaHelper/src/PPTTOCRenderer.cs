@@ -9,6 +9,7 @@ using DocumentFormat.OpenXml.Presentation;
 using JalriNia.Domain;
 using JalriNia.Domain.Layout;
 using JalriNia.Domain.RD;
+using RD = JalriNia.Domain.RD;
 using JalriNia.Settings;
 using JalriNia.Utility;
 using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;

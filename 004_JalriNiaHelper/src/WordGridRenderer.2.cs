@@ -12,7 +12,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using log4net;
 using JalriNia.Domain;
-using JalriNia.Domain.RD.Graph;
 using JalriNia.Domain.RD;
 using JalriNia.Domain.Layout;
 using JalriNia.DAO;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Xml.Linq;
 using JalriNia.Domain;
-using JalriNia.Domain.DataSets;
 using JalriNia.Domain.Layout;
 using JalriNia.Domain.RD;
 using JalriNia.Settings;

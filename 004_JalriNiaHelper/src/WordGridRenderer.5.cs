@@ -24,7 +24,6 @@ namespace JalriNia.Helper
     using JalriNia.Settings;
     using JalriNia.SubstitutionVar;
     using JalriNia.Utility;
-    using JalriNia.Utility.Logging;
     using JalriNia.Helper.OfficeAutomation;
 
     #endregion

@@ -1,5 +1,6 @@
 namespace JalriNia.Helper
 {
+    using System;
     using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;

@@ -9,11 +9,8 @@ using JalriNia.Domain;
 using JalriNia.Domain.RD;
 using JalriNia.Domain.Layout;
 using JalriNia.DAO;
-using JalriNia.Exceptions;
 using JalriNia.Utility;
 using JalriNia.Settings;
-using JalriNia.Settings.ConstantMessages;
-using JalriNia.Settings.FileSystem;
 using JalriNia.Helper.OfficeAutomation;
 using W = Microsoft.Office.Interop.Word;
 

@@ -11,8 +11,6 @@ using JalriNia.Domain;
 using JalriNia.Domain.Layout;
 using JalriNia.Domain.RD;
 using JalriNia.Utility;
-using JalriNia.Domain.PageSetup;
-using JalriNia.Domain.CommonData;
 
 
 using DocumentFormat.OpenXml;
@@ -155,7 +153,7 @@ namespace JalriNia.Helper
                 // Restore in the finally block.
                 docHolderShadow.Close();
 
-                List<int> endLines = null;
+                List<string> endLines = null;
 
                 int breakAfterRow = 0;
                 bool isSplit;

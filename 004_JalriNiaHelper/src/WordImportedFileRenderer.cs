@@ -50,8 +50,8 @@ namespace JalriNia.Helper
             }
             bool fileChanged = true;
             // fileChanged comes from the download and controls whether cached conversions get
-            // purged. The path is lowercased, so every cache name made from it is lowercase too.
-            string workingFile = UtilityHelper.DownloadImportFile(reportDetails, drarovioRawStyle.Default.FileName,resourceCache, out fileChanged).ToLower();
+            // purged.
+            string workingFile = UtilityHelper.DownloadImportFile(reportDetails, drarovioRawStyle.Default.FileName,resourceCache, out fileChanged);
 
             switch (fileFormat)
             {
@@ -157,14 +157,14 @@ namespace JalriNia.Helper
             Double emuWidth = 0;
             Double emuHeight = 0;
 
-            //Set image width and height
+            //Set image width and height (read through a stream: GDI+ on Mono takes no backslashed path)
             lock (ThreadLockHelper.Instance.GetGlobalMutex())
             {
                 switch (fileFormat)
                 {
                     case CommonConstants.RawFileFormat.EMF:
                     case CommonConstants.RawFileFormat.WMF:
-                        using (Metafile metafile = new Metafile(rawFilePath))
+                        using (Metafile metafile = new Metafile(new MemoryStream(File.ReadAllBytes(rawFilePath))))
                         {
                             // Size comes from pixels and each axis's own resolution, and is then
                             // multiplied by the component's scale.
@@ -174,7 +174,7 @@ namespace JalriNia.Helper
 
                         break;
                     default:
-                        using (Image image = new Bitmap(rawFilePath))
+                        using (Image image = new Bitmap(new MemoryStream(File.ReadAllBytes(rawFilePath))))
                         {
                             emuWidth = MeasureConverter.PixelsToEMU(image.Width, image.HorizontalResolution) * drarovioRawDefault.Scale;
                             emuHeight = MeasureConverter.PixelsToEMU(image.Height, image.VerticalResolution) * drarovioRawDefault.Scale;

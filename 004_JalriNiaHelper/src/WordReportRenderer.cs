@@ -13,12 +13,8 @@ using System.IO;
 using JalriNia.Helper.OfficeAutomation;
 
 using JalriNia.Domain;
-using JalriNia.Domain.DRep;
 using JalriNia.Domain.Layout;
 using JalriNia.Domain.RD;
-using JalriNia.Domain.RDO;
-using JalriNia.Domain.RDO.VFlex;
-using JalriNia.Domain.RDO.Word;
 
 using JalriNia.Settings;
 using JalriNia.Utility;
@@ -31,9 +27,6 @@ using DocumentFormat.OpenXml.Packaging;
 using A = DocumentFormat.OpenXml.Drawing;
 using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
-using JalriNia.Helper.OfficeAutomation.PageRangeTools;
-using JalriNia.Helper.OfficeAutomation.PageRangeTools.Aspose;
-using JalriNia.Helper.OfficeAutomation.PageRangeTools.Custom;
 
 
 namespace JalriNia.Helper

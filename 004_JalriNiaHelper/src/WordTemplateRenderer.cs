@@ -2,7 +2,11 @@ using DocumentFormat.OpenXml.Packaging;
 using log4net;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Text;
+using DocumentFormat.OpenXml;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using JalriNia.Domain;
 using JalriNia.Domain.Layout;
 using JalriNia.Domain.RD;
@@ -71,6 +75,76 @@ namespace JalriNia.Helper
             _reportDetails.CurrentCompNo = reportDetailsWord.CurrentCompNo;
 
             return fileName;
+        }
+
+        /// <summary>
+        /// Fills the copied Word template, run by run in the body, headers and footers. A "$A.B.C$" data tag
+        /// takes its value from TagValueMap (a tag of a listed source without a value is blanked; others stay,
+        /// upper-cased). A component tag from TagComponentMap replaces its paragraph with the component,
+        /// rendered at the page's text width into a document of its own and inserted as an altChunk.
+        /// </summary>
+        public override void FillTemplateDocument(string reportFilePath, DAO.GeneralDAO dao, OfficeApps msApps)
+        {
+            dao.LogComponentLogToDB(_reportDetails, "Preparing Base document");
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(reportFilePath, true))
+            {
+                MainDocumentPart main = doc.MainDocumentPart;
+                var parts = new List<OpenXmlPart> { main };
+                parts.AddRange(main.HeaderParts);
+                parts.AddRange(main.FooterParts);
+                var pgSz = main.Document.Body.Descendants<W.PageSize>().FirstOrDefault();
+                var pgMar = main.Document.Body.Descendants<W.PageMargin>().FirstOrDefault();
+                double wdTwips = (pgSz == null ? 11906d : pgSz.Width.Value) - (pgMar == null ? 0d : (double)pgMar.Left.Value + pgMar.Right.Value);
+                double htTwips = (pgSz == null ? 16838d : pgSz.Height.Value) - (pgMar == null ? 0d : (double)pgMar.Top.Value + pgMar.Bottom.Value);
+                foreach (OpenXmlPart part in parts)
+                {
+                    foreach (W.Run run in part.RootElement.Descendants<W.Run>().ToList())
+                    {
+                        string txt = string.Concat(run.Elements<W.Text>().Select(t => t.Text));
+                        var tags = new StringBuilder();
+                        bool replaced = false;
+                        int k = txt.IndexOf("$"), kEnd;
+                        while (k >= 0 && (kEnd = txt.IndexOf("$", k + 1)) > k)
+                        {
+                            string currKey = txt.Substring(k, kEnd - k + 1).ToUpper();
+                            tags.Append(txt.Substring(0, k));
+                            txt = txt.Substring(kEnd + 1);
+                            k = txt.IndexOf("$");
+                            string text;
+                            bool isData = currKey.Split('.').Length == 3;
+                            if (isData && (_reportDetails.RDOStyle.TagValueMap[0].TryGetValue(currKey, out text)
+                                || _reportDetails.RDOStyle.TagSourceList.Contains(currKey.Substring(0, currKey.LastIndexOf('.') + 1)) && (text = "") == ""))
+                            {
+                                tags.Append(text);
+                                replaced = true;
+                            }
+                            else if (!isData && _reportDetails.RDOStyle.TagComponentMap != null && _reportDetails.RDOStyle.TagComponentMap.Count > 0 && _reportDetails.RDOStyle.TagComponentMap[0].ContainsKey(currKey))
+                            {
+                                DRAROVIOComponent drarovioComp = _reportDetails.RDOStyle.TagComponentMap[0][currKey];
+                                var para = run.Ancestors<W.Paragraph>().FirstOrDefault();
+                                if (!ProcessComponentPdfMetadataKeywords(drarovioComp) && drarovioComp.Type != "TemplateData" && para != null)
+                                {
+                                    string compFile = CreateComponentFile(drarovioComp, wdTwips, htTwips, msApps, dao);
+                                    para.InsertBeforeSelf(WordprocessingHelper.InsertChunk(compFile, part, AlternativeFormatImportPartType.WordprocessingML, _reportDetails));
+                                }
+                                para?.Remove();
+                                txt = null;
+                                break;
+                            }
+                            else
+                            {
+                                tags.Append(currKey);
+                            }
+                        }
+                        if (replaced && txt != null)
+                        {
+                            run.RemoveAllChildren<W.Text>();
+                            run.AppendChild(new W.Text(tags.Append(txt).ToString()) { Space = SpaceProcessingModeValues.Preserve });
+                        }
+                    }
+                }
+                main.Document.Save();
+            }
         }
 
         public override void ConvertDocumentToFinalFormat(OfficeApps msApps, DAO.GeneralDAO dao)

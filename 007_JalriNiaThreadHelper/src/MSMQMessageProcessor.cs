@@ -4,7 +4,6 @@ using log4net;
 using JalriNia.DAO;
 using JalriNia.Domain;
 using JalriNia.Helper.OfficeAutomation;
-using ThreadPool;
 using System.Threading;
 using JalriNia.Helper;
 using System.Messaging;

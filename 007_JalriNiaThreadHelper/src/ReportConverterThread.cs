@@ -5,11 +5,9 @@ using log4net;
 using System.Reflection;
 using JalriNia.DAO;
 using JalriNia.Domain;
-using JalriNia.Helper.Web;
 using JalriNia.Helper;
 using System.Messaging;
 using System.IO;
-using ThreadPool;
 using JalriNia.Settings;
 
 namespace JalriNia.ThreadHelper
@@ -18,7 +16,7 @@ namespace JalriNia.ThreadHelper
     /// <summary>
     /// Class to handle the report conversion
     /// </summary>
-    public class ReportConverterThread : ThreadPoolRequest
+    public class ReportConverterThread : ThreadPool.ThreadPoolRequest
     {
         static private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -7,7 +7,6 @@ using JalriNia.Helper;
 using JalriNia.Settings;
 using JalriNia.Helper.OfficeAutomation;
 using System.Messaging;
-using ThreadPool;
 
 
 namespace JalriNia.ThreadHelper
@@ -15,7 +14,7 @@ namespace JalriNia.ThreadHelper
     /// <summary>
     /// Class to handle the conversion and filing of a rendered report
     /// </summary>
-    public class ReportFinaliserThread : ThreadPoolRequest
+    public class ReportFinaliserThread : ThreadPool.ThreadPoolRequest
     {
         static private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -6,14 +6,13 @@ using JalriNia.DAO;
 using JalriNia.Helper;
 using JalriNia.Settings;
 using System.Messaging;
-using ThreadPool;
 
 namespace JalriNia.ThreadHelper
 {
     /// <summary>
     /// Class to handle the WordDocumentRendering
     /// </summary>
-    public class ReportGeneratorThread : ThreadPoolRequest
+    public class ReportGeneratorThread : ThreadPool.ThreadPoolRequest
     {
         static private readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -98,6 +98,8 @@ namespace JalriNia.Settings
         public const string HTML_CHART_FILE = "chart";//appended with timestamp
 
         public const string FACING_PAGES_ALL_PAGES = "ALL";
+        // A slide number that imports every slide.
+        public const string All_PAGES = "*";
         public const string FACING_PAGES_FIRST_PAGE_ONLY = "1PG";
         public const string FACING_PAGES_ALL_PAGES_EXCEPT_FIRST = "EX1";
         public const string FACING_PAGES_ODD_PAGES = "ODD";
@@ -395,7 +397,9 @@ namespace JalriNia.Settings
             MultipleColumnsPage, Others,
             // The pagination code's names: a single page (Typical) and the first page
             // (EvenNumberedPage) are the first page, Strange and Ceiling the odd and even ones.
-            Typical = First, EvenNumberedPage = First, Strange = Odd, Ceiling = Even
+            Typical = First, EvenNumberedPage = First, Strange = Odd, Ceiling = Even,
+            // A space of no page order; the page order the pagination space search is handed (unused there).
+            None = Others + 1, StandardForward = First, f = First
         }
 
         public enum RegionType
@@ -411,7 +415,13 @@ namespace JalriNia.Settings
             BodyRegion = Body,
             // An area's region: its background space, and the area path of the pagination.
             BACKGROUND = Area,
-            LiabilityCoverages = Area
+            LiabilityCoverages = Area,
+            // A section's own components (Excel sheets too); a lone component and an entry of no known part.
+            Section = Body, SECTION = Body, ET_COMP = Body, Component = NONE, BackgroundImage = NONE, UNKNOWN = NONE,
+            // The Word renderers' names: the section body, an area's flowing spaces, side-by-side groups;
+            // a template part, a news region and a subreport have no other region.
+            EMPTY = Body, Content = Body, RegionPage = Body, DocumentBody = Body, Element = Area, RegionArea = Area, DirectBody = Area,
+            SBYS = SideBySide, Template = DEFAULT + 1, News, Subreport
         }
 
         public enum SectionBreakType
@@ -445,7 +455,14 @@ namespace JalriNia.Settings
         {
             PPT, PPTX, EMF, WMF, GIF, JPG, UNKNOWN,
             DOC, DOCX, XLS, XLSX, PDF, PNG, EPS,
-            Emf = EMF, Wmf = WMF, EnhancedMetafile = EMF, WindowsMetafile = WMF
+            Emf = EMF, Wmf = WMF, EnhancedMetafile = EMF, WindowsMetafile = WMF,
+            // A bitmap of no listed format, and import kinds with no file extension of their own.
+            BMP = EPS + 1, Svg, Vml, TextBox, Visio,
+            OTHER = UNKNOWN, Unknown = UNKNOWN, UnknownImage = BMP, emf = EMF, Png = PNG, Jpg = JPG, Gif = GIF, Doc = DOC,
+            Docx = DOCX, Xls = XLS, Xlsx = XLSX, Ppt = PPT, Pptx = PPTX, Pdf = PDF,
+            // The kinds of the slide imports: an image, a Word, Excel or PowerPoint file, and slide pictures.
+            Image = PNG, Word = DOCX, Excel = XLSX, Powerpoint = PPTX, Pics = PPT,
+            RTF = Visio + 1
         }
 
         public enum ReportSpaceType

@@ -13,7 +13,8 @@ namespace JalriNia.Utility
         /// Joins a folder and a relative part. Unlike Path.Combine, a part starting with '/' or '\'
         /// is still put under the folder ("C:\cfg\" + "/Output/" gives "C:\cfg\Output/"), and a
         /// trailing separator on the part is kept. A part that is already a full path (a drive
-        /// letter, a UNC name, or one that already starts with the folder) is returned as it is.
+        /// letter, a UNC name, one that already starts with the folder, or an existing file named
+        /// from the root, as on Linux) is returned as it is.
         /// </summary>
         public static string PathCombine(string path1, string path2)
         {
@@ -23,7 +24,7 @@ namespace JalriNia.Utility
             string folder = path1.Replace('\\', '/').TrimEnd('/');
             string part = path2.Replace('\\', '/');
             if ((path2.Length > 1 && path2[1] == ':') || part.StartsWith("//") ||
-                (folder.Length > 0 && part.StartsWith(folder + "/")))
+                (folder.Length > 0 && part.StartsWith(folder + "/")) || (part.StartsWith("/") && File.Exists(part)))
             {
                 return path2;
             }

@@ -9,5 +9,10 @@ namespace JalriNia.Utility
         {
             return value % 2 != 0;
         }
+
+        public static bool IsEven(this int value)
+        {
+            return value % 2 == 0;
+        }
     }
 }

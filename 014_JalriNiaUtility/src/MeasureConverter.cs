@@ -112,8 +112,40 @@ namespace JalriNia.Utility
             return percent * 50;
         }
 
+        public static double PixelsToPoints(double pixels, double dpi)
+        {
+            return pixels * PointsPerInch / dpi;
+        }
+
+        /// <summary>
+        /// An Excel column width (characters of the default font's 7-pixel digit, padding included)
+        /// for a width in points, e.g. 52.5 pt (70 px) gives 10.
+        /// </summary>
+        public static double PointsToXLColumnWidth(double points)
+        {
+            return Math.Truncate(points * PixelsPerInch / PointsPerInch / 7 * 256) / 256;
+        }
+
+        /// <summary>DrawingML angles are 60000ths of a degree.</summary>
+        public static double DegreesToAngles(double degrees)
+        {
+            return degrees * 60000;
+        }
+
+        /// <summary>
+        /// A text rotation brought into the -90..90 degrees that chart text takes: 270 gives -90,
+        /// 135 gives 90.
+        /// </summary>
+        public static double CorrectRotation(double degrees)
+        {
+            degrees = degrees % 360;
+            if (degrees > 180) degrees -= 360;
+            if (degrees < -180) degrees += 360;
+            return Math.Max(-90, Math.Min(90, degrees));
+        }
+
         /// <summary>A measure rounded to a whole number for Int32 attributes.</summary>
-        public static int ToInt32Value(double value)
+        public static int ToInt32Value(this double value)
         {
             return (int)Math.Round(value);
         }

@@ -355,13 +355,16 @@ namespace JalriNia.Domain.RD
             [XmlEnum("Odd")]
             Odd = 1,
             [XmlEnum("Even")]
-            Even = 2
+            Even = 2,
+            NOTHING = None, DoNotRemove = None, ODD = Odd, EVEN = Even
         }
 
         public enum SourceTypeEnum
         {
             DRAROVIO,
-            File
+            File,
+            // A section taken from a slide of a PowerPoint file (SourceFile, SourceSlideUid).
+            PPTREPORTLET = File
         }
         #endregion
     }

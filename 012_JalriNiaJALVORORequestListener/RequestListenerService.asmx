@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="JalriNia.JALVORORequestListener.RequestListenerService" %>

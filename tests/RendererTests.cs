@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using D = DocumentFormat.OpenXml.Drawing;
+using ICSharpCode.SharpZipLib.Zip;
+using JalriNia.DAO;
+using JalriNia.Domain;
+using JalriNia.Helper;
+using Xunit;
+
+namespace JalriNia.Tests
+{
+    /// <summary>
+    /// 004's renderers as the service's threads call them: the report's rows go into the SQL
+    /// stand-in, UtilityHelper.GetData loads them, RendererController renders (generator thread),
+    /// converts and files (finaliser) into the tenancy's DirectSavePath; the filed document is read back.
+    /// </summary>
+    [Collection("ConfigPath")]
+    public class RendererTests
+    {
+        private const string Style =
+            "<Report><RepInstId>100</RepInstId><IsPreview>0</IsPreview><HTMLContent>sec</HTMLContent><SecList>" +
+            "<Section><Id>1</Id><Name>Main</Name><Orient>Portrait</Orient><PHt>29.7</PHt><PWt>21</PWt><ComList>" +
+            "<Item><ComDt><Id>C1</Id><Name>Intro</Name><Type>Text</Type></ComDt><DataMap><Sr><Val>Body</Val></Sr></DataMap>" +
+            "<Style><Hd><Show>0</Show></Hd><Default><Align>left</Align><FontName>Arial</FontName><FontSize>10</FontSize><FontFore><Color><R>0</R></Color></FontFore><FontBG><Color><A>1</A></Color></FontBG></Default><Lists><List>None</List></Lists></Style></Item>" +
+            "<Item><ComDt><Id>G1</Id><Name>Figures</Name><Type>Grid</Type></ComDt>" +
+            "<Style><PrcHd><Show>0</Show></PrcHd><WordML><Path>{0}</Path><Format>WORD2010</Format></WordML><Cols><Col col=\"1\"><ColWdFix>2500</ColWdFix></Col><Col col=\"2\"><ColWdFix>2500</ColWdFix></Col></Cols><GrdSettings><GrdWd>5000</GrdWd></GrdSettings>" +
+            "<Rows><Row row=\"1\" rec=\"0\"><RwTyp>Header</RwTyp></Row><Row row=\"2\" rec=\"1\"><RwTyp>Data</RwTyp></Row></Rows></Style></Item>" +
+            "</ComList></Section></SecList></Report>";
+
+        private const string Data =
+            "<DRAROVIODataXML><EntityValues>[language='en']</EntityValues>" +
+            "<Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<html><p>Hello world</p></html>]]></Col></Record></Data>" +
+            "<Data compid=\"G1\"><Col dataType=\"string\">Region</Col><Col dataType=\"decimal\">Sales</Col>" +
+            "<Record id=\"1\"><Col>North</Col><Col>12.5</Col></Record><Record id=\"2\"><Col>South</Col><Col>7</Col></Record></Data>" +
+            "</DRAROVIODataXML>";
+
+        /// <summary>Renders, converts and files a report of the given format; the grid's layout file (the server's pre-rendered grid) is gridLayout. Returns the filed document.</summary>
+        private static string Render(string format, string gridLayout, params string[] global)
+        {
+            string cfg = SampleConfig.Use(global), outDir = Directory.CreateDirectory(Path.Combine(cfg, "filed")).FullName;
+            string local = Path.Combine(cfg, "MASTER", "JALVOROLocalConfiguration.xml"), grid = Path.Combine(cfg, "grid.xml");
+            XDocument doc = XDocument.Load(local);
+            doc.Root.Add(new XElement("DirectSavePath", outDir));
+            doc.Save(local);
+            File.WriteAllText(grid, gridLayout);
+            int tid = DaoTests.NewId(), id = DaoTests.NewId();
+            DaoTests.InsertReport(tid, id);
+            DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID", "FMT", format, "TID", tid);
+            DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
+                "TID", tid, "ID", id, "REV", 1, "STYLE", Encoding.UTF8.GetBytes(string.Format(Style, new Uri(grid).AbsoluteUri)), "DATA", Encoding.UTF8.GetBytes(Data));
+            var rd = new ReportDetails(tid, "MASTER", id, 1);
+            using (GeneralDAO dao = GeneralDAO.GetInstance())
+            {
+                UtilityHelper.GetData(rd, dao);
+                RendererController.RenderBasic(rd, dao);
+                Assert.False(rd.HasErrors, "render");
+                RendererController.ConvertAndFile(rd, dao);
+            }
+            Assert.False(rd.HasErrors, "filing");
+            return Assert.Single(Directory.GetFiles(outDir));
+        }
+
+        [Fact]
+        public void HtmlReportIsFiledAsZipWithTextAndGrid()
+        {
+            string zip = Render("HTML", "<html><head><style>td{padding:2px}</style></head><body><div><table>" +
+                "<tr><td>North</td><td>12.5</td></tr><tr><td>South</td><td>7</td></tr></table></div></body></html>");
+            Assert.Equal("rev.zip", Path.GetFileName(zip));
+            using (var file = new ZipFile(zip))
+            {
+                string html = new StreamReader(file.GetInputStream(file.GetEntry("rev.htm"))).ReadToEnd();
+                html = Regex.Replace(html, @">\s+<", "><");
+                Assert.Contains(">Hello world</p>", html);
+                Assert.Contains("<tr><td>North</td><td>12.5</td></tr><tr><td>South</td><td>7</td></tr>", html);
+            }
+        }
+
+        [Fact]
+        public void ExcelReportIsFiledAsXlsxWithTextAndGridRows()
+        {
+            string xlsx = Render("EXCEL", "<Workbook xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\">" +
+                "<Styles><Style ss:ID=\"s1\"/></Styles><Worksheet ss:Name=\"G\"><Table><Column ss:Width=\"60\"/><Column ss:Width=\"40\"/>" +
+                "<Row><Cell ss:StyleID=\"s1\"><Data ss:Type=\"String\">North</Data></Cell><Cell ss:StyleID=\"s1\"><Data ss:Type=\"Number\">12.5</Data></Cell></Row>" +
+                "<Row><Cell ss:StyleID=\"s1\"><Data ss:Type=\"String\">South</Data></Cell><Cell ss:StyleID=\"s1\"><Data ss:Type=\"Number\">7</Data></Cell></Row>" +
+                "</Table></Worksheet></Workbook>");
+            Assert.Equal("rev.xlsx", Path.GetFileName(xlsx));
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(xlsx, false))
+            {
+                var strings = doc.WorkbookPart.SharedStringTablePart.SharedStringTable.Elements().Select(e => e.InnerText).ToList();
+                var rows = doc.WorkbookPart.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<Row>()).Select(r => string.Join("|",
+                    r.Elements<Cell>().Select(c => c.DataType?.Value == CellValues.SharedString ? strings[int.Parse(c.InnerText)] : c.InnerText))).ToList();
+                Assert.Contains(rows, r => r.Contains("Hello world"));
+                Assert.Contains("North|12.5", rows);
+                Assert.Contains("South|7", rows);
+            }
+        }
+
+        [Fact]
+        public void PowerPointReportIsFiledAsPptxWithText()
+        {
+            // The grid goes on the slide as its Word document with a picture that only Office draws (by
+            // default through Excel OLE objects, else, as here, through Word): under the stand-ins the
+            // grid becomes a warning on the slide and the rest of the slide is still rendered.
+            string pptx = Render("PPT", "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
+                "<w:tblGrid><w:gridCol w:w=\"2500\"/><w:gridCol w:w=\"2500\"/></w:tblGrid><w:tr drarovioRow=\"2\"><w:tc drarovioData=\"Y\" drarovioCol=\"1\"><w:p><w:r><w:t>North</w:t></w:r></w:p></w:tc>" +
+                "</w:tr></w:tbl></WordML>", "UseAltPPTGrids", "1");
+            Assert.Equal("rev.pptx", Path.GetFileName(pptx));
+            using (PresentationDocument doc = PresentationDocument.Open(pptx, false))
+                Assert.Contains("Hello world", doc.PresentationPart.SlideParts.Single().Slide.Descendants<D.Text>().Select(t => t.Text));
+        }
+
+        [Fact]
+        public void CsvAndXmlReportsHoldTheTextAndGridRows()
+        {
+            string[] csv = File.ReadAllLines(Render("CSV", ""));
+            Assert.Equal("\"<html><p>Hello world</p></html>\"", csv[2]);
+            Assert.Equal(new[] { "Region,Sales", "\"North\",\"12.5\"", "\"South\",\"7\"" }, csv.Skip(4));
+            XElement xml = XDocument.Load(Render("XML", "")).Root;
+            Assert.Contains("Hello world", xml.Elements("Data").First().Value);
+            Assert.Equal(new[] { "North|12.5", "South|7" }, xml.Elements("Data").Last().Elements("Record").Select(r => r.Element("Region").Value + "|" + r.Element("Sales").Value));
+        }
+
+        [Fact]
+        public void UnsupportedFormatIsRefusedBeforeRendering()
+        {
+            SampleConfig.Use();
+            var rd = new ReportDetails(1, "MASTER", DaoTests.NewId(), 1) { OutputFormat = "PS" };
+            rd.RDOStyle = WRSXMLParser.ParseStyleXML(new MemoryStream(Encoding.UTF8.GetBytes(Style)));
+            rd.RDOData = WRSXMLParser.ParseDataXML(new MemoryStream(Encoding.UTF8.GetBytes(Data)));
+            Assert.Equal("Preliminary Output format not supported:PS", Assert.Throws<Exception>(() => RendererController.RenderBasic(rd, null)).Message);
+            Assert.False(rd.HasErrors);
+        }
+    }
+}

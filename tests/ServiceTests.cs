@@ -1,0 +1,157 @@
+using System;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using JalriNia.Domain;
+using JalriNia.Helper;
+using JalriNia.Settings;
+using Xunit;
+
+namespace JalriNia.Tests
+{
+    /// <summary>
+    /// The rendering service (013, ZenneLio.exe) and the monitor (003, EvdeRel.exe) as they run: each
+    /// test starts the built program with mono-service on a copy of the sample configuration, with
+    /// queues of its own and the cmd stand-in on the PATH, and stops it with SIGTERM.
+    /// </summary>
+    [Collection("ConfigPath")]
+    public class ServiceTests
+    {
+        private static string Repo
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(dir, "008_JalriNiaSettings"))) dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
+        }
+
+        /// <summary>A new queue root holding the sample configuration's in-queue and processing queue.</summary>
+        private static string NewQueues()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "msmq-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "midalininqueue"));
+            Directory.CreateDirectory(Path.Combine(root, "midalinprocqueue"));
+            return root;
+        }
+
+        /// <summary>Copies the program's build folder, points its JALVOROConfigPath at cfg and starts it.</summary>
+        private static Process Start(string part, string exe, string cfg, string queues, out string dir)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "svc-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (string f in Directory.GetFiles(Path.Combine(Repo, part, "bin", "Debug"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            string config = Path.Combine(dir, exe + ".config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("../../../008_JalriNiaSettings/config", cfg));
+            var psi = new ProcessStartInfo("mono-service", "--no-daemon -d:" + dir + " -l:" + Path.Combine(dir, "lock") + " " + exe) { UseShellExecute = false };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["JALRINIA_MSMQ_ROOT"] = queues;
+            psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs", "cmd") + ":" + psi.EnvironmentVariables["PATH"];
+            return Process.Start(psi);
+        }
+
+        private static void Stop(Process p)
+        {
+            Process.Start("kill", "-TERM " + p.Id).WaitForExit();
+            if (!p.WaitForExit(60000)) p.Kill();
+            Assert.True(p.HasExited && p.ExitCode == 0, "no clean stop on SIGTERM");
+        }
+
+        private static void WaitFor(Func<bool> done, int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
+            Assert.True(done());
+        }
+
+        private static int Count(string queues, string queue)
+        {
+            return Directory.GetFiles(Path.Combine(queues, queue), "*.msg").Length;
+        }
+
+        private static string Status(int tid, int id)
+        {
+            using (var conn = new SqlConnection("Data Source=" + ConfigurationHelper.GetGlobalValue("DRAROVIODbDataSource") + ";User ID=" +
+                ConfigurationHelper.GetGlobalValue("DRAROVIODbUserID") + ";Password=" + ConfigurationHelper.GetGlobalValue("DRAROVIODbPassword") + ";"))
+            {
+                conn.Open();
+                var cmd = new SqlCommand("SELECT REPORT_STATUS FROM TBL_RG_REPORT_REVISION WHERE TID = @TID AND REPORT_INSTANCE_ID = @ID", conn);
+                cmd.Parameters.AddWithValue("TID", tid);
+                cmd.Parameters.AddWithValue("ID", id);
+                return cmd.ExecuteScalar() as string;
+            }
+        }
+
+        [Fact]
+        public void ServiceRendersAQueuedRequestAndStopsOnSigterm()
+        {
+            string cfg = SampleConfig.Use("JalvoroHookFile", "hook.sh", "JalvoroHookFileArgument", "/CheckResiliency:0"), queues = NewQueues(), dir;
+            File.WriteAllText(Path.Combine(cfg, "hook.sh"), "echo \"$1\" > \"" + cfg + "/hooked\"\n");
+            string local = Path.Combine(cfg, "MASTER", "JALVOROLocalConfiguration.xml"), delivered = Path.Combine(cfg, "Delivered");
+            File.WriteAllText(local, File.ReadAllText(local).Replace("<ThreadPools>", "<DirectSavePath>" + Directory.CreateDirectory(delivered).FullName + "</DirectSavePath><ThreadPools>"));
+            string old = Directory.CreateDirectory(Path.Combine(cfg, "Output", "old")).FullName;
+            Directory.SetLastWriteTime(old, DateTime.Now.AddDays(-22));
+            int tid = DaoTests.NewId(), id = DaoTests.NewId();
+            DaoTests.InsertReport(tid, id);
+            DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID AND REPORT_INSTANCE_ID = @ID", "FMT", "HTML", "TID", tid, "ID", id);
+            DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
+                "TID", tid, "ID", id, "REV", 1,
+                "STYLE", Encoding.UTF8.GetBytes("<Report><RepInstId>" + id + "</RepInstId><IsPreview>0</IsPreview><SecList><Section><Id>1</Id><Name>Main</Name><PSz>A4</PSz><ComList>" +
+                    "<Item><ComDt><Id>C1</Id><Name>Intro</Name><Type>Text</Type></ComDt><DataMap><Sr><Val>Body</Val></Sr></DataMap>" +
+                    "<Style><Default><Toc>Intro</Toc><Align>left</Align><FontName>Arial</FontName><FontSize>10</FontSize></Default></Style></Item></ComList></Section></SecList></Report>"),
+                "DATA", Encoding.UTF8.GetBytes("<DRAROVIODataXML><EntityValues>[language='en']</EntityValues><Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<p>Hello</p>]]></Col></Record></Data></DRAROVIODataXML>"));
+            Process p = Start("013_JalriNiaJALVOROService", "ZenneLio.exe", cfg, queues, out dir);
+            string oldRoot = Environment.GetEnvironmentVariable("JALRINIA_MSMQ_ROOT");
+            Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", queues);
+            try
+            {
+                // As the web service posts it.
+                Assert.True(MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg("RG", tid, "MASTER", id, 2, 1, 0, true)));
+                // Done (5), with cautions (5.1) or with warnings (6), and filed.
+                WaitFor(() => Array.IndexOf(new[] { "5", "5.1", "6" }, Status(tid, id)) >= 0, 60);
+                Assert.NotEmpty(Directory.GetFiles(delivered));
+                Assert.Equal(0, Count(queues, "midalininqueue") + Count(queues, "midalinprocqueue"));
+                Assert.Equal("/CheckResiliency:0", File.ReadAllText(Path.Combine(cfg, "hooked")).Trim());
+                Assert.False(Directory.Exists(old));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", oldRoot);
+                Stop(p);
+            }
+            Assert.Contains("JALVORO Stopped", File.ReadAllText(Path.Combine(dir, "logs", "ZenneLio.log")));
+        }
+
+        [Fact]
+        public void MonitorRestartsThroughCmdOnARestartFileAndOnAStaleLogWithWorkQueued()
+        {
+            string cfg = SampleConfig.Use("JALVORORestartFile", "restart.sh", "MonitorInactivityTimeoutMins", "10"), queues = NewQueues(), dir;
+            string restarted = Path.Combine(cfg, "restarted"), logged = Path.Combine(cfg, "Input", "0.logged");
+            File.WriteAllText(Path.Combine(cfg, "restart.sh"), "echo x >> \"" + restarted + "\"\n");
+            File.WriteAllText(Path.Combine(cfg, "Input", "0.restart"), "");
+            Process p = Start("003_JalriNiaMonitor", "EvdeRel.exe", cfg, queues, out dir);
+            string oldRoot = Environment.GetEnvironmentVariable("JALRINIA_MSMQ_ROOT");
+            Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", queues);
+            try
+            {
+                WaitFor(() => File.Exists(restarted), 30);
+                Assert.False(File.Exists(Path.Combine(cfg, "Input", "0.restart")));
+
+                // Work queued and a log written 11 minutes ago: restarted again; a fresh log is left alone.
+                Assert.True(MSMQHelper.SendMessageToQueue("ProcessingQueueName", new ReportMsg("RG", 1, "MASTER", 1, 2, 1, 0, true)));
+                File.WriteAllText(logged, "");
+                Thread.Sleep(5000);
+                Assert.Single(File.ReadAllLines(restarted));
+                File.SetLastWriteTime(logged, DateTime.Now.AddMinutes(-11));
+                WaitFor(() => File.ReadAllLines(restarted).Length == 2, 30);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", oldRoot);
+                Stop(p);
+            }
+        }
+    }
+}

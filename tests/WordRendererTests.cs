@@ -1,0 +1,118 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+using JalriNia.DAO;
+using JalriNia.Domain;
+using JalriNia.Helper;
+using Xunit;
+
+namespace JalriNia.Tests
+{
+    /// <summary>
+    /// 004's Word renderers as the generator thread calls them: the report's rows go into the SQL stand-in,
+    /// UtilityHelper.GetData loads them and RendererController.RenderBasic writes the .docx, read back here.
+    /// </summary>
+    [Collection("ConfigPath")]
+    public class WordRendererTests
+    {
+        private const string Cell = "<w:tc drarovioData=\"Y\" drarovioCol=\"{0}\"><w:p><w:r><w:t>{1}</w:t></w:r></w:p></w:tc>";
+
+        private static string Row(int row, string a, string b)
+        {
+            return "<w:tr drarovioRow=\"" + row + "\">" + string.Format(Cell, 1, a) + string.Format(Cell, 2, b) + "</w:tr>";
+        }
+
+        private const string Text = "<Item><ComDt><Id>C1</Id><Name>Intro</Name><Type>Text</Type></ComDt><DataMap><Sr><Val>Body</Val></Sr></DataMap>" +
+            "<Style><Hd><Show>0</Show></Hd><Default><Align>left</Align><FontName>Arial</FontName><FontSize>10</FontSize><FontFore><Color><R>0</R><G>0</G><B>0</B></Color></FontFore></Default>" +
+            "<Lists><List>None</List></Lists></Style></Item>";
+
+        /// <summary>Loads and renders a report of one section (its inner XML; {cfg} is the configuration folder's URI; it holds grid.xml, a header and gridRows data rows of alternate records, Logo.png and tpl.docx) as WORD2010; returns the document's path.</summary>
+        private static string Render(string section, int gridRows = 2)
+        {
+            string cfg = SampleConfig.Use();
+            File.WriteAllText(Path.Combine(cfg, "grid.xml"), "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
+                "<w:tblGrid><w:gridCol w:w=\"2500\"/><w:gridCol w:w=\"2500\"/></w:tblGrid>" + Row(1, "Region", "Sales") + string.Concat(Enumerable.Range(1, gridRows).Select(i => Row(2 + i % 2, "R" + i, i + ".5"))) + "</w:tbl></WordML>");
+            File.WriteAllBytes(Path.Combine(cfg, "Logo.png"), System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg=="));
+            using (var tpl = WordprocessingDocument.Create(Path.Combine(cfg, "tpl.docx"), WordprocessingDocumentType.Document))
+            {
+                tpl.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Title"))), new W.Paragraph(new W.Run(new W.Text("$Intro$")))));
+            }
+            int tid = DaoTests.NewId(), id = DaoTests.NewId();
+            DaoTests.InsertReport(tid, id);
+            DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID", "FMT", "WORD2010", "TID", tid);
+            string style = "<Report><RepInstId>100</RepInstId><IsPreview>0</IsPreview><SecList><Section><Id>1</Id><Name>Main</Name><Orient>Portrait</Orient>" +
+                "<PHt>29.7</PHt><PWt>21</PWt><LInd>2</LInd><RInd>2</RInd><TInd>2</TInd><BInd>2</BInd>" + section.Replace("{cfg}", new System.Uri(cfg).AbsoluteUri) + "</Section></SecList></Report>";
+            DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
+                "TID", tid, "ID", id, "REV", 1, "STYLE", Encoding.UTF8.GetBytes(style), "DATA", Encoding.UTF8.GetBytes("<DRAROVIODataXML><EntityValues>[language='en']</EntityValues>" +
+                "<Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<p>Hello world</p>]]></Col></Record></Data></DRAROVIODataXML>"));
+            var rd = new ReportDetails(tid, "MASTER", id, 1);
+            using (GeneralDAO dao = GeneralDAO.GetInstance())
+            {
+                UtilityHelper.GetData(rd, dao);
+                RendererController.RenderBasic(rd, dao);
+            }
+            Assert.False(rd.HasErrors);
+            return rd.InFilePath;
+        }
+
+        private static string Grid(string pagination)
+        {
+            return "<Item><ComDt><Id>G1</Id><Name>Figures</Name><Type>Grid</Type></ComDt><Style><WordML><Path>{cfg}/grid.xml</Path><Format>WORD2010</Format></WordML>" +
+                "<PrcHd><Show>0</Show></PrcHd><Cols><Col col=\"1\"><ColWdFix>2500</ColWdFix></Col><Col col=\"2\"><ColWdFix>2500</ColWdFix></Col></Cols><GrdSettings><GrdWd>5000</GrdWd></GrdSettings>" +
+                "<Pagination>" + pagination + "</Pagination><Rows><Row row=\"1\" rec=\"0\"><RwTyp>Header</RwTyp></Row><Row row=\"2\" rec=\"1\"><RwTyp>Data</RwTyp></Row><Row row=\"3\" rec=\"2\"><RwTyp>Data</RwTyp></Row></Rows></Style></Item>";
+        }
+
+        /// <summary>The text of each row of each table in the document.</summary>
+        private static string[][] Tables(string docx)
+        {
+            using (var doc = WordprocessingDocument.Open(docx, false))
+            {
+                return doc.MainDocumentPart.Document.Body.Elements<W.Table>().Select(t => t.Elements<W.TableRow>().Select(r => r.InnerText).ToArray()).ToArray();
+            }
+        }
+
+        [Fact]
+        public void WordReportHoldsTextGridAndImage()
+        {
+            string docx = Render("<ComList>" + Text + Grid("") + "<Item><ComDt><Id>R1</Id><Name>Logo</Name><Type>Raw</Type></ComDt><Style><Content><FileName>{cfg}/Logo.png</FileName>" +
+                "<FileFormat>PNG</FileFormat></Content><PrcHd><Show>0</Show></PrcHd></Style></Item></ComList>");
+            Assert.Equal(".docx", Path.GetExtension(docx));
+            using (var doc = WordprocessingDocument.Open(docx, false))
+            {
+                var body = doc.MainDocumentPart.Document.Body;
+                Assert.Contains("Hello world", body.InnerText);
+                Assert.DoesNotContain("X---", body.InnerText); // a component's error is written in red between X--- and ---X
+                Assert.Single(body.Descendants<W.Drawing>());
+            }
+            Assert.Equal(new[] { "RegionSales", "R11.5", "R22.5" }, Assert.Single(Tables(docx)));
+        }
+
+        /// <summary>A grid longer than the page is cut into parts after a page break, each further part repeating the header row.</summary>
+        [Fact]
+        public void PaginatedGridRepeatsHeaderOnEachPart()
+        {
+            string[][] parts = Tables(Render("<ComList>" + Grid("<GrdCanPgnt>1</GrdCanPgnt><CelsMayWrp>0</CelsMayWrp><RptHdrRwsOnPBr>1</RptHdrRwsOnPBr>") + "</ComList>", 120));
+            Assert.True(parts.Length > 1);
+            Assert.All(parts, p => Assert.Equal("RegionSales", p[0]));
+            Assert.Equal(Enumerable.Range(1, 120).Select(i => "R" + i + i + ".5"), parts.SelectMany(p => p.Skip(1)));
+        }
+
+        [Fact]
+        public void WordTemplateTagTakesTheRenderedComponent()
+        {
+            string docx = Render("<Template>{cfg}/tpl.docx</Template><ComList>" + Text + "</ComList>");
+            using (var doc = WordprocessingDocument.Open(docx, false))
+            {
+                Assert.Equal("Title", doc.MainDocumentPart.Document.Body.InnerText);
+                Assert.Single(doc.MainDocumentPart.Document.Body.Elements<W.AltChunk>());
+                using (var part = WordprocessingDocument.Open(doc.MainDocumentPart.AlternativeFormatImportParts.Single().GetStream(), false))
+                {
+                    Assert.Contains("Hello world", part.MainDocumentPart.Document.Body.InnerText);
+                }
+            }
+        }
+    }
+}
