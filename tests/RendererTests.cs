@@ -23,7 +23,7 @@ namespace JalriNia.Tests
     [Collection("ConfigPath")]
     public class RendererTests
     {
-        private const string Style =
+        internal const string Style =
             "<Report><RepInstId>100</RepInstId><IsPreview>0</IsPreview><HTMLContent>sec</HTMLContent><SecList>" +
             "<Section><Id>1</Id><Name>Main</Name><Orient>Portrait</Orient><PHt>29.7</PHt><PWt>21</PWt><ComList>" +
             "<Item><ComDt><Id>C1</Id><Name>Intro</Name><Type>Text</Type></ComDt><DataMap><Sr><Val>Body</Val></Sr></DataMap>" +
@@ -33,12 +33,15 @@ namespace JalriNia.Tests
             "<Rows><Row row=\"1\" rec=\"0\"><RwTyp>Header</RwTyp></Row><Row row=\"2\" rec=\"1\"><RwTyp>Data</RwTyp></Row></Rows></Style></Item>" +
             "</ComList></Section></SecList></Report>";
 
-        private const string Data =
+        internal const string Data =
             "<DRAROVIODataXML><EntityValues>[language='en']</EntityValues>" +
             "<Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<html><p>Hello world</p></html>]]></Col></Record></Data>" +
             "<Data compid=\"G1\"><Col dataType=\"string\">Region</Col><Col dataType=\"decimal\">Sales</Col>" +
             "<Record id=\"1\"><Col>North</Col><Col>12.5</Col></Record><Record id=\"2\"><Col>South</Col><Col>7</Col></Record></Data>" +
             "</DRAROVIODataXML>";
+
+        internal const string HtmlGrid = "<html><head><style>td{padding:2px}</style></head><body><div><table>" +
+            "<tr><td>North</td><td>12.5</td></tr><tr><td>South</td><td>7</td></tr></table></div></body></html>";
 
         /// <summary>Renders, converts and files a report of the given format; the grid's layout file (the server's pre-rendered grid) is gridLayout. Returns the filed document.</summary>
         private static string Render(string format, string gridLayout, params string[] global)
@@ -69,8 +72,7 @@ namespace JalriNia.Tests
         [Fact]
         public void HtmlReportIsFiledAsZipWithTextAndGrid()
         {
-            string zip = Render("HTML", "<html><head><style>td{padding:2px}</style></head><body><div><table>" +
-                "<tr><td>North</td><td>12.5</td></tr><tr><td>South</td><td>7</td></tr></table></div></body></html>");
+            string zip = Render("HTML", HtmlGrid);
             Assert.Equal("rev.zip", Path.GetFileName(zip));
             using (var file = new ZipFile(zip))
             {

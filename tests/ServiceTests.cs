@@ -93,15 +93,14 @@ namespace JalriNia.Tests
             File.WriteAllText(local, File.ReadAllText(local).Replace("<ThreadPools>", "<DirectSavePath>" + Directory.CreateDirectory(delivered).FullName + "</DirectSavePath><ThreadPools>"));
             string old = Directory.CreateDirectory(Path.Combine(cfg, "Output", "old")).FullName;
             Directory.SetLastWriteTime(old, DateTime.Now.AddDays(-22));
+            string grid = Path.Combine(cfg, "grid.xml");
+            File.WriteAllText(grid, RendererTests.HtmlGrid);
             int tid = DaoTests.NewId(), id = DaoTests.NewId();
             DaoTests.InsertReport(tid, id);
             DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID AND REPORT_INSTANCE_ID = @ID", "FMT", "HTML", "TID", tid, "ID", id);
             DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
                 "TID", tid, "ID", id, "REV", 1,
-                "STYLE", Encoding.UTF8.GetBytes("<Report><RepInstId>" + id + "</RepInstId><IsPreview>0</IsPreview><SecList><Section><Id>1</Id><Name>Main</Name><PSz>A4</PSz><ComList>" +
-                    "<Item><ComDt><Id>C1</Id><Name>Intro</Name><Type>Text</Type></ComDt><DataMap><Sr><Val>Body</Val></Sr></DataMap>" +
-                    "<Style><Default><Toc>Intro</Toc><Align>left</Align><FontName>Arial</FontName><FontSize>10</FontSize></Default></Style></Item></ComList></Section></SecList></Report>"),
-                "DATA", Encoding.UTF8.GetBytes("<DRAROVIODataXML><EntityValues>[language='en']</EntityValues><Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<p>Hello</p>]]></Col></Record></Data></DRAROVIODataXML>"));
+                "STYLE", Encoding.UTF8.GetBytes(string.Format(RendererTests.Style, new Uri(grid).AbsoluteUri)), "DATA", Encoding.UTF8.GetBytes(RendererTests.Data));
             Process p = Start("013_JalriNiaJALVOROService", "ZenneLio.exe", cfg, queues, out dir);
             string oldRoot = Environment.GetEnvironmentVariable("JALRINIA_MSMQ_ROOT");
             Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", queues);
@@ -109,8 +108,8 @@ namespace JalriNia.Tests
             {
                 // As the web service posts it.
                 Assert.True(MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg("RG", tid, "MASTER", id, 2, 1, 0, true)));
-                // Done (5), with cautions (5.1) or with warnings (6), and filed.
-                WaitFor(() => Array.IndexOf(new[] { "5", "5.1", "6" }, Status(tid, id)) >= 0, 60);
+                // Done without warnings (5), and filed.
+                WaitFor(() => Status(tid, id) == "5", 60);
                 Assert.NotEmpty(Directory.GetFiles(delivered));
                 Assert.Equal(0, Count(queues, "midalininqueue") + Count(queues, "midalinprocqueue"));
                 Assert.Equal("/CheckResiliency:0", File.ReadAllText(Path.Combine(cfg, "hooked")).Trim());
