@@ -25,10 +25,10 @@ namespace JalriNia.Dashboard
         #region Private Fields
 
         /// <summary>
-        /// A dispatcher timer raises Tick on the thread that created it, here the UI thread, so
-        /// Timer_Tick can set the status labels directly.
+        /// A WinForms timer raises Tick on the UI thread (Mono serves a WPF dispatcher timer only under a
+        /// WPF dispatcher loop), so Timer_Tick can set the status labels directly.
         /// </summary>
-        private global::System.Windows.Threading.DispatcherTimer _Timer = new global::System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Send);
+        private Timer _Timer = new Timer();
         private DashboardSettings _AppSettings;
         /// <summary>
         /// Starts at 0, so the first tick drops it to -1 and refreshes the queue counts at once.
@@ -87,7 +87,7 @@ namespace JalriNia.Dashboard
             MSMQListenerStatus(true);
 
             _Timer.Tick += new EventHandler(Timer_Tick);
-            _Timer.Interval = new TimeSpan(0, 0, 0, 1);
+            _Timer.Interval = 1000;
             _Timer.Start();
 
             statusDB.Text = Config.Instance.Global().DRAROVIODbDataSource;

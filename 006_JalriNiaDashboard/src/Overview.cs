@@ -576,10 +576,10 @@ namespace JalriNia.Dashboard
                     {
                         _settingEditorView = new SettingEditor(this._AppSettings);
                         // The context menu ID is fixed when the editor is first created. It
-                        // depends on the ContextMenu setting and the mode at that moment: User
+                        // depends on the ContextMenu setting and the mode at that moment: Minibar
                         // gives 1701 in Advanced or Developer, else 1700. Any other setting gives
                         // 1703 or 1702. Later mode changes do not alter it.
-                        _settingEditorView.ContextMenuStrip = new RibbonContextMenuStrip(_ribbon, _AppSettings.ContextMenu == DashboardContextMenuEnum.User ?
+                        _settingEditorView.ContextMenuStrip = new RibbonContextMenuStrip(_ribbon, _AppSettings.ContextMenu == DashboardContextMenuEnum.Minibar ?
                             (_appMode == OverviewRibbonAppMode.Advanced || _appMode == OverviewRibbonAppMode.Developer ? 1701u : 1700u) :
                             (_appMode == OverviewRibbonAppMode.Advanced || _appMode == OverviewRibbonAppMode.Developer ? 1703u : 1702u));
                     }
@@ -722,7 +722,7 @@ namespace JalriNia.Dashboard
             dockPaneStripToolWindowGradient1.InactiveTabGradient = tabGradient7;
             dockPaneStripSkin1.ToolWindowGradient = dockPaneStripToolWindowGradient1;
             dockPanelSkin1.DockPaneStripSkin = dockPaneStripSkin1;
-            this._dockPanel.Skin = dockPanelSkin1;
+            this._vS2012LightTheme.Skin = dockPanelSkin1;
             this._dockPanel.TabIndex = 8;
             this._dockPanel.Theme = this._vS2012LightTheme;
             this._dockPanel.ContentAdded += new System.EventHandler<WeifenLuo.WinFormsUI.Docking.DockContentEventArgs>(this._dockPanel_ContentAdded);

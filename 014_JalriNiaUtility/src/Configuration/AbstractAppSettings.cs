@@ -60,11 +60,12 @@ namespace JalriNia.Utility.Configuration
         }
 
         /// <summary>
-        /// Saves the changed settings to the .config file.
+        /// Saves the settings to the .config file (in full: Mono's Modified and Minimal modes drop an
+        /// appSettings section that did not change).
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing && AppConfig != null) AppConfig.Save(ConfigurationSaveMode.Modified);
+            if (disposing && AppConfig != null) AppConfig.Save(ConfigurationSaveMode.Full);
         }
     }
 }
