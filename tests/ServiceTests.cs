@@ -4,9 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using DocumentFormat.OpenXml.Packaging;
 using JalriNia.Domain;
 using JalriNia.Helper;
 using JalriNia.Settings;
+using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace JalriNia.Tests
@@ -71,49 +73,50 @@ namespace JalriNia.Tests
             return Directory.GetFiles(Path.Combine(queues, queue), "*.msg").Length;
         }
 
-        private static string Status(int tid, int id)
+        private static string Status(int tid, int id, string column = "REPORT_STATUS")
         {
             using (var conn = new SqlConnection("Data Source=" + ConfigurationHelper.GetGlobalValue("DRAROVIODbDataSource") + ";User ID=" +
                 ConfigurationHelper.GetGlobalValue("DRAROVIODbUserID") + ";Password=" + ConfigurationHelper.GetGlobalValue("DRAROVIODbPassword") + ";"))
             {
                 conn.Open();
-                var cmd = new SqlCommand("SELECT REPORT_STATUS FROM TBL_RG_REPORT_REVISION WHERE TID = @TID AND REPORT_INSTANCE_ID = @ID", conn);
+                var cmd = new SqlCommand("SELECT " + column + " FROM TBL_RG_REPORT_REVISION WHERE TID = @TID AND REPORT_INSTANCE_ID = @ID", conn);
                 cmd.Parameters.AddWithValue("TID", tid);
                 cmd.Parameters.AddWithValue("ID", id);
                 return cmd.ExecuteScalar() as string;
             }
         }
 
-        [Fact]
-        public void ServiceRendersAQueuedRequestAndStopsOnSigterm()
+        /// <summary>
+        /// A sample configuration (global keys as for SampleConfig.Use) whose MASTER tenancy files into
+        /// cfg/Delivered, and a report of the given format (its grid layout in cfg) in the database.
+        /// </summary>
+        private static string NewReport(string format, out int tid, out int id, params string[] global)
         {
-            string cfg = SampleConfig.Use("JalvoroHookFile", "hook.sh", "JalvoroHookFileArgument", "/CheckResiliency:0"), queues = NewQueues(), dir;
-            File.WriteAllText(Path.Combine(cfg, "hook.sh"), "echo \"$1\" > \"" + cfg + "/hooked\"\n");
-            string local = Path.Combine(cfg, "MASTER", "JALVOROLocalConfiguration.xml"), delivered = Path.Combine(cfg, "Delivered");
-            File.WriteAllText(local, File.ReadAllText(local).Replace("<ThreadPools>", "<DirectSavePath>" + Directory.CreateDirectory(delivered).FullName + "</DirectSavePath><ThreadPools>"));
-            string old = Directory.CreateDirectory(Path.Combine(cfg, "Output", "old")).FullName;
-            Directory.SetLastWriteTime(old, DateTime.Now.AddDays(-22));
-            string grid = Path.Combine(cfg, "grid.xml");
+            string cfg = SampleConfig.Use(global), local = Path.Combine(cfg, "MASTER", "JALVOROLocalConfiguration.xml"), grid = Path.Combine(cfg, "grid.xml");
+            File.WriteAllText(local, File.ReadAllText(local).Replace("<ThreadPools>", "<DirectSavePath>" + Directory.CreateDirectory(Path.Combine(cfg, "Delivered")).FullName + "</DirectSavePath><ThreadPools>"));
             File.WriteAllText(grid, RendererTests.HtmlGrid);
-            int tid = DaoTests.NewId(), id = DaoTests.NewId();
+            tid = DaoTests.NewId();
+            id = DaoTests.NewId();
             DaoTests.InsertReport(tid, id);
-            DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID AND REPORT_INSTANCE_ID = @ID", "FMT", "HTML", "TID", tid, "ID", id);
+            DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID AND REPORT_INSTANCE_ID = @ID", "FMT", format, "TID", tid, "ID", id);
             DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
                 "TID", tid, "ID", id, "REV", 1,
                 "STYLE", Encoding.UTF8.GetBytes(string.Format(RendererTests.Style, new Uri(grid).AbsoluteUri)), "DATA", Encoding.UTF8.GetBytes(RendererTests.Data));
+            return cfg;
+        }
+
+        /// <summary>Starts the service on cfg with queues of its own, posts msg to its in-queue, runs check and stops the service.</summary>
+        private static void Serve(string cfg, ReportMsg msg, Action check)
+        {
+            string queues = NewQueues(), dir;
             Process p = Start("013_JalriNiaJALVOROService", "ZenneLio.exe", cfg, queues, out dir);
             string oldRoot = Environment.GetEnvironmentVariable("JALRINIA_MSMQ_ROOT");
             Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", queues);
             try
             {
-                // As the web service posts it.
-                Assert.True(MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg("RG", tid, "MASTER", id, 2, 1, 0, true)));
-                // Done without warnings (5), and filed.
-                WaitFor(() => Status(tid, id) == "5", 60);
-                Assert.NotEmpty(Directory.GetFiles(delivered));
+                Assert.True(MSMQHelper.SendMessageToQueue("InQueueName", msg));
+                check();
                 Assert.Equal(0, Count(queues, "midalininqueue") + Count(queues, "midalinprocqueue"));
-                Assert.Equal("/CheckResiliency:0", File.ReadAllText(Path.Combine(cfg, "hooked")).Trim());
-                Assert.False(Directory.Exists(old));
             }
             finally
             {
@@ -121,6 +124,44 @@ namespace JalriNia.Tests
                 Stop(p);
             }
             Assert.Contains("JALVORO Stopped", File.ReadAllText(Path.Combine(dir, "logs", "ZenneLio.log")));
+        }
+
+        [Fact]
+        public void ServiceRendersAQueuedRequestAndStopsOnSigterm()
+        {
+            int tid, id;
+            string cfg = NewReport("HTML", out tid, out id, "JalvoroHookFile", "hook.sh", "JalvoroHookFileArgument", "/CheckResiliency:0");
+            File.WriteAllText(Path.Combine(cfg, "hook.sh"), "echo \"$1\" > \"" + cfg + "/hooked\"\n");
+            string old = Directory.CreateDirectory(Path.Combine(cfg, "Output", "old")).FullName;
+            Directory.SetLastWriteTime(old, DateTime.Now.AddDays(-22));
+            // As the web service posts it.
+            Serve(cfg, new ReportMsg("RG", tid, "MASTER", id, 2, 1, 0, true), () =>
+            {
+                // Done without warnings (5), and filed.
+                WaitFor(() => Status(tid, id) == "5", 60);
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(cfg, "Delivered")));
+                Assert.Equal("/CheckResiliency:0", File.ReadAllText(Path.Combine(cfg, "hooked")).Trim());
+                Assert.False(Directory.Exists(old));
+            });
+        }
+
+        [Fact]
+        public void ServiceConvertsAGeneratedReportToPdf()
+        {
+            string gen = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gen-" + Guid.NewGuid().ToString("N"))).FullName;
+            int tid, id;
+            string cfg = NewReport("PDF", out tid, out id, "GeneratedReportFolderPath", new Uri(gen).AbsoluteUri);
+            // The two-page report generated earlier, fetched from GeneratedReportFolderPath.
+            using (WordprocessingDocument doc = WordprocessingHelper.CreateEmptyWordDocument(Path.Combine(gen, "tmp_Annual.docx"), null, null))
+                doc.MainDocumentPart.Document.Body.Append(WordprocessingHelper.CreateTextParagraph("Page one", "24"),
+                    WordprocessingHelper.CreatePageOrColumnBreak(1, false), WordprocessingHelper.CreateTextParagraph("Page two", "24"));
+            // As RequestListenerService.ConvertReport posts it.
+            Serve(cfg, new ReportMsg("CV", tid, "MASTER", id, 2, 1, 0, true, "tmp_Annual.docx", "PDF"), () =>
+            {
+                WaitFor(() => Status(tid, id, "CHECKIN_CONVERSION_STATUS") == "C", 120);
+                Assert.Equal(2, PdfReader.Open(Path.Combine(cfg, "Delivered", "tmp_Annual.pdf"), PdfDocumentOpenMode.Import).PageCount);
+                Assert.Equal("Annual.pdf", Status(tid, id, "REPORT_NAME_NM"));
+            });
         }
 
         [Fact]
