@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -8,6 +9,7 @@ using DocumentFormat.OpenXml.Packaging;
 using JalriNia.Domain;
 using JalriNia.Helper;
 using JalriNia.Settings;
+using JalriNia.ThreadHelper;
 using PdfSharp.Pdf.IO;
 using Xunit;
 
@@ -162,6 +164,62 @@ namespace JalriNia.Tests
                 Assert.Equal(2, PdfReader.Open(Path.Combine(cfg, "Delivered", "tmp_Annual.pdf"), PdfDocumentOpenMode.Import).PageCount);
                 Assert.Equal("Annual.pdf", Status(tid, id, "REPORT_NAME_NM"));
             });
+        }
+
+        [Fact]
+        public void CancelledRequestIsDroppedUntilTheCancelIsRemoved()
+        {
+            int tid, id;
+            string cfg = NewReport("HTML", out tid, out id), cancel = Path.Combine(cfg, "Input", id + ".cancel");
+            // As RequestReportCancel leaves it.
+            File.WriteAllText(cancel, "");
+            Serve(cfg, new ReportMsg("RG", tid, "MASTER", id, 2, 1, 0, true), () =>
+            {
+                WaitFor(() => Status(tid, id) == "4", 60);
+                Assert.Empty(Directory.GetFiles(Path.Combine(cfg, "Delivered")));
+                Assert.True(File.Exists(cancel));
+                // As RemoveReportCancel does; the report is asked for again.
+                UtilityHelper.DeleteFile(cancel);
+                Assert.True(MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg("RG", tid, "MASTER", id, 2, 1, 0, true)));
+                WaitFor(() => Status(tid, id) == "5", 60);
+            });
+        }
+
+        [Fact]
+        public void ConversionDroppedOnRunCountLeavesNoCopyOnEitherQueue()
+        {
+            int tid, id;
+            string cfg = NewReport("PDF", out tid, out id);
+            // Its runs used up (MaxMessageRun is 2); Serve checks that both queues end empty.
+            Serve(cfg, new ReportMsg("CV", tid, "MASTER", id, 2, 1, 0, 2, DateTime.Now, DateTime.Now.AddHours(1), "tmp_Missing.docx", "PDF"),
+                () => WaitFor(() => Status(tid, id) == "4", 60));
+        }
+
+        [Fact]
+        public void ListenerHandsOnARequestOnlyOnceDue()
+        {
+            SampleConfig.Use();
+            string queues = NewQueues(), oldRoot = Environment.GetEnvironmentVariable("JALRINIA_MSMQ_ROOT");
+            Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", queues);
+            var listener = new MSMQListener("InQueueName");
+            var received = new List<int>();
+            listener.MessageReceived += (s, e) => { lock (received) received.Add(ReportMsg.FromString((string)e.Message.Body).ReportID); };
+            try
+            {
+                // A retry due in 6 seconds, queued ahead of a new request.
+                MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg("RG", 1, "MASTER", 2, 2, 1, 0, 1, DateTime.Now.AddSeconds(6), DateTime.Now.AddHours(1)));
+                MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg("RG", 1, "MASTER", 1, 2, 1, 0, true));
+                listener.Start();
+                Thread.Sleep(3000);
+                lock (received) Assert.Equal(new[] { 1 }, received);
+                Assert.Equal(1, Count(queues, "midalininqueue"));
+                WaitFor(() => { lock (received) return received.Count == 2; }, 10);
+            }
+            finally
+            {
+                listener.Stop();
+                Environment.SetEnvironmentVariable("JALRINIA_MSMQ_ROOT", oldRoot);
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Messaging;
 using System.Reflection;
 using System.Threading;
 using log4net;
+using JalriNia.Domain;
 using JalriNia.Helper;
 
 namespace JalriNia.ThreadHelper
@@ -10,13 +11,15 @@ namespace JalriNia.ThreadHelper
     /// <summary>
     /// Takes the messages off the queue named by a configuration key, one at a time on a thread of
     /// its own, and raises MessageReceived for each; the message is gone from the queue once raised.
+    /// A request is taken only once due (its NextRunAfterTime passed): until then it stays queued.
     /// </summary>
     public class MSMQListener
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// How long one receive waits before the thread looks at the stop flag again.
+        /// How long the thread waits, when no request is due, before it looks at the queue and the
+        /// stop flag again.
         /// </summary>
         private static readonly TimeSpan ReceiveTimeout = TimeSpan.FromSeconds(1);
 
@@ -55,11 +58,9 @@ namespace JalriNia.ThreadHelper
             {
                 try
                 {
-                    Message msg = queue.Receive(ReceiveTimeout);
-                    if (MessageReceived != null) MessageReceived(this, new MessageEventArgs(msg));
-                }
-                catch (MessageQueueException e) when (e.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout)
-                {
+                    Message msg = ReceiveDue(queue);
+                    if (msg == null) Thread.Sleep(ReceiveTimeout);
+                    else if (MessageReceived != null) MessageReceived(this, new MessageEventArgs(msg));
                 }
                 catch (Exception e)
                 {
@@ -68,6 +69,22 @@ namespace JalriNia.ThreadHelper
                     Thread.Sleep(ReceiveTimeout);
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes the first message, in queue order, whose request is due; null when none is.
+        /// </summary>
+        private static Message ReceiveDue(MessageQueue queue)
+        {
+            MessageEnumerator messages = queue.GetMessageEnumerator2();
+            while (messages.MoveNext())
+            {
+                if (ReportMsg.FromString((string)messages.Current.Body).NextRunAfterTime <= DateTime.Now)
+                {
+                    return queue.ReceiveById(messages.Current.Id);
+                }
+            }
+            return null;
         }
     }
 }

@@ -186,7 +186,7 @@ namespace JalriNia.ThreadHelper
             // limit of 3, a RunCount of 3 or more is dropped.
             if (currentRequest.RunCount >= int.Parse(ConfigurationHelper.GetGlobalValue("MaxMessageRun")))
             {
-                MessageQueue procQueue = MSMQHelper.GetQueueRef("InQueueName");
+                MessageQueue procQueue = MSMQHelper.GetQueueRef("ProcessingQueueName");
                 MSMQHelper.RemoveMessageFromQueue(procQueue, currentRequest.MsgType, currentRequest.ReportID);
                 if (log.IsWarnEnabled) log.Warn(string.Format(@"Report ID {0} and Version {1} removed due to Run Count expiry", 
                         currentRequest.ReportID, currentRequest.RevisionNo));

@@ -6,6 +6,7 @@ using JalriNia.DAO;
 using JalriNia.Helper;
 using JalriNia.Settings;
 using System.Messaging;
+using System.IO;
 
 namespace JalriNia.ThreadHelper
 {
@@ -168,7 +169,8 @@ namespace JalriNia.ThreadHelper
             bool isMessageValid = true;
 
             // Same limits as the converter check: a run count at or above MaxMessageRun, or a time
-            // strictly after RunExpiryTime, drops the request.
+            // strictly after RunExpiryTime, drops the request; so does a cancel file that
+            // RequestReportCancel left for the report in the Input folder.
             if (currentRequest.RunCount >= int.Parse(ConfigurationHelper.GetGlobalValue("MaxMessageRun")))
             {
                 MessageQueue procQueue = MSMQHelper.GetQueueRef("ProcessingQueueName");
@@ -184,6 +186,16 @@ namespace JalriNia.ThreadHelper
                 MSMQHelper.RemoveMessageFromQueue(procQueue, currentRequest.MsgType, currentRequest.ReportID);
 
                 if (log.IsWarnEnabled) log.Warn(string.Format(@"Report ID {0} and Version {1} removed due to Run Expiry Time",
+                        currentRequest.ReportID, currentRequest.RevisionNo));
+
+                isMessageValid = false;
+            }
+            else if (File.Exists(Path.Combine(GlobalVariables.Instance.ConfigPath + "Input", currentRequest.ReportID + ".cancel")))
+            {
+                MessageQueue procQueue = MSMQHelper.GetQueueRef("ProcessingQueueName");
+                MSMQHelper.RemoveMessageFromQueue(procQueue, currentRequest.MsgType, currentRequest.ReportID);
+
+                if (log.IsWarnEnabled) log.Warn(string.Format(@"Report ID {0} and Version {1} removed as cancelled",
                         currentRequest.ReportID, currentRequest.RevisionNo));
 
                 isMessageValid = false;
