@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Messaging;
@@ -20,18 +19,17 @@ namespace JalriNia.Tests
     [Collection("ConfigPath")]
     public class WebServiceTests
     {
-        private const string T = "<tid>1</tid><tenancyCode>MASTER</tenancyCode>";
         private static readonly string Url = Environment.GetEnvironmentVariable("JALRINIA_WEB_URL") ?? "http://127.0.0.1:8012/RequestListenerService.asmx";
 
-        private static string Call(string method, string args)
+        private static string Call(string method, string args, string tenancy = "MASTER")
         {
             using (var client = new WebClient())
             {
                 client.Headers["Content-Type"] = "text/xml; charset=utf-8";
                 client.Headers["SOAPAction"] = "\"http://MIDALIN/" + method + "\"";
                 string reply = client.UploadString(Url, "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><"
-                    + method + " xmlns=\"http://MIDALIN\">" + T + args + "</" + method + "></soap:Body></soap:Envelope>");
-                return XDocument.Parse(reply).Descendants(XName.Get(method + "Result", "http://MIDALIN")).Single().Value;
+                    + method + " xmlns=\"http://MIDALIN\"><tid>1</tid><tenancyCode>" + tenancy + "</tenancyCode>" + args + "</" + method + "></soap:Body></soap:Envelope>");
+                return XDocument.Parse(reply).Descendants(XName.Get(method + "Result", "http://MIDALIN")).SingleOrDefault()?.Value;
             }
         }
 
@@ -67,8 +65,27 @@ namespace JalriNia.Tests
         [Fact]
         public void ReportsVersionAndStatus()
         {
-            Assert.Equal(FileVersionInfo.GetVersionInfo(typeof(MSMQHelper).Assembly.Location).FileVersion, Call("GetJALVOROVersionNumber", ""));
+            // The version of the shipped configuration files, stamped on the binaries.
+            Assert.Equal("3.11.0.0", Call("GetJALVOROVersionNumber", ""));
             Assert.Equal("True", Call("CheckStatus", ""));
+        }
+
+        [Fact]
+        public void CancelIsRequestedOnceAndRemovedOnce()
+        {
+            string report = "<reportID>" + new Random().Next(100000, int.MaxValue) + "</reportID>";
+            Assert.Equal(new[] { "1", "0", "1", "0" },
+                new[] { "RequestReportCancel", "RequestReportCancel", "RemoveReportCancel", "RemoveReportCancel" }.Select(m => Call(m, report)));
+        }
+
+        [Fact]
+        public void MacroComesBackAsPutAndAnUnknownTenancyIsRefused()
+        {
+            string macro = "<buffer>" + Convert.ToBase64String(Guid.NewGuid().ToByteArray()) + "</buffer>";
+            Assert.Equal("0", Call("PutJALVOROMacro", macro));
+            Assert.Equal(macro, "<buffer>" + Call("GetJALVOROMacro", "") + "</buffer>");
+            Assert.Equal("-1", Call("PutJALVOROMacro", macro, "NOSUCH"));
+            Assert.Null(Call("GetJALVOROMacro", "", "NOSUCH"));
         }
 
         [Fact]
