@@ -835,7 +835,7 @@ namespace JalriNia.Helper
                         // The first attribute of the first extension's child element on the
                         // drawing shape holds the id of the matching VML shape. Its style supplies
                         // the size.
-                        var bbb = shape.NonVisualDrawingPropertiesExtensionList.GetFirstChild<DocumentFormat.OpenXml.Drawing.Extension>().FirstChild;
+                        var bbb = shape.NonVisualDrawingPropertiesExtensionList.GetFirstChild<DocumentFormat.OpenXml.Drawing.NonVisualDrawingPropertiesExtension>().FirstChild;
 
 
                         var aa = XElement.Parse(bbb.OuterXml);
