@@ -28,7 +28,7 @@ namespace JalriNia.Tests
             "<Section><Id>1</Id><Name>Main</Name><Orient>Portrait</Orient><PHt>29.7</PHt><PWt>21</PWt><ComList>" +
             "<Item><ComDt><Id>C1</Id><Name>Intro</Name><Type>Text</Type></ComDt><DataMap><Sr><Val>Body</Val></Sr></DataMap>" +
             "<Style><Hd><Show>0</Show></Hd><Default><Align>left</Align><FontName>Arial</FontName><FontSize>10</FontSize><FontFore><Color><R>0</R></Color></FontFore><FontBG><Color><A>1</A></Color></FontBG></Default><Lists><List>None</List></Lists></Style></Item>" +
-            "<Item><ComDt><Id>G1</Id><Name>Figures</Name><Type>Grid</Type></ComDt>" +
+            "<Item><ComDt><Id>2</Id><Name>Figures</Name><Type>Grid</Type></ComDt>" +
             "<Style><PrcHd><Show>0</Show></PrcHd><WordML><Path>{0}</Path><Format>WORD2010</Format></WordML><Cols><Col col=\"1\"><ColWdFix>2500</ColWdFix></Col><Col col=\"2\"><ColWdFix>2500</ColWdFix></Col></Cols><GrdSettings><GrdWd>5000</GrdWd></GrdSettings>" +
             "<Rows><Row row=\"1\" rec=\"0\"><RwTyp>Header</RwTyp></Row><Row row=\"2\" rec=\"1\"><RwTyp>Data</RwTyp></Row></Rows></Style></Item>" +
             "</ComList></Section></SecList></Report>";
@@ -36,7 +36,7 @@ namespace JalriNia.Tests
         internal const string Data =
             "<DRAROVIODataXML><EntityValues>[language='en']</EntityValues>" +
             "<Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<html><p>Hello world</p></html>]]></Col></Record></Data>" +
-            "<Data compid=\"G1\"><Col dataType=\"string\">Region</Col><Col dataType=\"decimal\">Sales</Col>" +
+            "<Data compid=\"2\"><Col dataType=\"string\">Region</Col><Col dataType=\"decimal\">Sales</Col>" +
             "<Record id=\"1\"><Col>North</Col><Col>12.5</Col></Record><Record id=\"2\"><Col>South</Col><Col>7</Col></Record></Data>" +
             "</DRAROVIODataXML>";
 
@@ -66,6 +66,8 @@ namespace JalriNia.Tests
                 RendererController.ConvertAndFile(rd, dao);
             }
             Assert.False(rd.HasErrors, "filing");
+            // Done without warnings: the finaliser's status 5.
+            Assert.False(rd.HasWarnings, "warnings");
             return Assert.Single(Directory.GetFiles(outDir));
         }
 
@@ -104,17 +106,21 @@ namespace JalriNia.Tests
         }
 
         [Fact]
-        public void PowerPointReportIsFiledAsPptxWithText()
+        public void PowerPointReportIsFiledAsPptxWithTextAndGridPicture()
         {
-            // The grid goes on the slide as its Word document with a picture that only Office draws (by
-            // default through Excel OLE objects, else, as here, through Word): under the stand-ins the
-            // grid becomes a warning on the slide and the rest of the slide is still rendered.
+            // The grid goes on the slide as its Word document with the picture that Excel draws of it (by default,
+            // through a workbook of OLE objects); under the stand-ins the picture is blank.
             string pptx = Render("PPT", "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
                 "<w:tblGrid><w:gridCol w:w=\"2500\"/><w:gridCol w:w=\"2500\"/></w:tblGrid><w:tr drarovioRow=\"2\"><w:tc drarovioData=\"Y\" drarovioCol=\"1\"><w:p><w:r><w:t>North</w:t></w:r></w:p></w:tc>" +
-                "</w:tr></w:tbl></WordML>", "UseAltPPTGrids", "1");
+                "</w:tr></w:tbl></WordML>");
             Assert.Equal("rev.pptx", Path.GetFileName(pptx));
             using (PresentationDocument doc = PresentationDocument.Open(pptx, false))
-                Assert.Contains("Hello world", doc.PresentationPart.SlideParts.Single().Slide.Descendants<D.Text>().Select(t => t.Text));
+            {
+                SlidePart slide = doc.PresentationPart.SlideParts.Single();
+                Assert.Contains("Hello world", slide.Slide.Descendants<D.Text>().Select(t => t.Text));
+                var pic = slide.Slide.Descendants<DocumentFormat.OpenXml.Presentation.Picture>().Single();
+                Assert.Equal("image/x-emf", slide.GetPartById(pic.BlipFill.Blip.Embed).ContentType);
+            }
         }
 
         [Fact]
