@@ -179,7 +179,7 @@ namespace JalriNia.Helper.OfficeAutomation
             {
                 if (_IDApp == null)
                 {
-                    _IDApp=(InDesign.Application)Activator.CreateInstance(Type.GetTypeFromProgID("InDesign.Application"));
+                    _IDApp = new InDesign.ApplicationClass();
                     // Link checks and dialogs are turned off so that opening a document cannot
                     // wait on a prompt.
                     _IDApp.LinkingPreferences.CheckLinksAtOpen = false;
