@@ -43,8 +43,10 @@ namespace JalriNia.Tests
         internal const string HtmlGrid = "<html><head><style>td{padding:2px}</style></head><body><div><table>" +
             "<tr><td>North</td><td>12.5</td></tr><tr><td>South</td><td>7</td></tr></table></div></body></html>";
 
-        /// <summary>Renders, converts and files a report of the given format; the grid's layout file (the server's pre-rendered grid) is gridLayout. Returns the filed document.</summary>
-        private static string Render(string format, string gridLayout, params string[] global)
+        private static string Render(string format, string gridLayout, params string[] global) => Render(Style, format, gridLayout, global);
+
+        /// <summary>Renders, converts and files a report of the given style and format; the grid's layout file (the server's pre-rendered grid, {0} in the style) is gridLayout. Returns the filed document.</summary>
+        private static string Render(string style, string format, string gridLayout, string[] global)
         {
             string cfg = SampleConfig.Use(global), outDir = Directory.CreateDirectory(Path.Combine(cfg, "filed")).FullName;
             string local = Path.Combine(cfg, "MASTER", "JALVOROLocalConfiguration.xml"), grid = Path.Combine(cfg, "grid.xml");
@@ -56,7 +58,7 @@ namespace JalriNia.Tests
             DaoTests.InsertReport(tid, id);
             DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID", "FMT", format, "TID", tid);
             DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
-                "TID", tid, "ID", id, "REV", 1, "STYLE", Encoding.UTF8.GetBytes(string.Format(Style, new Uri(grid).AbsoluteUri)), "DATA", Encoding.UTF8.GetBytes(Data));
+                "TID", tid, "ID", id, "REV", 1, "STYLE", Encoding.UTF8.GetBytes(string.Format(style, new Uri(grid).AbsoluteUri)), "DATA", Encoding.UTF8.GetBytes(Data));
             var rd = new ReportDetails(tid, "MASTER", id, 1);
             using (GeneralDAO dao = GeneralDAO.GetInstance())
             {
@@ -121,6 +123,17 @@ namespace JalriNia.Tests
                 var pic = slide.Slide.Descendants<DocumentFormat.OpenXml.Presentation.Picture>().Single();
                 Assert.Equal("image/x-emf", slide.GetPartById(pic.BlipFill.Blip.Embed).ContentType);
             }
+        }
+
+        [Fact]
+        public void InDesignTemplateReportIsFiledAsTheTemplate()
+        {
+            // InDesign fills the template's tags through its object model, which its stand-in does not read.
+            string tpl = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".indd");
+            File.WriteAllBytes(tpl, new byte[] { 6, 0, 7 });
+            string indd = Render(Style.Replace("<ComList>", "<Template>" + new Uri(tpl).AbsoluteUri + "</Template><ComList>"), "INDD", "", new string[0]);
+            Assert.Equal("rev.indd", Path.GetFileName(indd));
+            Assert.Equal(File.ReadAllBytes(tpl), File.ReadAllBytes(indd));
         }
 
         [Fact]
