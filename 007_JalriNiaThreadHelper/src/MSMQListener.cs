@@ -21,7 +21,7 @@ namespace JalriNia.ThreadHelper
         /// How long the thread waits, when no request is due, before it looks at the queue and the
         /// stop flag again.
         /// </summary>
-        private static readonly TimeSpan ReceiveTimeout = TimeSpan.FromSeconds(1);
+        private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);
 
         private readonly string _queueKey;
         private volatile bool _listening;
@@ -59,14 +59,14 @@ namespace JalriNia.ThreadHelper
                 try
                 {
                     Message msg = ReceiveDue(queue);
-                    if (msg == null) Thread.Sleep(ReceiveTimeout);
+                    if (msg == null) Thread.Sleep(PollInterval);
                     else if (MessageReceived != null) MessageReceived(this, new MessageEventArgs(msg));
                 }
                 catch (Exception e)
                 {
                     // A failing queue or handler is logged and the next receive tried a moment later.
                     log.Error("Receiving from queue " + queue.QueueName + " failed: " + e.Message, e);
-                    Thread.Sleep(ReceiveTimeout);
+                    Thread.Sleep(PollInterval);
                 }
             }
         }
