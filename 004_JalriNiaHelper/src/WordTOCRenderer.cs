@@ -140,7 +140,7 @@ namespace JalriNia.Helper {
             OpenXmlElement parent = root;
             Paragraph para = parent.AppendChild(
                 new WordprocessingHelper.JALVOROParagraph {
-                    ParagraphProperties = new WordprocessingHelper.JALVOROParagraphProperties {
+                    ParagraphProperties = new ParagraphProperties {
                         Indentation =
                             new Indentation {
                                 Right = ((int)drarovioTOCDefault.RIndTwips).ToString(),
