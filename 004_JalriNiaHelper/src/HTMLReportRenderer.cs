@@ -534,7 +534,7 @@ namespace JalriNia.Helper
 
             // The report takes over a caution from the component data only if it has none yet and
             // the list is non-empty.
-            if (!_reportDetails.HasCautions && drarovioComp.ComponentData.HasCautions && drarovioComp.ComponentData.Cautions != null && drarovioComp.ComponentData.Cautions.Count > 0)
+            if (!_reportDetails.HasCautions && drarovioComp.ComponentData != null && drarovioComp.ComponentData.HasCautions && drarovioComp.ComponentData.Cautions != null && drarovioComp.ComponentData.Cautions.Count > 0)
             {
                 _reportDetails.HasCautions = true;
             }
