@@ -63,7 +63,7 @@ namespace JalriNia.Helper
             }
             bool rawFileChanged;
             string rawFilePath = UtilityHelper.DownloadImportFile(reportDetails
-                , rawStyle.Default.FileName, resourceCache, out rawFileChanged).ToLower();
+                , rawStyle.Default.FileName, resourceCache, out rawFileChanged);
 
             switch (fileFormat)
             {

@@ -46,10 +46,8 @@ namespace JalriNia.Helper
 
             // Get the file
             bool rawFileChanged;
-            // The path is lower-cased here, so every cache file name derived from it below is
-            // lower case too.
             var rawFilePath = UtilityHelper.DownloadImportFile(reportDetails, drarovioRawStyle.Default.FileName, resourceCache,
-                                                       out rawFileChanged).ToLower();
+                                                       out rawFileChanged);
             // Now need to output TOC element if needed
             StringBuilder sb;
             HTMLChunk chunk;

@@ -41,9 +41,7 @@ namespace JalriNia.Helper
 
             lock (ThreadLockHelper.Instance.GetGlobalMutex())
             {
-                // The path is lower-cased, so every split name below derives from the lower-cased
-                // file name.
-                tmpFilePath = UtilityHelper.DownloadImportFile(reportDetails, fileURL, resourceCache, out isFileCached).ToLower();
+                tmpFilePath = UtilityHelper.DownloadImportFile(reportDetails, fileURL, resourceCache, out isFileCached);
                 FileInfo tmpFileInfo = new System.IO.FileInfo(tmpFilePath);
                 if (isFileCached)
                 {

@@ -91,14 +91,13 @@ namespace JalriNia.Helper
                 // and copying it are serialized on the global mutex.
                 lock (ThreadLockHelper.Instance.GetGlobalMutex()) {
                     try {
-                        slideMasterFile = UtilityHelper.DownloadTemplateFile(_reportDetails, _reportDetails.RDOStyle.SlideMasterTemplate, null, out isTemp).ToLower();
+                        slideMasterFile = UtilityHelper.DownloadTemplateFile(_reportDetails, _reportDetails.RDOStyle.SlideMasterTemplate, null, out isTemp);
 
                         FileInfo smFileInfo = new FileInfo(slideMasterFile);
 
                         // The prepared master sits beside the downloaded file, with its name
                         // prefixed by "." and ".ppt" turned into ".pptx". For example,
-                        // "c:\t\master.ppt" becomes "c:\t\.master.pptx". The path was lowercased
-                        // above, so the extension test sees ".ppt" in any case.
+                        // "c:\t\master.ppt" becomes "c:\t\.master.pptx".
                         string outputSlideMasterFile = IOHelper.PathCombine(smFileInfo.DirectoryName, "." + smFileInfo.Name + (smFileInfo.Extension.ToLower() == ".ppt" ? "x" : ""));
                         // A temporary download may differ from the cached prepared copy. The stale
                         // copy is removed so that it is prepared again from this download.
