@@ -1526,7 +1526,7 @@ namespace JalriNia.Helper
                 {
                     case CommonConstants.RawFileFormat.EnhancedMetafile:
                     case CommonConstants.RawFileFormat.WindowsMetafile:
-                        using (Metafile wmfFile = new Metafile(filePath))
+                        using (Metafile wmfFile = new Metafile(new MemoryStream(File.ReadAllBytes(filePath))))
                         {
                             widthEMU = (long)(MeasureConverter.PixelsToEMU(wmfFile.Width,
                                 wmfFile.HorizontalResolution) * scale);
@@ -1535,7 +1535,7 @@ namespace JalriNia.Helper
                         }
                         break;
                     default:
-                        using (System.Drawing.Bitmap bmpFile = new System.Drawing.Bitmap(filePath))
+                        using (System.Drawing.Bitmap bmpFile = new System.Drawing.Bitmap(new MemoryStream(File.ReadAllBytes(filePath))))
                         {
                             widthEMU = (long)(MeasureConverter.PixelsToEMU(bmpFile.Width,
                                 bmpFile.HorizontalResolution) * scale);

@@ -154,7 +154,7 @@ namespace JalriNia.Helper
                     // Image decoding and saving run under the global mutex so only one thread does
                     // this work at a time.
                     lock(ThreadLockHelper.Instance.GetGlobalMutex()) {
-                        using (Metafile meta = new Metafile(rawFilePath))
+                        using (Metafile meta = new Metafile(new MemoryStream(File.ReadAllBytes(rawFilePath))))
                         {
                           
                             float temp_hRez = hRez == -1 ? meta.HorizontalResolution : hRez;
@@ -168,7 +168,7 @@ namespace JalriNia.Helper
                             // rawFilePath now points at the PNG so that file is the one copied and
                             // referenced below.
                             rawFilePath = Path.ChangeExtension(rawFilePath, ".png");
-                            meta.Save(rawFilePath, ImageFormat.Png);
+                            SaveMetafileAsPng(meta, rawFilePath);
                             
                         }
                     }
@@ -177,7 +177,7 @@ namespace JalriNia.Helper
             
                     lock(ThreadLockHelper.Instance.GetGlobalMutex())
                     {
-                        using (Bitmap bm = new Bitmap(rawFilePath))
+                        using (Bitmap bm = new Bitmap(new MemoryStream(File.ReadAllBytes(rawFilePath))))
                         {
                             float temp_hRez = hRez == -1 ? bm.HorizontalResolution : hRez;
                             float temp_vRez = vRez == -1 ? bm.VerticalResolution : vRez;
@@ -308,9 +308,9 @@ namespace JalriNia.Helper
                         string pngFile = xmlFile + "_" + page + ".png";
                         if (!File.Exists(pngFile))
                         {
-                            using (Metafile meta = new Metafile(emfFile))
+                            using (Metafile meta = new Metafile(new MemoryStream(File.ReadAllBytes(emfFile))))
                             {
-                                meta.Save(pngFile, ImageFormat.Png);
+                                SaveMetafileAsPng(meta, pngFile);
                             }
                         }
                         // The EMF resolution is passed on so the PNG is sized as the metafile
@@ -319,7 +319,7 @@ namespace JalriNia.Helper
                         float vRez = -1;
                         if (File.Exists(emfFile))
                         {
-                            using (Metafile meta = new Metafile(emfFile))
+                            using (Metafile meta = new Metafile(new MemoryStream(File.ReadAllBytes(emfFile))))
                             {
                                 vRez = meta.VerticalResolution;
                                 hRez = meta.HorizontalResolution;
@@ -394,9 +394,9 @@ namespace JalriNia.Helper
                 string pngFile = Path.ChangeExtension(emfFile, ".png");
                 if (!File.Exists(pngFile))
                 {
-                    using (Metafile meta = new Metafile(emfFile))
+                    using (Metafile meta = new Metafile(new MemoryStream(File.ReadAllBytes(emfFile))))
                     {
-                        meta.Save(pngFile, ImageFormat.Png);
+                        SaveMetafileAsPng(meta, pngFile);
                     }
                 }
 
@@ -406,7 +406,7 @@ namespace JalriNia.Helper
                     float vRez = -1;
                     if (File.Exists(emfFile))
                     {
-                        using (Metafile meta = new Metafile(emfFile))
+                        using (Metafile meta = new Metafile(new MemoryStream(File.ReadAllBytes(emfFile))))
                         {
                             vRez = meta.VerticalResolution;
                             hRez = meta.HorizontalResolution;
@@ -473,9 +473,9 @@ namespace JalriNia.Helper
                 string pngFile = Path.ChangeExtension(emfFile, ".png");
                 if (!File.Exists(pngFile))
                 {
-                    using (Metafile meta = new Metafile(emfFile))
+                    using (Metafile meta = new Metafile(new MemoryStream(File.ReadAllBytes(emfFile))))
                     {
-                        meta.Save(pngFile, ImageFormat.Png);
+                        SaveMetafileAsPng(meta, pngFile);
                     }
                 }
 
@@ -485,7 +485,7 @@ namespace JalriNia.Helper
                     float vRez = -1;
                     if (File.Exists(emfFile))
                     {
-                        using (Metafile meta = new Metafile(emfFile))
+                        using (Metafile meta = new Metafile(new MemoryStream(File.ReadAllBytes(emfFile))))
                         {
                             vRez = meta.VerticalResolution;
                             hRez = meta.HorizontalResolution;
@@ -578,5 +578,23 @@ namespace JalriNia.Helper
             }
         }
 
+        /// <summary>
+        /// Draws the metafile into a bitmap of its size and saves that as PNG (libgdiplus cannot
+        /// encode a metafile, and opens no backslashed path itself).
+        /// </summary>
+        private static void SaveMetafileAsPng(Metafile meta, string pngFile)
+        {
+            using (Bitmap bm = new Bitmap(meta.Width, meta.Height))
+            {
+                using (Graphics g = Graphics.FromImage(bm))
+                {
+                    g.DrawImage(meta, 0, 0, meta.Width, meta.Height);
+                }
+                using (Stream png = File.Create(pngFile))
+                {
+                    bm.Save(png, ImageFormat.Png);
+                }
+            }
+        }
     }
 }

@@ -411,7 +411,7 @@ namespace JalriNia.Helper
                 if (File.Exists(newRawFileName))
                 {
                     AltChunk tmpAc1 = WordprocessingHelper.InsertChunk(newRawFileName,
-                docHolder.PartRoot, AlternativeFormatImportPartType.TextPlain,
+                docHolder.PartRoot, AlternativeFormatImportPartType.WordprocessingML,
                         reportDetails);
                     docHolder.Root.AppendChild(tmpAc1);
                 }
