@@ -68,6 +68,7 @@ namespace JalriNia.Helper
                     break;
                 case CommonConstants.RawFileFormat.DOC:
                 case CommonConstants.RawFileFormat.RTF:
+                case CommonConstants.RawFileFormat.DOCX:
                     ProcessWordDoc(fileChanged, msApps, workingFile, drarovioRawComp, docHolder, reportDetails,
                         ref doneToc, renderLog, hfType, regType, tocEntry);
                     break;
@@ -784,7 +785,7 @@ namespace JalriNia.Helper
                             // holds it, so this nested lock does not block.
                             lock (ThreadLockHelper.Instance.GetGlobalMutex())
                             {
-                                using (Image importImg = new Bitmap(rsFile))
+                                using (Image importImg = new Bitmap(new MemoryStream(File.ReadAllBytes(rsFile))))
                                 {
                                     widthEmu = (long)(MeasureConverter.PixelsToEMU(importImg.Width, importImg.HorizontalResolution) * drarovioRawStyle.Default.Scale);
                                     heightEmu = (long)(MeasureConverter.PixelsToEMU(importImg.Height, importImg.VerticalResolution) * drarovioRawStyle.Default.Scale);
