@@ -148,6 +148,22 @@ namespace JalriNia.Tests
         }
 
         [Fact]
+        public void ImportedFilesBecomePicturesInHtmlAndExcel()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Imports")).FullName;
+            using (var png = new System.Drawing.Bitmap(40, 20)) png.Save(Path.Combine(dir, "a.png"));
+            using (var emf = new BinaryWriter(File.Create(Path.Combine(dir, "b.emf"))))
+                foreach (int i in new[] { 1, 88, 0, 0, 40, 20, 0, 0, 1058, 529, 0x464D4520, 0x10000, 108, 2, 1, 0, 0, 0, 1024, 768, 271, 203, 14, 20, 0, 16, 20 }) emf.Write(i);
+            string raw = string.Concat(new[] { "a.png", "b.emf" }.Select((n, i) => "<Item><ComDt><Id>R" + i + "</Id><Name>" + n + "</Name><Type>Raw</Type></ComDt><Style><PrcHd><Show>0</Show></PrcHd>" +
+                "<Content><FileName>" + new Uri(Path.Combine(dir, n)).AbsoluteUri + "</FileName><Align>left</Align><Scale>100</Scale></Content></Style></Item>"));
+            string style = Style.Substring(0, Style.IndexOf("<Item><ComDt><Id>2<")) + raw + "</ComList></Section></SecList></Report>";
+            using (var file = new ZipFile(Render(style, "HTML", "", new string[0])))
+                Assert.Equal(2, file.Cast<ZipEntry>().Count(e => e.Name.EndsWith(".png")));
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(Render(style, "EXCEL", "", new string[0]), false))
+                Assert.Equal(2, doc.WorkbookPart.WorksheetParts.Sum(w => w.DrawingsPart?.ImageParts.Count() ?? 0));
+        }
+
+        [Fact]
         public void UnsupportedFormatIsRefusedBeforeRendering()
         {
             SampleConfig.Use();
