@@ -66,7 +66,7 @@ namespace JalriNia.Helper
         {
             public BlankCell(string a1Addr)
             {
-                this.CellReference = a1Addr;
+                this.CellReference = a1Addr.Replace("$", "");
             }
         }
 
@@ -79,7 +79,7 @@ namespace JalriNia.Helper
             public TextCell(string a1Addr, string text)
             {
                 this.DataType = SpreadSheet.CellValues.InlineString;
-                this.CellReference = a1Addr;
+                this.CellReference = a1Addr.Replace("$", "");
                 SpreadSheet.InlineString iStr = new SpreadSheet.InlineString();
                 iStr.Text = new SpreadSheet.Text();
                 iStr.Text.Text = text;
@@ -97,7 +97,7 @@ namespace JalriNia.Helper
             public NumberCell(string a1Addr, string text)
             {
                 this.DataType = SpreadSheet.CellValues.Number;
-                this.CellReference = a1Addr;
+                this.CellReference = a1Addr.Replace("$", "");
                 this.CellValue = new SpreadSheet.CellValue(text);
             }
         }
@@ -109,7 +109,7 @@ namespace JalriNia.Helper
         {
             public DateCell(string a1Addr, DateTime dateTime)
             {
-                this.CellReference = a1Addr;
+                this.CellReference = a1Addr.Replace("$", "");
                 // Style index 1 is the second cell format in StandardStylesheet, which applies
                 // number format 164.
                 this.StyleIndex = 1; //numberFormatId 164
@@ -133,7 +133,7 @@ namespace JalriNia.Helper
                 formula.Text = text;
                 this.CellFormula = formula;
                 this.DataType = SpreadSheet.CellValues.Number;
-                this.CellReference = a1Addr;
+                this.CellReference = a1Addr.Replace("$", "");
             }
         }
 
@@ -769,7 +769,7 @@ namespace JalriNia.Helper
             int lastCol = firstCol + noOfCols - 1;
             // Blank cells carrying the same format are written for every covered column except the
             // first, which the caller already made. This way the fill and borders reach across the
-            // whole merged area. Row 5, firstCol 1, 10 columns merges "$A$5:$J$5".
+            // whole merged area. Row 5, firstCol 1, 10 columns merges "A5:J5".
             for (int c = firstCol + 1; c <= lastCol; c++)
             {
                 Cell sCell = InsertCellValue(curRow, A1Address(row, c), null, "string");
@@ -789,7 +789,7 @@ namespace JalriNia.Helper
                 mergedCells.Count = (UInt32Value)((uint)mergedCells.Count + 1);
             mergedCells.AppendChild(new MergeCell()
             {
-                Reference = A1Address(row, firstCol) + ":" + A1Address(row, lastCol)
+                Reference = (A1Address(row, firstCol) + ":" + A1Address(row, lastCol)).Replace("$", "")
             });
         }
 
