@@ -1037,8 +1037,8 @@ namespace JalriNia.Helper
 
             PlotArea pltArea = chtChart.AppendChild(new PlotArea(new C.Layout(new C.ManualLayout(
                                                                                 new C.LayoutTarget{ Val = C.LayoutTargetValues.Inner },
-                                                                                new C.TopMode { Val = C.LayoutModeValues.Factor},
                                                                                 new C.LeftMode { Val = C.LayoutModeValues.Factor},
+                                                                                new C.TopMode { Val = C.LayoutModeValues.Factor},
                                                                                 new C.Left { Val = (Double) drarovioChartStyle.Default.PositionXPts / drarovioChartStyle.Default.BGWdPts },
                                                                                 new C.Top { Val = (Double) drarovioChartStyle.Default.PositionYPts / drarovioChartStyle.Default.BGHtPts },
                                                                                 new C.Width { Val = (Double) drarovioChartStyle.Default.WdPts / drarovioChartStyle.Default.BGWdPts},
@@ -1978,8 +1978,8 @@ namespace JalriNia.Helper
             if (drarovioAxis.TitlePlace.ToLower() == "floating")
             {
                 C.Layout layout = new C.Layout { ManualLayout = new C.ManualLayout() };
-                layout.ManualLayout.AppendChild(new C.TopMode { Val = C.LayoutModeValues.Factor});
                 layout.ManualLayout.AppendChild(new C.LeftMode { Val = C.LayoutModeValues.Factor});
+                layout.ManualLayout.AppendChild(new C.TopMode { Val = C.LayoutModeValues.Factor});
                 layout.ManualLayout.AppendChild(new C.Left { Val = (double) drarovioAxis.TitleXPts / drarovioChartStyle.Default.BGWdPts });
                 layout.ManualLayout.AppendChild(new C.Top { Val = (double) drarovioAxis.TitleYPts / drarovioChartStyle.Default.BGHtPts });
                 title.AppendChild(layout);
