@@ -6,6 +6,8 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using DocumentFormat.OpenXml.Validation;
+using C = DocumentFormat.OpenXml.Drawing.Charts;
 using D = DocumentFormat.OpenXml.Drawing;
 using ICSharpCode.SharpZipLib.Zip;
 using JalriNia.DAO;
@@ -104,6 +106,30 @@ namespace JalriNia.Tests
                 Assert.Contains(rows, r => r.Contains("Hello world"));
                 Assert.Contains("North|12.5", rows);
                 Assert.Contains("South|7", rows);
+            }
+        }
+
+        [Fact]
+        public void ExcelCellsAreReadByPlainReferenceAndTheChartIsValid()
+        {
+            string chart = "<Item><ComDt><Id>2</Id><Name>Plot</Name><Type>ColumnChart</Type></ComDt><DataMap><Sr><Val>Region</Val></Sr><Pa><Val>Sales</Val></Pa></DataMap><Style><Hd><Show>0</Show></Hd>" +
+                "<Default><Wd>300</Wd><Ht>200</Ht><BGWd>400</BGWd><BGHt>300</BGHt><BG><Color><R>255</R></Color></BG><ChArea><Color><R>255</R></Color></ChArea></Default>" +
+                "<Title><Show>0</Show></Title><Legend><Show>0</Show></Legend><VLabel><ShowVal>0</ShowVal></VLabel><GridLines><ShoHMaj>0</ShoHMaj></GridLines>" +
+                "<HAxis>{0}</HAxis><PVAxis>{0}<Title>Sales</Title><TitAlign>Floating</TitAlign></PVAxis></Style></Item>";
+            chart = chart.Replace("{0}", "<Show>1</Show><MajTick>outside</MajTick><MinTick>none</MinTick><ValLabPos>nextToAxis</ValLabPos>");
+            string xlsx = Render(Style.Replace("</ComList>", chart + "</ComList>"), "EXCEL", "<Workbook xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\"><Styles><Style ss:ID=\"s1\"/></Styles><Worksheet ss:Name=\"G\"><Table>" +
+                "<Row><Cell ss:StyleID=\"s1\"><Data ss:Type=\"String\">North</Data></Cell><Cell ss:Index=\"2\" ss:StyleID=\"s1\"><Data ss:Type=\"Number\">12.5</Data></Cell></Row></Table></Worksheet></Workbook>", new string[0]);
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(xlsx, false))
+            {
+                var sheets = doc.WorkbookPart.WorksheetParts.ToDictionary(w => w, w => w.Worksheet.Descendants<Cell>().ToDictionary(c => c.CellReference.Value, c => c.InnerText));
+                Assert.Contains(sheets.Values, s => s.TryGetValue("A1", out string a) && a == "North" && s["B1"] == "12.5");
+                // The series values, by the reference that the chart's formula gives.
+                WorksheetPart sheet = sheets.Keys.Single(w => w.DrawingsPart != null);
+                ChartPart part = sheet.DrawingsPart.ChartParts.Single();
+                string f = part.ChartSpace.Descendants<C.Values>().Single().Descendants<C.Formula>().Single().Text;
+                Assert.Equal("'Plot'!$B$2:$B$3", f);
+                Assert.Equal(new[] { "12.5", "7" }, new[] { "B2", "B3" }.Select(r => sheets[sheet][r]));
+                Assert.Empty(new OpenXmlValidator().Validate(part).Select(e => e.Description));
             }
         }
 
