@@ -1,4 +1,4 @@
-// Part of the Office core stand-in: the blank pictures that the Excel and PowerPoint stand-ins export and paste (nothing is drawn).
+// Part of the Office core stand-in: the blank pictures that the Excel, PowerPoint and Word stand-ins export and paste (nothing is drawn).
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("Microsoft.Office.Interop.Excel")]
 [assembly: InternalsVisibleTo("Microsoft.Office.Interop.PowerPoint")]
+[assembly: InternalsVisibleTo("Microsoft.Office.Interop.Word")]
 
 namespace Microsoft.Office.Core
 {

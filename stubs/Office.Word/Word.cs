@@ -1,7 +1,8 @@
 // Stand-in for the Word primary interop assembly (Microsoft.Office.Interop.Word): the called types, members and enum values only.
 // A document is its file plus the text of its paragraphs read from a .docx ('\r' ends a paragraph, '\f' is a page or section break);
 // pages and sections are the parts between breaks. Nothing is laid out: text sits at the top margin and footnotes at the bottom one.
-// Tables are not read, and SaveAs copies the opened file's bytes.
+// Tables are not read, and SaveAs copies the opened file's bytes; a new document is saved as a .docx of its text and pasted pictures.
+// A copied range is also a blank picture of the page's text area.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +12,7 @@ using System.Text;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Office.Core;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Microsoft.Office.Interop.Word
 {
@@ -120,6 +122,7 @@ namespace Microsoft.Office.Interop.Word
         internal string path;
         internal StringBuilder t = new StringBuilder();
         internal List<InlineShape> inline = new List<InlineShape>();
+        internal List<byte[]> pics = new List<byte[]>();
         internal Footnotes notes = new Footnotes();
         internal bool foot;
         Window w;
@@ -181,7 +184,13 @@ namespace Microsoft.Office.Interop.Word
             ref object Encoding, ref object InsertLineBreaks, ref object AllowSubstitutions, ref object LineEnding, ref object AddBiDiMarks)
         {
             var f = (string)FileName;
-            if (path == null) File.Create(f).Close();
+            if (path == null)
+                using (var x = WordprocessingDocument.Create(f, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+                {
+                    var m = x.AddMainDocumentPart();
+                    m.Document = new W.Document(new W.Body(Parts('\r', '\f').Select(r => new W.Paragraph(new W.Run(new W.Text(r.Text.TrimEnd('\r', '\f')))))));
+                    foreach (var pic in pics) m.AddImagePart(ImagePartType.Emf).FeedData(new MemoryStream(pic));
+                }
             else if (Path.GetFullPath(f) != Path.GetFullPath(path)) File.Copy(path, f, true);
             path = f;
         }
@@ -256,6 +265,7 @@ namespace Microsoft.Office.Interop.Word
     public class Range
     {
         static string clip = "";
+        static byte[] pic;
         internal _Document d;
         int s, e;
         internal Range(_Document doc, int start, int end)
@@ -351,8 +361,17 @@ namespace Microsoft.Office.Interop.Word
             return e - o;
         }
         public void Select() => d.app.sel.r = this;
-        public void Copy() => clip = Text;
-        public void PasteSpecial(ref object IconIndex, ref object Link, ref object Placement, ref object DisplayAsIcon, ref object DataType, ref object IconFileName, ref object IconLabel) => Text = clip;
+        public void Copy()
+        {
+            clip = Text;
+            var p = d.PageSetup;
+            pic = Picture.Emf(p.PageWidth - p.LeftMargin - p.RightMargin, p.PageHeight - p.TopMargin - p.BottomMargin);
+        }
+        public void PasteSpecial(ref object IconIndex, ref object Link, ref object Placement, ref object DisplayAsIcon, ref object DataType, ref object IconFileName, ref object IconLabel)
+        {
+            if (DataType is WdPasteDataType.wdPasteEnhancedMetafile) d.pics.Add(pic);
+            else Text = clip;
+        }
     }
 
     public class Selection
