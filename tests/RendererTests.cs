@@ -45,6 +45,10 @@ namespace JalriNia.Tests
         internal const string HtmlGrid = "<html><head><style>td{padding:2px}</style></head><body><div><table>" +
             "<tr><td>North</td><td>12.5</td></tr><tr><td>South</td><td>7</td></tr></table></div></body></html>";
 
+        internal const string WordGrid = "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
+            "<w:tblGrid><w:gridCol w:w=\"2500\"/><w:gridCol w:w=\"2500\"/></w:tblGrid><w:tr drarovioRow=\"2\"><w:tc drarovioData=\"Y\" drarovioCol=\"1\"><w:p><w:r><w:t>North</w:t></w:r></w:p></w:tc>" +
+            "</w:tr></w:tbl></WordML>";
+
         private static string Render(string format, string gridLayout, params string[] global) => Render(Style, format, gridLayout, global);
 
         /// <summary>Renders, converts and files a report of the given style and format; the grid's layout file (the server's pre-rendered grid, {0} in the style) is gridLayout. Returns the filed document.</summary>
@@ -138,14 +142,26 @@ namespace JalriNia.Tests
         {
             // The grid goes on the slide as its Word document with the picture that Excel draws of it (by default,
             // through a workbook of OLE objects); under the stand-ins the picture is blank.
-            string pptx = Render("PPT", "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
-                "<w:tblGrid><w:gridCol w:w=\"2500\"/><w:gridCol w:w=\"2500\"/></w:tblGrid><w:tr drarovioRow=\"2\"><w:tc drarovioData=\"Y\" drarovioCol=\"1\"><w:p><w:r><w:t>North</w:t></w:r></w:p></w:tc>" +
-                "</w:tr></w:tbl></WordML>");
+            string pptx = Render("PPT", WordGrid);
             Assert.Equal("rev.pptx", Path.GetFileName(pptx));
             using (PresentationDocument doc = PresentationDocument.Open(pptx, false))
             {
                 SlidePart slide = doc.PresentationPart.SlideParts.Single();
                 Assert.Contains("Hello world", slide.Slide.Descendants<D.Text>().Select(t => t.Text));
+                var pic = slide.Slide.Descendants<DocumentFormat.OpenXml.Presentation.Picture>().Single();
+                Assert.Equal("image/x-emf", slide.GetPartById(pic.BlipFill.Blip.Embed).ContentType);
+            }
+        }
+
+        [Fact]
+        public void PowerPointGridWithAltPPTGridsIsWordPictureOnSlide()
+        {
+            // With UseAltPPTGrids 1 the grid's Word document is copied and pasted as a picture into a new document,
+            // saved and read back (OfficeHelper.SaveWordToPictures); under the stand-ins the picture is blank.
+            string pptx = Render("PPT", WordGrid, "UseAltPPTGrids", "1");
+            using (PresentationDocument doc = PresentationDocument.Open(pptx, false))
+            {
+                SlidePart slide = doc.PresentationPart.SlideParts.Single();
                 var pic = slide.Slide.Descendants<DocumentFormat.OpenXml.Presentation.Picture>().Single();
                 Assert.Equal("image/x-emf", slide.GetPartById(pic.BlipFill.Blip.Embed).ContentType);
             }
