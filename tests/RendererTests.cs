@@ -9,6 +9,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Validation;
 using C = DocumentFormat.OpenXml.Drawing.Charts;
 using D = DocumentFormat.OpenXml.Drawing;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using ICSharpCode.SharpZipLib.Zip;
 using JalriNia.DAO;
 using JalriNia.Domain;
@@ -196,13 +197,16 @@ namespace JalriNia.Tests
             using (var png = new System.Drawing.Bitmap(40, 20)) png.Save(Path.Combine(dir, "a.png"));
             using (var emf = new BinaryWriter(File.Create(Path.Combine(dir, "b.emf"))))
                 foreach (int i in new[] { 1, 88, 0, 0, 40, 20, 0, 0, 1058, 529, 0x464D4520, 0x10000, 108, 2, 1, 0, 0, 0, 1024, 768, 271, 203, 14, 20, 0, 16, 20 }) emf.Write(i);
-            string raw = string.Concat(new[] { "a.png", "b.emf" }.Select((n, i) => "<Item><ComDt><Id>R" + i + "</Id><Name>" + n + "</Name><Type>Raw</Type></ComDt><Style><PrcHd><Show>0</Show></PrcHd>" +
-                "<Content><FileName>" + new Uri(Path.Combine(dir, n)).AbsoluteUri + "</FileName><Align>left</Align><Scale>100</Scale></Content></Style></Item>"));
+            using (var docx = WordprocessingDocument.Create(Path.Combine(dir, "c.docx"), DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+                docx.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Imported")))));
+            // A Word import's page (SlideNumber) becomes a picture through Word.
+            string raw = string.Concat(new[] { "a.png", "b.emf", "c.docx" }.Select((n, i) => "<Item><ComDt><Id>R" + i + "</Id><Name>" + n + "</Name><Type>Raw</Type></ComDt><Style><PrcHd><Show>0</Show></PrcHd>" +
+                "<Content><FileName>" + new Uri(Path.Combine(dir, n)).AbsoluteUri + "</FileName><SlideNumber>1</SlideNumber><Align>left</Align><Scale>100</Scale></Content></Style></Item>"));
             string style = Style.Substring(0, Style.IndexOf("<Item><ComDt><Id>2<")) + raw + "</ComList></Section></SecList></Report>";
             using (var file = new ZipFile(Render(style, "HTML", "", new string[0])))
-                Assert.Equal(2, file.Cast<ZipEntry>().Count(e => e.Name.EndsWith(".png")));
+                Assert.Equal(3, file.Cast<ZipEntry>().Count(e => e.Name.EndsWith(".png")));
             using (SpreadsheetDocument doc = SpreadsheetDocument.Open(Render(style, "EXCEL", "", new string[0]), false))
-                Assert.Equal(2, doc.WorkbookPart.WorksheetParts.Sum(w => w.DrawingsPart?.ImageParts.Count() ?? 0));
+                Assert.Equal(3, doc.WorkbookPart.WorksheetParts.Sum(w => w.DrawingsPart?.ImageParts.Count() ?? 0));
         }
 
         [Fact]
