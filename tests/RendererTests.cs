@@ -53,7 +53,7 @@ namespace JalriNia.Tests
         private static string Render(string format, string gridLayout, params string[] global) => Render(Style, format, gridLayout, global);
 
         /// <summary>Renders, converts and files a report of the given style and format; the grid's layout file (the server's pre-rendered grid, {0} in the style) is gridLayout. Returns the filed document.</summary>
-        private static string Render(string style, string format, string gridLayout, string[] global)
+        private static string Render(string style, string format, string gridLayout, string[] global, string data = Data)
         {
             string cfg = SampleConfig.Use(global), outDir = Directory.CreateDirectory(Path.Combine(cfg, "filed")).FullName;
             string local = Path.Combine(cfg, "MASTER", "JALVOROLocalConfiguration.xml"), grid = Path.Combine(cfg, "grid.xml");
@@ -65,7 +65,7 @@ namespace JalriNia.Tests
             DaoTests.InsertReport(tid, id);
             DaoTests.Exec("UPDATE TBL_RG_REPORT_REVISION SET OUTPUT_FORMAT_CD = @FMT WHERE TID = @TID", "FMT", format, "TID", tid);
             DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
-                "TID", tid, "ID", id, "REV", 1, "STYLE", Encoding.UTF8.GetBytes(string.Format(style, new Uri(grid).AbsoluteUri)), "DATA", Encoding.UTF8.GetBytes(Data));
+                "TID", tid, "ID", id, "REV", 1, "STYLE", Encoding.UTF8.GetBytes(string.Format(style, new Uri(grid).AbsoluteUri)), "DATA", Encoding.UTF8.GetBytes(data));
             var rd = new ReportDetails(tid, "MASTER", id, 1);
             using (GeneralDAO dao = GeneralDAO.GetInstance())
             {
@@ -177,6 +177,22 @@ namespace JalriNia.Tests
             string indd = Render(Style.Replace("<ComList>", "<Template>" + new Uri(tpl).AbsoluteUri + "</Template><ComList>"), "INDD", "", new string[0]);
             Assert.Equal("rev.indd", Path.GetFileName(indd));
             Assert.Equal(File.ReadAllBytes(tpl), File.ReadAllBytes(indd));
+        }
+
+        [Fact]
+        public void WordReportTocListsTheEntriesOfTwoComponents()
+        {
+            // The TOC (VRSTOCStyle) lists each text component's TOCText: C1's and that of C3, a copy of C1; the grid is left out.
+            string text = Regex.Match(Style, "<Item><ComDt><Id>C1.*?</Item>").Value, data = Regex.Match(Data, "<Data compid=\"C1\">.*?</Data>").Value;
+            string style = Regex.Replace(Style, "<Item><ComDt><Id>2<.*</Item>", "").Replace(text, "<Item><ComDt><Id>T</Id><Name>Contents</Name><Type>TOC</Type></ComDt><Style><Hd><Show>0</Show></Hd>" +
+                "<Default><Align>left</Align><TabLd>Dot</TabLd><FontName>Arial</FontName><FontSize>10</FontSize><FontCase>None</FontCase><FontFore><Color><R>0</R></Color></FontFore><FontBG><Color><A>1</A></Color></FontBG></Default></Style></Item>" +
+                text.Replace("<Align>", "<Toc>Chapter One</Toc><Align>") + text.Replace("C1", "C3").Replace("<Align>", "<Toc>Chapter Two</Toc><Align>"));
+            string docx = Render(style, "WORD2010", "", new string[0], Data.Replace(data, data + data.Replace("C1", "C3")));
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(docx, false))
+            {
+                var toc = doc.MainDocumentPart.Document.Body.Descendants<W.Paragraph>().Where(p => p.Descendants<W.FieldCode>().Any(f => f.Text.Contains("PAGEREF")));
+                Assert.Equal(new[] { "Chapter One", "Chapter Two" }, toc.Select(p => string.Concat(p.Descendants<W.Text>().Select(t => t.Text))));
+            }
         }
 
         [Fact]
