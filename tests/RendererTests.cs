@@ -4,11 +4,13 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Validation;
 using C = DocumentFormat.OpenXml.Drawing.Charts;
 using D = DocumentFormat.OpenXml.Drawing;
+using P = DocumentFormat.OpenXml.Presentation;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 using ICSharpCode.SharpZipLib.Zip;
 using JalriNia.DAO;
@@ -193,6 +195,31 @@ namespace JalriNia.Tests
                 var toc = doc.MainDocumentPart.Document.Body.Descendants<W.Paragraph>().Where(p => p.Descendants<W.FieldCode>().Any(f => f.Text.Contains("PAGEREF")));
                 Assert.Equal(new[] { "Chapter One", "Chapter Two" }, toc.Select(p => string.Concat(p.Descendants<W.Text>().Select(t => t.Text))));
             }
+        }
+
+        [Fact]
+        public void ReportletSectionTakesItsSlideFromAPptxUnderAFolderWithCapitals()
+        {
+            // The section (SourceType PPTREPORTLET) is slide 1 of Deck.pptx, downloaded into the tenancy's Images/Imports; its components are not drawn.
+            string deck = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ReportLets" + Guid.NewGuid().ToString("N"))).FullName, "Deck.pptx");
+            using (PresentationDocument doc = PresentationDocument.Create(deck, PresentationDocumentType.Presentation))
+            {
+                P.CommonSlideData Tree(params OpenXmlElement[] e) => new P.CommonSlideData(new P.ShapeTree(new OpenXmlElement[] { new P.NonVisualGroupShapeProperties(
+                    new P.NonVisualDrawingProperties { Id = 1, Name = "" }, new P.NonVisualGroupShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()), new P.GroupShapeProperties() }.Concat(e)));
+                PresentationPart pres = doc.AddPresentationPart();
+                SlidePart slide = pres.AddNewPart<SlidePart>();
+                SlideLayoutPart layout = slide.AddNewPart<SlideLayoutPart>();
+                SlideMasterPart master = layout.AddNewPart<SlideMasterPart>();
+                layout.SlideLayout = new P.SlideLayout(Tree());
+                master.SlideMaster = new P.SlideMaster(Tree(), new P.SlideLayoutIdList(new P.SlideLayoutId { Id = 2147483649U, RelationshipId = master.CreateRelationshipToPart(layout) }));
+                slide.Slide = new P.Slide(Tree(new P.Shape(new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Text" }, new P.NonVisualShapeDrawingProperties(),
+                    new P.ApplicationNonVisualDrawingProperties()), new P.ShapeProperties(), new P.TextBody(new D.BodyProperties(), new D.Paragraph(new D.Run(new D.Text("From the report-let")))))));
+                pres.Presentation = new P.Presentation(new P.SlideMasterIdList(new P.SlideMasterId { Id = 2147483648U, RelationshipId = pres.CreateRelationshipToPart(master) }),
+                    new P.SlideIdList(new P.SlideId { Id = 256U, RelationshipId = pres.GetIdOfPart(slide) }), new P.SlideSize { Cx = 9144000, Cy = 6858000 }, new P.NotesSize { Cx = 6858000, Cy = 9144000 });
+            }
+            string pptx = Render(Style.Replace("<Orient>", "<SourceType>PPTREPORTLET</SourceType><SourceFile>" + new Uri(deck).AbsoluteUri + "</SourceFile><Orient>"), "PPT", "", new string[0]);
+            using (PresentationDocument doc = PresentationDocument.Open(pptx, false))
+                Assert.Contains("From the report-let", doc.PresentationPart.SlideParts.Single().Slide.Descendants<D.Text>().Select(t => t.Text));
         }
 
         [Fact]
