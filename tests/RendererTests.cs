@@ -234,7 +234,7 @@ namespace JalriNia.Tests
         }
 
         [Fact]
-        public void ImportedFilesBecomePicturesInHtmlAndExcel()
+        public void ImportedFilesBecomePicturesInHtmlAndExcelAndRenderInWordAndPpt()
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Imports")).FullName;
             using (var png = new System.Drawing.Bitmap(40, 20)) png.Save(Path.Combine(dir, "a.png"));
@@ -242,14 +242,18 @@ namespace JalriNia.Tests
                 foreach (int i in new[] { 1, 88, 0, 0, 40, 20, 0, 0, 1058, 529, 0x464D4520, 0x10000, 108, 2, 1, 0, 0, 0, 1024, 768, 271, 203, 14, 20, 0, 16, 20 }) emf.Write(i);
             using (var docx = WordprocessingDocument.Create(Path.Combine(dir, "c.docx"), DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
                 docx.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Imported")))));
-            // A Word import's page (SlideNumber) becomes a picture through Word.
-            string raw = string.Concat(new[] { "a.png", "b.emf", "c.docx" }.Select((n, i) => "<Item><ComDt><Id>R" + i + "</Id><Name>" + n + "</Name><Type>Raw</Type></ComDt><Style><PrcHd><Show>0</Show></PrcHd>" +
+            File.Copy(Render("PPT", WordGrid), Path.Combine(dir, "d.pptx"));
+            // A Word import's page (SlideNumber) becomes a picture through Word, a PowerPoint import's slide a picture and a
+            // one-slide presentation of its shapes, which a PPT report reopens and pastes from (OfficeHelper.PastePPTImports).
+            string raw = string.Concat(new[] { "a.png", "b.emf", "c.docx", "d.pptx" }.Select((n, i) => "<Item><ComDt><Id>R" + i + "</Id><Name>" + n + "</Name><Type>Raw</Type></ComDt><Style><PrcHd><Show>0</Show></PrcHd>" +
                 "<Content><FileName>" + new Uri(Path.Combine(dir, n)).AbsoluteUri + "</FileName><SlideNumber>1</SlideNumber><Align>left</Align><Scale>100</Scale></Content></Style></Item>"));
             string style = Style.Substring(0, Style.IndexOf("<Item><ComDt><Id>2<")) + raw + "</ComList></Section></SecList></Report>";
             using (var file = new ZipFile(Render(style, "HTML", "", new string[0])))
-                Assert.Equal(3, file.Cast<ZipEntry>().Count(e => e.Name.EndsWith(".png")));
+                Assert.Equal(4, file.Cast<ZipEntry>().Count(e => e.Name.EndsWith(".png")));
             using (SpreadsheetDocument doc = SpreadsheetDocument.Open(Render(style, "EXCEL", "", new string[0]), false))
-                Assert.Equal(3, doc.WorkbookPart.WorksheetParts.Sum(w => w.DrawingsPart?.ImageParts.Count() ?? 0));
+                Assert.Equal(4, doc.WorkbookPart.WorksheetParts.Sum(w => w.DrawingsPart?.ImageParts.Count() ?? 0));
+            Render(style, "WORD", "", new string[0]);
+            Render(style, "PPT", "", new string[0]);
         }
 
         [Fact]
