@@ -205,11 +205,17 @@ namespace JalriNia.Helper.OfficeAutomation
                         _IDAppCount--;
                         if (_IDAppCount == 0)
                         {
-                            // Open documents are closed without saving.
-                            _IDApp.Quit(InDesign.idSaveOptions.idNo);
-                            OfficeHelper.NAR(_IDApp);
+                            try
+                            {
+                                // Open documents are closed without saving.
+                                _IDApp.Quit(InDesign.idSaveOptions.idNo);
+                            }
+                            finally
+                            {
+                                OfficeHelper.NAR(_IDApp);
+                                _IDApp = null;
+                            }
                             log.Info("Released InDesign app");
-                            _IDApp = null;
                         }
                     }
                 }
