@@ -290,13 +290,15 @@ namespace JalriNia.Helper.OfficeAutomation
                 {
                     // Close runs under the global mutex so it does not overlap other threads'
                     // Office calls.
-                    lock (ThreadLockHelper.Instance.GetGlobalMutex()) { _macroBook.Close(false, _missing, _missing); }
+                    try { lock (ThreadLockHelper.Instance.GetGlobalMutex()) { _macroBook.Close(false, _missing, _missing); } }
+                    catch (COMException ex) { log.Error("Could not close Macro Book: " + ex.Message, ex); }
                     OfficeHelper.NAR(_macroBook);
                     _macroBook = null;
                 }
                 if (_chartBook != null)
                 {
-                    lock (ThreadLockHelper.Instance.GetGlobalMutex()) { _chartBook.Close(false, _missing, _missing); }
+                    try { lock (ThreadLockHelper.Instance.GetGlobalMutex()) { _chartBook.Close(false, _missing, _missing); } }
+                    catch (COMException ex) { log.Error("Could not close Chart Book: " + ex.Message, ex); }
                    
                     OfficeHelper.NAR(_chartBook);
                     _chartBook = null;
