@@ -57,6 +57,7 @@ namespace JalriNia.Helper.OfficeAutomation
 						remainingFlowAreaJALVOROFlow = bgSpaceList.Select((area, idx) => new { area, idx }).ToDictionary(x => x.idx, x => x.area).Keys.OrderBy(k => k).ToList();
 
 					int flowCounter = 0;
+					bool passHasAreas = remainingFlowAreaJALVOROFlow != null && remainingFlowAreaJALVOROFlow.Count > 0;
 					DRAROVIOArea currentArea = drarovioArea;
 					// Cleared because the loop adds one rectangle per flowCounter key, and Add
 					// throws on a duplicate key.
@@ -155,11 +156,11 @@ namespace JalriNia.Helper.OfficeAutomation
 					// used height that is not at the page top; an empty mapping also stops the
 					// loop.
 					if (!isAllInOnepage)
-						isAllInOnepage = (from pageSpaces in single_colSortedReportSpaceMapping.Take(1)
+						isAllInOnepage = !passHasAreas || ((from pageSpaces in single_colSortedReportSpaceMapping.Take(1)
 										  let colSpaces = pageSpaces.Value
 										  from space in colSpaces.Values
 										  where space.FixedUsedHeightTwips == 0 && !space.IsAtPageTop
-										  select 1).Count() == 0;
+										  select 1).Count() == 0);
 
 					// Every space is reset to column 1 before the next pass.
 					if (bgSpaceList != null) bgSpaceList.ForEach((space) => space.Column = 1);
