@@ -371,14 +371,14 @@ namespace JalriNia.Helper.OfficeAutomation
                         }
 
                         // With no Typical entry, a finish is kept only when the first page order
-                        // in componentSpace holds no column spaces.
+                        // in componentSpace holds column spaces.
                         if(!componentSpace.Keys.Contains(CommonConstants.PageOrderType.Typical))
                         {
                             if (finished)
                             {
                                    finished = (from p in componentSpace.Take(1)
                                                          from d in p.Value
-                                                         select p).Count() == 0;
+                                                         select p).Count() != 0;
                             }
                         }
                     }
