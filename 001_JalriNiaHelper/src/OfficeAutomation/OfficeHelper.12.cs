@@ -182,7 +182,7 @@ namespace JalriNia.Helper.OfficeAutomation
                                 currCompSpace.TopPosTwips = (double)currShapeRectF.Bottom;
                             }
                         }
-                        else if (currShapeRectF.Bottom >= currBgSpace.BottomPosTwips) {
+                        else if (currShapeRectF.Bottom >= currCompSpace.BottomPosTwips) {
                             currCompSpace.HeightTwips -= (currCompSpace.BottomPosTwips - currShapeRectF.Top);
                         }
                         else {
