@@ -56,11 +56,11 @@ namespace JalriNia.Helper.OfficeAutomation
                 Sections wordSections = wordDoc.Sections;
                 Section wordSection = wordSections[1];
 
-                PagesShapesRectF.Union(getPagesShapesHeaderFooterRectF(wordSection, WdHeaderFooterIndex.wdHeaderFooterFirstPage,
+                mergePagesShapesRectF(PagesShapesRectF, getPagesShapesHeaderFooterRectF(wordSection, WdHeaderFooterIndex.wdHeaderFooterFirstPage,
                     CommonConstants.PageOrderType.Others));
-                PagesShapesRectF.Union(getPagesShapesHeaderFooterRectF(wordSection, WdHeaderFooterIndex.wdHeaderFooterPrimary,
+                mergePagesShapesRectF(PagesShapesRectF, getPagesShapesHeaderFooterRectF(wordSection, WdHeaderFooterIndex.wdHeaderFooterPrimary,
                     CommonConstants.PageOrderType.First));
-                PagesShapesRectF.Union(getPagesShapesHeaderFooterRectF(wordSection, WdHeaderFooterIndex.wdHeaderFooterEvenPages,
+                mergePagesShapesRectF(PagesShapesRectF, getPagesShapesHeaderFooterRectF(wordSection, WdHeaderFooterIndex.wdHeaderFooterEvenPages,
                     CommonConstants.PageOrderType.Last));
                 if (wordSections != null)
                 {
@@ -115,10 +115,22 @@ namespace JalriNia.Helper.OfficeAutomation
             Dictionary<CommonConstants.PageOrderType, List<RectangleF>> PagesShapesHFRectF =
                 new Dictionary<CommonConstants.PageOrderType, List<RectangleF>>();
 
-            PagesShapesHFRectF.Union(getShapesRectF(wordSection.Headers[idxHeadFoot].Shapes, currPageOrder));
-            PagesShapesHFRectF.Union(getShapesRectF(wordSection.Footers[idxHeadFoot].Shapes, currPageOrder));
+            mergePagesShapesRectF(PagesShapesHFRectF, getShapesRectF(wordSection.Headers[idxHeadFoot].Shapes, currPageOrder));
+            mergePagesShapesRectF(PagesShapesHFRectF, getShapesRectF(wordSection.Footers[idxHeadFoot].Shapes, currPageOrder));
 
             return PagesShapesHFRectF;
+        }
+
+        private static void mergePagesShapesRectF(Dictionary<CommonConstants.PageOrderType, List<RectangleF>> target,
+            Dictionary<CommonConstants.PageOrderType, List<RectangleF>> source)
+        {
+            foreach (KeyValuePair<CommonConstants.PageOrderType, List<RectangleF>> kv in source)
+            {
+                if (target.ContainsKey(kv.Key))
+                    target[kv.Key].AddRange(kv.Value);
+                else
+                    target.Add(kv.Key, new List<RectangleF>(kv.Value));
+            }
         }
 
         /// <summary>
@@ -342,7 +354,9 @@ namespace JalriNia.Helper.OfficeAutomation
 
 
                         NAR(oRange2); oRange2 = null;
-                        oRange2 = oRange.GoTo(ref msApps._gotoPage, ref msApps._gotoNext, ref missing, ref oTranRows);
+                        oTranRows = 1;
+                        missing = "";
+                        oRange2 = oRange.GoTo(ref msApps._gotoPage, ref msApps._gotoNext, ref oTranRows, ref missing);
                         NAR(oRange); oRange = null;
                         oRange = oRange2; oRange2 = null;
 
