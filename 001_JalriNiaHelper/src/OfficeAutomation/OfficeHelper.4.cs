@@ -110,8 +110,8 @@ namespace JalriNia.Helper.OfficeAutomation
                     firstTime = false;
                     pptPageSetup = pptPresentation.PageSetup;
                     leftMost = 0;
-                    upMost = (float)pptPageSetup.SlideHeight;
-                    bottomMost = 0;
+                    upMost = 0;
+                    bottomMost = (float)pptPageSetup.SlideHeight;
                     rightMost = (float)pptPageSetup.SlideWidth;
                 }
                 // Two passes when master shapes are wanted. The count runs down, so pass 2 (the
@@ -436,7 +436,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         }
                         // The range holds the 1-based indexes kept in this pass. Master
                         // placeholders are left out as in the bounds pass.
-                        pptShapesRange = pptShapes.Range(_shapeIndexes.ToArray());
+                        pptShapesRange = (_shapeIndexes.Count > 0) ? pptShapes.Range(_shapeIndexes.ToArray()) : null;
                         if ((pptShapesRange != null) && (pptShapesRange.Count > 0))
                         {
                             //Paste Shapes into temporal PPT
