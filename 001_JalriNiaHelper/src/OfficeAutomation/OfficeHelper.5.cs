@@ -79,6 +79,7 @@ namespace JalriNia.Helper.OfficeAutomation
             int h = 0;
             int y = 0;
             int y0 = 0;
+            bool boundsSet = false;
 
             try
             {
@@ -241,12 +242,12 @@ namespace JalriNia.Helper.OfficeAutomation
                             }
                             catch { }
 
-                            // The first shape of the slide pass sets all four bounds, replacing
-                            // whatever an earlier pass left in them. If the slide has no shapes
-                            // and the master is not scanned, the bounds stay at 0, so ew and eh
-                            // come out 0.
-                            if (y0 == 1 && h == 1)
+                            // The first shape measured in any pass sets all four bounds. If the
+                            // slide has no shapes and the master is not scanned, the bounds stay
+                            // at 0, so ew and eh come out 0.
+                            if (!boundsSet)
                             {
+                                boundsSet = true;
                                 minTop = top;
                                 maxBottom = bottom;
                                 minLeft = left;
@@ -384,7 +385,7 @@ namespace JalriNia.Helper.OfficeAutomation
                 if (!drarovioRawDefault.RetainRelPos)
                 {
                     //re-adjust the slide size
-                    if (minLeft != 0.0 || minTop != 0.0)
+                    if (minLeft != 0.0 || minTop != 0.0 || (ew > 0.0 && eh > 0.0))
                         PresentationHelper.ResizeSlide(srcPPT, eh, ew);
                 }
 
@@ -609,7 +610,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         NAR(shape2);
                         shape2 = null;
                     }
-                    shape2 = shapes2.AddPicture(emfFilePath, MsoTriState.msoFalse, MsoTriState.msoTrue, left, top, ew, eh);
+                    shape2 = shapes2.AddPicture(emfFilePath, MsoTriState.msoFalse, MsoTriState.msoTrue, 0, 0, ew, eh);
                     shape2.LockAspectRatio = MsoTriState.msoFalse;
                     // Scaling by 1.0 relative to the original size sets the picture to the EMF's
                     // own dimensions, scaled about its middle.
