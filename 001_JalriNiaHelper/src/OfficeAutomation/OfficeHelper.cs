@@ -237,7 +237,15 @@ namespace JalriNia.Helper.OfficeAutomation
                     {
                         // Links are not updated and the read-only recommendation is ignored. The
                         // last argument is CorruptLoad, which starts as a normal load.
-                        return xlBooks.Open(filePath, MsoTriState.msoFalse, readOnly ? MsoTriState.msoTrue : MsoTriState.msoFalse, msApps._missing, msApps._missing, msApps._missing, MsoTriState.msoTrue, msApps._missing, msApps._missing, MsoTriState.msoFalse, msApps._missing, msApps._missing, msApps._missing, msApps._missing, repairXLS);
+                        try
+                        {
+                            return xlBooks.Open(filePath, MsoTriState.msoFalse, readOnly ? MsoTriState.msoTrue : MsoTriState.msoFalse, msApps._missing, msApps._missing, msApps._missing, MsoTriState.msoTrue, msApps._missing, msApps._missing, MsoTriState.msoFalse, msApps._missing, msApps._missing, msApps._missing, msApps._missing, repairXLS);
+                        }
+                        catch (COMException comEx)
+                        {
+                            lastException = comEx;
+                            throw;
+                        }
                     },
                     RetryableFactory.Factory()
                     .Attempt(10)
