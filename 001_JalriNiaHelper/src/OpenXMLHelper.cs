@@ -997,25 +997,25 @@ namespace JalriNia.Helper
                                 {
                                     w = w.Remove(w.Length - 2);
 
-                                    logEntry.Position.wTwips = MeasureConverter.PointsToTwips(1);
+                                    logEntry.Position.wTwips = (long)MeasureConverter.PointsToTwips(double.Parse(w));
                                 }
                                 else if (w.EndsWith("px"))
                                 {
                                     w = w.Remove(w.Length - 2);
 
-                                    logEntry.Position.wTwips = MeasureConverter.PixelsToTwips(1);
+                                    logEntry.Position.wTwips = (long)MeasureConverter.PixelsToTwips(double.Parse(w));
                                 }
                                 else if (w.EndsWith("in"))
                                 {
                                     w = w.Remove(w.Length - 2);
 
-                                    logEntry.Position.wTwips = MeasureConverter.InchesToTwips(1);
+                                    logEntry.Position.wTwips = (long)MeasureConverter.InchesToTwips(double.Parse(w));
                                 }
                                 else if (w.EndsWith("cm"))
                                 {
                                     w = w.Remove(w.Length - 2);
 
-                                    logEntry.Position.wTwips = MeasureConverter.CentimetersToTwips(1);
+                                    logEntry.Position.wTwips = (long)MeasureConverter.CentimetersToTwips(double.Parse(w));
                                 }
                             }
                             else if (s.StartsWith("height:"))
@@ -1026,25 +1026,25 @@ namespace JalriNia.Helper
                                 {
                                     h = h.Remove(h.Length - 2);
 
-                                    logEntry.Position.hTwips = MeasureConverter.PointsToTwips(1);
+                                    logEntry.Position.hTwips = (long)MeasureConverter.PointsToTwips(double.Parse(h));
                                 }
                                 else if (h.EndsWith("px"))
                                 {
                                     h = h.Remove(h.Length - 2);
 
-                                    logEntry.Position.hTwips = MeasureConverter.PixelsToTwips(1);
+                                    logEntry.Position.hTwips = (long)MeasureConverter.PixelsToTwips(double.Parse(h));
                                 }
                                 else if (h.EndsWith("in"))
                                 {
                                     h = h.Remove(h.Length - 2);
 
-                                    logEntry.Position.hTwips = MeasureConverter.InchesToTwips(1);
+                                    logEntry.Position.hTwips = (long)MeasureConverter.InchesToTwips(double.Parse(h));
                                 }
                                 else if (h.EndsWith("cm"))
                                 {
                                     h = h.Remove(h.Length - 2);
 
-                                    logEntry.Position.hTwips = MeasureConverter.CentimetersToTwips(1);
+                                    logEntry.Position.hTwips = (long)MeasureConverter.CentimetersToTwips(double.Parse(h));
                                 }
                             }
                         }
