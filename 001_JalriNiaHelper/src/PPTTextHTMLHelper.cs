@@ -418,6 +418,7 @@ namespace JalriNia.Helper
                     // text is not put before the break.
                     currPara.AppendChild(new DocumentFormat.OpenXml.Drawing.Break());
                     currRun = PushNewRun(rpStack, currRun.RunProperties);
+                    currRun = PopNewRun(rpStack);
                     runUsed = false;
                     paraEmpty = false;
 
@@ -495,6 +496,10 @@ namespace JalriNia.Helper
                     paraNo++;
                     runUsed = true;
                     paraEmpty = false;
+                    if (isEmpty)
+                    {
+                        EndTag(tag, ref currPara, ref currRun, ref runUsed, ref paraUsed, ref paraEmpty, ref paraNo, ppStack, rpStack, drarovioTextStyle, reportDetails, textBody, partNo, currPart, ref isLIBullet);
+                    }
                     break;
 
                 case "strong":
@@ -599,7 +604,9 @@ namespace JalriNia.Helper
                     // are appended to textBody. The rest are dropped.
                     currPart++;
                     currPara = PushNewParagraph(ppStack, currPara, drarovioTextStyle, paraNo, isLIBullet);
+                    currPara = PopNewParagraph(ppStack);
                     currRun = PushNewRun(rpStack, currRun.RunProperties);
+                    currRun = PopNewRun(rpStack);
                     paraUsed = false;
                     runUsed = false;
                     // paraEmpty is false here, so closing an enclosing block after a part boundary
