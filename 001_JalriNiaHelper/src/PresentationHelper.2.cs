@@ -149,10 +149,14 @@ namespace JalriNia.Helper
                     isExcelChart = true;
 
                     WorksheetDrawing worksheetDrawing = worksheetPart.DrawingsPart.WorksheetDrawing;
-                    // The first child of the drawing is expected to be a one-cell anchor.
-                    var Ext = worksheetDrawing.GetFirstChild<OneCellAnchor>().Extent;
-                    w = Ext.Cx;
-                    h = Ext.Cy;
+                    // A one-cell anchor supplies the chart extent; other anchors leave it unset.
+                    var oneCellAnchor = worksheetDrawing.GetFirstChild<OneCellAnchor>();
+                    if (oneCellAnchor != null)
+                    {
+                        var Ext = oneCellAnchor.Extent;
+                        w = Ext.Cx;
+                        h = Ext.Cy;
+                    }
 
                     ChartPart worksheetChartPart = worksheetPart.DrawingsPart.ChartParts.First();
 
