@@ -50,7 +50,11 @@ namespace JalriNia.Helper
                     {
                         newParent.Text = new DocumentFormat.OpenXml.Drawing.Text() { Text = rp.realText };
                         if (rp.superscript)
+                        {
+                            if (newParent.RunProperties == null)
+                                newParent.RunProperties = new Drawing.RunProperties();
                             newParent.RunProperties.Baseline = 30000;
+                        }
                         currEle = currEle.InsertAfterSelf(newParent);
                     }
                     else if (rp.pageCode)
@@ -98,8 +102,7 @@ namespace JalriNia.Helper
                                 }
                                 else
                                 {
-                                    KeyValuePair<int, int> kv = slideNoMap.Skip(currPageNo - 1).Take(1).FirstOrDefault();
-                                    pageNo = kv.Key.ToString();
+                                    pageNo = tocEntry.SlideNumber.ToString();
                                 }
                             }
                         }
@@ -512,7 +515,7 @@ namespace JalriNia.Helper
 
                             List<OpenXmlElement> newElements = new List<OpenXmlElement>();
                             // Create new positioning offsets for any new elements.
-                            List<GraphicFrame> GraphFrames = PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Descendants<GraphicFrame>().Any() ? PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Descendants<GraphicFrame>().ToList() : new List<GraphicFrame>();
+                            List<GraphicFrame> GraphFrames = PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Elements<GraphicFrame>().Any() ? PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Elements<GraphicFrame>().ToList() : new List<GraphicFrame>();
                             foreach (GraphicFrame frm in GraphFrames)
                             {
                                 IEnumerable<DocumentFormat.OpenXml.Drawing.Offset> offsets = frm.Descendants<DocumentFormat.OpenXml.Drawing.Offset>();
@@ -530,10 +533,10 @@ namespace JalriNia.Helper
                                 }
                                 newElements.Add(frm.CloneNode(true));
                             }
-                            List<GroupShape> GroupShps = PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Descendants<GroupShape>().Any() ? PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Descendants<GroupShape>().ToList() : new List<GroupShape>();
+                            List<GroupShape> GroupShps = PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Elements<GroupShape>().Any() ? PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Elements<GroupShape>().ToList() : new List<GroupShape>();
                             foreach (GroupShape shp in GroupShps)
                             {
-                                IEnumerable<DocumentFormat.OpenXml.Drawing.Offset> offsets = shp.Descendants<DocumentFormat.OpenXml.Drawing.Offset>();
+                                IEnumerable<DocumentFormat.OpenXml.Drawing.Offset> offsets = shp.GroupShapeProperties.Descendants<DocumentFormat.OpenXml.Drawing.Offset>();
                                 if (offsets != null)
                                 {
                                     foreach (DocumentFormat.OpenXml.Drawing.Offset os in offsets)
@@ -544,7 +547,7 @@ namespace JalriNia.Helper
                                 }
                                 newElements.Add(shp.CloneNode(true));
                             }
-                            List<Shape> Shapes = PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Descendants<Shape>().Any() ? PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Descendants<Shape>().ToList() : new List<Shape>();
+                            List<Shape> Shapes = PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Elements<Shape>().Any() ? PPTChartItemSlidePart.Slide.CommonSlideData.ShapeTree.Elements<Shape>().ToList() : new List<Shape>();
                             foreach (Shape shp in Shapes)
                             {
                                 IEnumerable<DocumentFormat.OpenXml.Drawing.Offset> offsets = shp.Descendants<DocumentFormat.OpenXml.Drawing.Offset>();
