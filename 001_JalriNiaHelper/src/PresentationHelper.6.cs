@@ -380,11 +380,9 @@ namespace JalriNia.Helper
             if (string.IsNullOrEmpty(presentationFile)) { throw new ArgumentNullException("presentationFile"); }
             if (!File.Exists(presentationFile)) { throw new FileNotFoundException(@"presentationFile references a file that does not exist.", presentationFile); }
 
-            // The package is opened read-only and disposed as soon as the part is returned.
-            using (PresentationDocument presentationDoc = PresentationDocument.Open(presentationFile, false))
-            {
-                return GetSlidePart(presentationDoc, slideIdx);
-            }
+            // The package is opened read-only from an in-memory copy of the file and stays open, so the returned part can still be read.
+            PresentationDocument presentationDoc = PresentationDocument.Open(new MemoryStream(File.ReadAllBytes(presentationFile)), false);
+            return GetSlidePart(presentationDoc, slideIdx);
         }
 
         public static SlidePart GetSlidePart(PresentationDocument presentationDoc)
