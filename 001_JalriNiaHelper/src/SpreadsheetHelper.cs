@@ -116,7 +116,7 @@ namespace JalriNia.Helper
                 this.CellValue = new SpreadSheet.CellValue();
                 // Stored as an OLE Automation serial: whole days plus the time of day as a
                 // fraction, so noon adds 0.5.
-                this.CellValue.Text = dateTime.ToOADate().ToString();
+                this.CellValue.Text = dateTime.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
@@ -346,7 +346,7 @@ namespace JalriNia.Helper
                         // Dates become OLE Automation serial numbers, so the chart cache holds
                         // numbers and not formatted text.
                         var dVal = ((DateTime)(dataItem.Value)).ToOADate();
-                        cacheVals.Add(dVal.ToString());
+                        cacheVals.Add(dVal.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     }
                     else
                     {
@@ -368,7 +368,7 @@ namespace JalriNia.Helper
                         if (dataType == "datetime")
                         {
                             var dVal = ((DateTime)(dataItem.Value)).ToOADate();
-                            cacheVals.Add(dVal.ToString());
+                            cacheVals.Add(dVal.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         }
                         else
                         {
