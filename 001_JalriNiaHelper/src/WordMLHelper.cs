@@ -844,13 +844,14 @@ namespace JalriNia.Helper
 
           // init tableCell height
           XElement eleTrHeight = tr.Elements(nsW.trPr).Elements(nsW.trHeight).FirstOrDefault();
-          // This reads nsW.h_rule, the attribute that TidyUpWordML renames to hRule for 2003
-          // input. With a trHeight present, only an "exact" rule adds its value and the content is
+          // This reads hRule, or h_rule when TidyUpWordML has not renamed it for 2003 input.
+          // With a trHeight present, only an "exact" rule adds its value and the content is
           // not measured; any other rule leaves just the border heights.
           if (eleTrHeight != null)
           {
             // check if row has preset height
-            if (eleTrHeight.Attribute(nsW.h_rule) != null && eleTrHeight.Attribute(nsW.h_rule).Value == "exact" && eleTrHeight.Attribute(nsW.val) != null)
+            XAttribute attrTrHRule = eleTrHeight.Attribute(nsW.hRule) ?? eleTrHeight.Attribute(nsW.h_rule);
+            if (attrTrHRule != null && attrTrHRule.Value == "exact" && eleTrHeight.Attribute(nsW.val) != null)
             {
               currRowML.heightTwips += double.Parse(eleTrHeight.Attribute(nsW.val).Value);
             }
@@ -1585,7 +1586,7 @@ namespace JalriNia.Helper
           tcPProps = new XElement(nsW.pPr);
           tcPara.AddFirst(tcPProps);
         }
-        XElement tcPRProps = tcPara.Element(nsW.rPr);
+        XElement tcPRProps = tcPProps.Element(nsW.rPr);
         if (tcPRProps == null)
         {
           tcPRProps = new XElement(nsW.rPr);
