@@ -904,10 +904,10 @@ namespace JalriNia.Helper
                     //Add Ordered list if one with required attributes doesnt exists already
                     if (bulHTMLIds[olType] == -1)
                     {
-                        // Indentation.Left is parsed as it stands, so it must hold a number when
-                        // an ordered list opens.
+                        // The numbering level takes the current left indent, or 0 when none is
+                        // set.
                         bulHTMLIds[olType] =
-                            WordprocessingHelper.CreateSequentialLevel(drarovioTextStyle.Default.Font, double.Parse(currPara.ParagraphProperties.Indentation.Left), olType,
+                            WordprocessingHelper.CreateSequentialLevel(drarovioTextStyle.Default.Font, currPara.ParagraphProperties.Indentation.Left != null ? double.Parse(currPara.ParagraphProperties.Indentation.Left) : 0, olType,
                                 docHolder.PartDoc, reportDetails, -1);
                     }
 
@@ -996,6 +996,13 @@ namespace JalriNia.Helper
 
                     runUsed = true;
                     paraEmpty = false;
+
+                    // A self-closing hr has no end element, so the stacks are popped here.
+                    if (tagEmpty)
+                    {
+                        EndTag(tagName, ref currPara, ref currRun, ref runUsed, ref paraUsed, ref paraEmpty, ppStack, rpStack, tabRootStack, docHolder, ref currRoot, isFirst, isLast, ref paraNo, drarovioTextComp, reportDetails, ref doneToc, isPagination,
+                            markupText, xEle, ref nextIdx, ref isLIBullet);
+                    }
                     break;
                 case "strong":
                 case "b":
@@ -1226,10 +1233,12 @@ namespace JalriNia.Helper
 
                     //End Existing Paragraph
                     currPara = PushNewParagraph(ppStack, currPara, isFirst, isLast, drarovioTextStyle, paraNo, isPagination, isLIBullet);
+                    currPara = PopNewParagraph(ppStack);
                     paraUsed = false;
 
                     //End Existing Run
                     currRun = PushNewRun(rpStack, currRun.RunProperties);
+                    currRun = PopNewRun(rpStack);
                     
                     runUsed = false;
 
