@@ -308,8 +308,7 @@ namespace JalriNia.Helper
                                         }
                                         else
                                         {
-                                            var pagePair = slideNoMap.Skip(currPageNo-1).Take(1).FirstOrDefault();
-                                            fnd = pagePair.Key.ToString();
+                                            fnd = tocEntry.SlideNumber.ToString();
                                         }
                                     }
                                 }
