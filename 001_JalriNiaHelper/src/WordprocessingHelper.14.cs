@@ -373,6 +373,7 @@ namespace JalriNia.Helper
 
         public static void InsertRenderLogEndMark(OpenXmlElement eleRoot, RenderLogHelper.RenderLog renderLog, ParagraphProperties paraProps)
         {
+            if (renderLog == null) return;
             var entry = renderLog.GetLastEntry();
             // An end mark is inserted only while the last entry's hTwips is still -1. Otherwise
             // the call adds nothing.
@@ -384,6 +385,7 @@ namespace JalriNia.Helper
 
         public static void InsertRenderLogEndMark(OpenXmlElement eleRoot, RenderLogHelper.RenderLog renderLog)
         {
+            if (renderLog == null) return;
             var entry = renderLog.GetLastEntry();
             if (entry.Position.hTwips == -1)
             {
