@@ -172,7 +172,7 @@ namespace JalriNia.Helper
                             style2 = runs[i + 1].RunProperties.OuterXml;
                         }
 
-                        if (style1 == style2)
+                        if (style1 == style2 && runs[i + 1].ChildElements.All(c => c == text2 || c is RunProperties))
                         {
                             text1.Text += text2.Text;
                             runsToBeRemoved.Add(runs[i + 1]);
