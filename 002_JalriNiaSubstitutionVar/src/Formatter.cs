@@ -156,7 +156,7 @@ namespace JalriNia.SubstitutionVar
                     start = 0;
                     end = stringLength;
                 }
-                else if(stringLength < (end-start))
+                else if(stringLength < end)
                 {
                     end = stringLength;
                 }
@@ -304,7 +304,7 @@ namespace JalriNia.SubstitutionVar
 
         /// <summary>
         /// Args are a date and an optional format, which is used only with exactly two args. Year
-        /// and month come from the parsed Gregorian date and are given to the culture's calendar.
+        /// and month come from the parsed Gregorian date and are used in the Gregorian calendar.
         /// </summary>
         public string FirstDayOfMonth(string[] args)
         {
@@ -321,7 +321,7 @@ namespace JalriNia.SubstitutionVar
                 Calendar cal = provider.Calendar;
 
                 tempDt = Convert.ToDateTime(dt, provider);
-                opDt = new DateTime(tempDt.Year, tempDt.Month, 1, cal);
+                opDt = new DateTime(tempDt.Year, tempDt.Month, 1, new GregorianCalendar());
 
                 if(args.Length.Equals(2))
                 {
@@ -376,7 +376,7 @@ namespace JalriNia.SubstitutionVar
                     day = (new DateTime(year, month+1, 1)).AddDays(-1).Day;
                 }
 
-                opDt = new DateTime(year, month, day, cal);                
+                opDt = new DateTime(year, month, day, new GregorianCalendar());
 
                 if(args.Length.Equals(2))
                 {
