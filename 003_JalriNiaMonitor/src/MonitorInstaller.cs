@@ -182,9 +182,9 @@ namespace JalriNia.Monitor
 			{
 				// Exceptions are logged and shown rather than rethrown, so a failure here does not
 				// cancel the commit. installSuccess records it instead.
-				log.Error("Service installation: Service '" + this.serviceInstaller1.ServiceName + "' not properly installed.", ex.InnerException);
+				log.Error("Service installation: Service '" + this.serviceInstaller1.ServiceName + "' not properly installed.", ex.InnerException ?? ex);
 				this.installSuccess = false;
-				MessageBox.Show(ex.InnerException.Message, "Service installation cancelled", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+				MessageBox.Show((ex.InnerException ?? ex).Message, "Service installation cancelled", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 			}
 		}
 
