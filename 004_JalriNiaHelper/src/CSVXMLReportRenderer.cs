@@ -165,6 +165,17 @@ namespace JalriNia.Helper
             xDoc.Save(reportFilePath, SaveOptions.DisableFormatting);
         }
 
+        // A field delimiter inside a value is doubled so the wrapped value stays one field.
+        private string EscapeCSVValue(string value)
+        {
+            string fieldDelim = Convert.ToString(_reportDetails.RDOStyle.CSVFieldDelimeter);
+            if (string.IsNullOrEmpty(fieldDelim))
+            {
+                return value;
+            }
+            return value.Replace(fieldDelim, fieldDelim + fieldDelim);
+        }
+
         private void GenerateCSV(string reportFilePath)
         {
 
@@ -240,7 +251,7 @@ namespace JalriNia.Helper
                                             // joined by the data delimiter. For example, '"' and
                                             // "," give "\"1\",\"x\"" followed by the terminator.
                                             sbRow.Append(_reportDetails.RDOStyle.CSVFieldDelimeter);
-                                            sbRow.Append(drarovioDataRow.OrigValue(colCounter) ?? "");
+                                            sbRow.Append(EscapeCSVValue(drarovioDataRow.OrigValue(colCounter) ?? ""));
                                             sbRow.Append(_reportDetails.RDOStyle.CSVFieldDelimeter);
 
                                             if (drarovioDataCol != lastCol)
