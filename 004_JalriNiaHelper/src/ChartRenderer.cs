@@ -503,6 +503,11 @@ namespace JalriNia.Helper
                             topColCt = curCol;
                         }
 
+                        // Skip rows already written by earlier secondary series.
+                        while (drarovioChartStyle.DataRange.ContainsKey(curRow + ",1"))
+                        {
+                            curRow++;
+                        }
                         int strtRow = curRow;
                         for (int jj = 0; jj < drarovioChartComp.ComponentData.RowList.Count; jj++)
                         {
