@@ -10,6 +10,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Validation;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using System.Xml;
 using System.Xml.Linq;
@@ -127,9 +128,9 @@ namespace JalriNia.Helper {
                             }
 
                             if (xStyleFont.Attribute(nsSS.Size) != null) {
-                                // Parsed with the current culture; a malformed size throws
+                                // Parsed with the invariant culture; a malformed size throws
                                 // FormatException.
-                                drarovioFont.FontSize = Double.Parse(xStyleFont.Attribute(nsSS.Size).Value);
+                                drarovioFont.FontSize = Double.Parse(xStyleFont.Attribute(nsSS.Size).Value, CultureInfo.InvariantCulture);
                             }
 
                             if (xStyleFont.Attribute(nsSS.Color) != null) {
@@ -193,7 +194,7 @@ namespace JalriNia.Helper {
                                 double lineWt = 2;
                                 var v = xBorder.Attribute(nsSS.Weight);
                                 if (v != null) {
-                                    bool isDouble = double.TryParse(v.Value, out lineWt);
+                                    bool isDouble = double.TryParse(v.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out lineWt);
                                     if (!isDouble) {
                                         lineWt = 2;
                                     }
@@ -303,7 +304,7 @@ namespace JalriNia.Helper {
                     }
                     else {
                         col.CustomWidth = true;
-                        col.Width = (DoubleValue)MeasureConverter.PointsToXLColumnWidth(Double.Parse(xColumn.Attribute(nsSS.Width).Value));
+                        col.Width = (DoubleValue)MeasureConverter.PointsToXLColumnWidth(Double.Parse(xColumn.Attribute(nsSS.Width).Value, CultureInfo.InvariantCulture));
                         colTypes.Add("F");
                     }
                     colCount++;
@@ -321,10 +322,11 @@ namespace JalriNia.Helper {
                     if (!(xRow.Attribute(nsSS.AutoFitHeight) != null && xRow.Attribute(nsSS.AutoFitHeight).Value == "1")) {
                         if (xRow.Attribute(nsSS.Height) != null) {
                             excelRow.CustomHeight = true;
-                            excelRow.Height = (DoubleValue)Double.Parse(xRow.Attribute(nsSS.Height).Value);
+                            excelRow.Height = (DoubleValue)Double.Parse(xRow.Attribute(nsSS.Height).Value, CultureInfo.InvariantCulture);
                         }
                     }
 
+                    int nextColumn = 1;
                     foreach (XElement xCell in xRow.Elements(nsSS.Cell)) {
 
                         var xCellStyleId = xCell.Attribute(nsSS.StyleID).Value;
@@ -332,8 +334,8 @@ namespace JalriNia.Helper {
                         // MergeAcross counts extra columns. For example, MergeAcross="2" spans 3
                         // columns.
                         int mergeColumns = 1;
-                        // A cell without Index is placed at column 1.
-                        int indexColumn = 1;
+                        // A cell without Index follows the previous cell in the row.
+                        int indexColumn = nextColumn;
 
                         string cellValue = null;
                         string cellType = null;
@@ -364,6 +366,7 @@ namespace JalriNia.Helper {
 
                         // Inserts Excel ML into pre-expanded rows as cells.
                         SpreadsheetHelper.InsertSingleCell(partWorksheet, cellValue, excelRow, indexColumn, mergeColumns, xlStyleIdx, cellType, reportDetails, xlSheetData, resourceCache, imageParts, msApps);
+                        nextColumn = indexColumn + mergeColumns;
 
                         // Tracks the largest starting column only; merged spans are not included.
                         // Index 3 with MergeAcross 2 ends at column 5 but counts as 3.
