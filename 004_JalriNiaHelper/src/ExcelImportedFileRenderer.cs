@@ -166,18 +166,18 @@ namespace JalriNia.Helper
                 drarovioRawDefault.Scale,
                 out imageWidth, out imageHeight);
 
-            // Columns must precede SheetData in a worksheet. Each call inserts its own element
-            // setting column 1 to this picture's width.
+            // Columns must precede SheetData in a worksheet. Each call reuses the one element
+            // and sets column 1 to this picture's width.
             SheetData sheetData = partWorksheet.Worksheet.GetFirstChild<SheetData>();
-            Columns columns = sheetData.InsertBeforeSelf(new Columns());
-            columns.AppendChild(new Column()
-            {
-                Min = 1,
-                Max = 1,
-                CustomWidth = true,
-                Width = MeasureConverter.PointsToXLColumnWidth(
-                         MeasureConverter.EMUToPoints(imageWidth))
-            });
+            Columns columns = partWorksheet.Worksheet.GetFirstChild<Columns>()
+                ?? sheetData.InsertBeforeSelf(new Columns());
+            Column column = columns.Elements<Column>().FirstOrDefault(c => c.Min != null
+                && c.Min.Value == 1 && c.Max != null && c.Max.Value == 1);
+            if (column == null)
+                column = columns.PrependChild(new Column() { Min = 1, Max = 1 });
+            column.CustomWidth = true;
+            column.Width = MeasureConverter.PointsToXLColumnWidth(
+                         MeasureConverter.EMUToPoints(imageWidth));
 
             SpreadsheetHelper.InsertImage(reportDetails.CurrrentXLRow, 1,
                    imageWidth, imageHeight, rawFileInfo.DirectoryName,
