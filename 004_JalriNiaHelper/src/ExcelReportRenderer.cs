@@ -328,10 +328,16 @@ namespace JalriNia.Helper
             {
                 case "EXCEL":
                     //Save as Excel 2003 and Exit
-                    dao.LogComponentLogToDB(_reportDetails, "Excel 2003 Conversion Started");
+                    if (dao != null)
+                    {
+                        dao.LogComponentLogToDB(_reportDetails, "Excel 2003 Conversion Started");
+                    }
                     _reportDetails.OutFilePath = OfficeHelper.SaveExcelAsDifferentVersion(
                       msApps, _reportDetails.InFilePath, "xls", msApps._saveExcelFormat2003);
-                    dao.LogComponentLogToDB(_reportDetails, "Excel 2003 Conversion Completed");
+                    if (dao != null)
+                    {
+                        dao.LogComponentLogToDB(_reportDetails, "Excel 2003 Conversion Completed");
+                    }
                     break;
                 case "EXCEL2010":
                     _reportDetails.OutFilePath = _reportDetails.InFilePath;
