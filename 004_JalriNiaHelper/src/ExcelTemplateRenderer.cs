@@ -905,6 +905,10 @@ namespace JalriNia.Helper
                 {
                     numberRows++;
                 }
+                if (drarovioComp.XLErrorRow2 > 0)
+                {
+                    numberRows++;
+                }
                 if (drarovioComp.XLPHRow > 0)
                 {
                     numberRows++;
@@ -1129,7 +1133,7 @@ namespace JalriNia.Helper
                     {
                         exlRangeTmp.RowHeight = CELL_HEIGHT_MAX;
                         OfficeHelper.NAR(exlRangeTmp); exlRangeTmp = null;
-                        exlRangeTmp = (Microsoft.Office.Interop.Excel.Range)xlToCells[++currRow, 1];
+                        exlRangeTmp = (Microsoft.Office.Interop.Excel.Range)xlToCells[currRow++, 1];
                         shapeHeightPts = shapeHeightPts - CELL_HEIGHT_MAX;
                     } while (shapeHeightPts > CELL_HEIGHT_MAX);
                     exlRangeTmp.RowHeight = shapeHeightPts;
