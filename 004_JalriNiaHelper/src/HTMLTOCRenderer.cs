@@ -52,6 +52,7 @@ namespace JalriNia.Helper
 			string pageNum1 = string.Empty;
 			string delimiter1 = @"\$ts\$";
 			bool found = false;
+			string tabSpanClass = null;
 			if (content.Contains("$ts$"))
 			{
 				found = true;
@@ -69,9 +70,7 @@ namespace JalriNia.Helper
 					tabWidth += d;
 				}
 
-				string tabSpanClass = "tabSpanClass" + htmlPage.NextClassId();
-				withPreTab1 = "<span class=\"" + tabSpanClass + "\">" + pageNum1 + "&#160;" +
-				              "</span>";
+				tabSpanClass = "tabSpanClass" + htmlPage.NextClassId();
 
 				# region TabConfigSpan
 				HTMLCSSStyle tabSpanStyle = new HTMLCSSStyle(tabSpanClass);
@@ -83,16 +82,6 @@ namespace JalriNia.Helper
 				chunk.AddStyle(tabSpanStyle.CreateStyleElementContent());
 				#endregion
 			}
-
-			if (found)
-			{
-				if (toLevel.tabOverrides.Count == 0)
-				{
-					withPreTab1 = pageNum1;
-				}
-				content = withPreTab1 + postTab;
-			}
-
 
 			string sDLine = "tocP" + htmlPage.NextClassId();
 			# region TextStyle
@@ -260,6 +249,23 @@ namespace JalriNia.Helper
 			}
 
 			#endregion
+			if (found)
+			{
+				// the case conversion above may change the marker's case
+				string[] parts = Regex.Split(content, delimiter1, RegexOptions.IgnoreCase);
+				pageNum1 = parts[0];
+				postTab = parts[1];
+				if (tabSpanClass == null)
+				{
+					withPreTab1 = pageNum1;
+				}
+				else
+				{
+					withPreTab1 = "<span class=\"" + tabSpanClass + "\">" + pageNum1 + "&#160;" +
+					              "</span>";
+				}
+				content = withPreTab1 + postTab;
+			}
 			bool styleExists = false;
 			foreach (HTMLCSSStyle style in htmlCSSStyleList)
 			{
