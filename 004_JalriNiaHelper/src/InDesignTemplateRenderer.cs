@@ -293,6 +293,10 @@ namespace JalriNia.Helper
                             outputStr.Append(tagVariable);
                         }
                     }
+                    else
+                    {
+                        outputStr.Append(result.Substring(startTagIndex, (endTagIndex - startTagIndex) + 1));
+                    }
 
                     // Scanning continues on the text after the closing '$'. For example, "Total:
                     // $SALES.Q1.TOTAL$ units" with a map value of "42" becomes "Total: 42 units".
