@@ -391,10 +391,10 @@ namespace JalriNia.Helper
             }
 
             if (drarovioSectionLogData != null) {
-                tempFileList.Concat(drarovioSectionLogData.GetTempFileList());
+                tempFileList.AddRange(drarovioSectionLogData.GetTempFileList());
             }
             foreach (RenderLogHelper.RenderLog areaLog in listAreaLogs) {
-                tempFileList.Concat(areaLog.GetTempFileList());
+                tempFileList.AddRange(areaLog.GetTempFileList());
             }
             // Concatenate the following to the tempFileList
             if (header != null) {
@@ -932,7 +932,7 @@ namespace JalriNia.Helper
                         
                         try
                         {
-                            String outputFile = PPTReportletRenderer.RenderPPTReportlet(rle.FileName, rle.PartNo, currSlideNo == 0, currSlideNo == slidesLog.Count - 1, 
+                            String outputFile = PPTReportletRenderer.RenderPPTReportlet(rle.FileName, rle.PartNo, currSlideNo == 1, currSlideNo == slidesLog.Count, 
                                                     slideRenderLog.drarovioSection, _reportDetails, pptDoc.PresentationPart, _resourceCache, msApps);
                             if (_reportDetails.FinalOutputFormat == "SECTTHUMBNAIL")
                             {
@@ -974,7 +974,7 @@ namespace JalriNia.Helper
                             string slideId = null;
                             SlidePart partSlide = PresentationHelper.AddSlideToPresentation(pptDoc.PresentationPart, _reportDetails.RDOStyle,
                                                         slideRenderLog.drarovioSection, _reportDetails.RDOStyle.SlideMasterTemplate != "", ref slideId,
-                                                        _reportDetails.GetPPTSlideId(), currSlideNo == 0, currSlideNo == slidesLog.Count - 1);
+                                                        _reportDetails.GetPPTSlideId(), currSlideNo == 1, currSlideNo == slidesLog.Count);
                             Slide slide = partSlide.Slide;
                             ShapeTree shapeTree = slide.CommonSlideData.ShapeTree;
 
@@ -1208,7 +1208,7 @@ namespace JalriNia.Helper
                     rle.RegType = CommonConstants.RegionType.AREA;
                     if (rle.PageNo == 1) {
                         rle.Area = drarovioArea;
-                    } else if (drarovioArea.FlowAreas != null && drarovioArea.FlowAreas.Count > 0 && rle.PageNo <= (drarovioArea.FlowAreas.Count + 1)) {
+                    } else if (drarovioArea.FlowAreas != null && drarovioArea.FlowAreas.Count > 0 && rle.PageNo >= 2 && rle.PageNo <= (drarovioArea.FlowAreas.Count + 1)) {
                         rle.Area = drarovioArea.FlowAreas[rle.PageNo - 2];
                     } else {
                         rle.Area = drarovioArea;
