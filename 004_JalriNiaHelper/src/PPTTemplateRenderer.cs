@@ -69,6 +69,11 @@ namespace JalriNia.Helper {
                                 if(isDelete) {
                                     docFilled = true;
                                 }
+                                if(_shapeDeleted) {
+                                    // The next shape moved into this index.
+                                    _shapeDeleted = false;
+                                    shape--;
+                                }
 
                             } finally {
                                 if(pptShape != null) {
@@ -152,10 +157,18 @@ namespace JalriNia.Helper {
                             i.ToString(),
                             pptGroupShapes.Count.ToString());
                         dao.LogComponentLogToDB(_reportDetails, logMsg);
-                        ProcessShapeForTemplateOutput(pptSlide, pptShapes, pptGroupShape, msApps, slideWdTwips, dao);
+                        if(ProcessShapeForTemplateOutput(pptSlide, pptShapes, pptGroupShape, msApps, slideWdTwips, dao)) {
+                            fillDoc = true;
+                        }
+                        if(_shapeDeleted) {
+                            // The next group member moved into this index.
+                            _shapeDeleted = false;
+                            i--;
+                        }
                     }
                 }
 
+                _shapeDeleted = false;
                 RestartHelper.CheckForRestart();
 
                 if(pptShape.HasTextFrame == MsoTriState.msoTrue) {
@@ -344,6 +357,7 @@ namespace JalriNia.Helper {
                                                     // The tag shape is removed once its component is
                                                     // placed or handled.
                                                     pptShape.Delete();
+                                                    _shapeDeleted = true;
                                                     fillDoc = true;
                                                 }
                                                 // This leaves the tag loop. The text after a
@@ -373,6 +387,13 @@ namespace JalriNia.Helper {
                                     if(bReplaced) {
                                         cp.Text = tags.ToString();
                                         fillDoc = true;
+                                        if(tags.Length == 0) {
+                                            // The emptied run is gone, so the following runs moved down.
+                                            run--;
+                                            TextRange allRuns = pptRange.Runs(-1, -1);
+                                            rCnt = allRuns.Count;
+                                            OfficeHelper.NAR(allRuns);
+                                        }
                                     }
                                 }
 
@@ -488,6 +509,8 @@ namespace JalriNia.Helper {
                     break;
             }
         }
+
+        private bool _shapeDeleted = false;
 
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
     }
