@@ -79,6 +79,7 @@ namespace JalriNia.Helper
 								if (fndRun == null)
 								{
 									log.Error("Error in footnote cell calculation for " + drarovioGridComp.Name + " in " + reportDetails);
+									continue;
 								}
 								prevFndRun = fndRun.PreviousSibling<W.Run>();
 
@@ -432,7 +433,7 @@ namespace JalriNia.Helper
 						firstLinkedTxBoxLnk.Remove();
 						docHolder.Root = newTextBoxInfo2.TextBoxContent;
 
-						for (var j = 1; j < linkedTextBoxes.Count(); j++, j++)
+						for (var j = 1; j < linkedTextBoxes.Count(); j++)
 						{
 							var eTxbx = linkedTextBoxes.ElementAt(j);
 							// Change reference Id (AreaGUD) & Sequence of new textbox
