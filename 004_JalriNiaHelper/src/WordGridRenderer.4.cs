@@ -77,6 +77,7 @@ namespace JalriNia.Helper
                     // ends as soon as one succeeds.
                     while (breakLevel >= -1 && !success)
                     {
+                        doesNotFit = false;
                         while (!finished)
                         {
                             bool[] delayedElements = null;
