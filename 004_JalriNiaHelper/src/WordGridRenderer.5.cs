@@ -351,8 +351,8 @@ namespace JalriNia.Helper
                                 {
                                     // If reach maximum rows in a page then need to cut off a section of rows (don't break page if there is a subtotal to show).
                                     bool maxInPgDone = false;
-                                    // The row cap applies only when maxInPart is not 0.
-                                    if (maxInPart != 0)
+                                    // The row cap applies only when maxInPart is greater than 0.
+                                    if (maxInPart > 0)
                                     {
                                         // The cut falls where Word broke the page. It is pulled
                                         // back to the cap when more rows than allowed fit.
@@ -727,6 +727,7 @@ namespace JalriNia.Helper
                                                     int iRow = wordRows.Count;
                                                     repeatDataList.Reverse().ToList().ForEach(delegate(KeyValuePair<int, string> r)
                                                     {
+                                                        repeatDataList[r.Key] = wordRows[iRow].Cells[r.Key].Range.Text.Replace("\r", "").Replace(((char)0x07).ToString(), "");
                                                         wordRows[1].Cells[int.Parse(r.Key.ToString())].Select();
                                                         wordCol = msApps.WordApp.Selection.Columns[1];
                                                         wordCol.PreferredWidthType = Office.WdPreferredWidthType.wdPreferredWidthPercent;
