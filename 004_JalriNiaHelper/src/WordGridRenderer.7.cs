@@ -168,7 +168,7 @@ namespace JalriNia.Helper
                     // Each part starts with the first row after the last row of the previous part.
                     currentRealRowIdx = lastRowIdx + 1;
                     pgRws = 0;
-                    // A limit of 0 means no row limit. The first part uses its own limit.
+                    // A limit of 0 or less means no row limit. The first part uses its own limit.
                     maxRows = partNo == 0 ? drarovioGridStyle.MaxRwsFstPg : drarovioGridStyle.MaxRwsOthPgs;
 
                     while (!(partDoneRotA || partDone))
@@ -239,7 +239,7 @@ namespace JalriNia.Helper
                         // --------- Check if all data in the pagination part have been evaluated for Pagination Stuff - End ---------
 
                         // Splitting Part - Start
-                        if (maxRows != 0 && pgRws + dataRowEvaluated > maxRows)
+                        if (maxRows > 0 && pgRws + dataRowEvaluated > maxRows)
                         {
                             partDoneRotA = true;
                         }
@@ -359,7 +359,7 @@ namespace JalriNia.Helper
                         var partDoneAndColMaxContd = false;
                         var myRealNextRowIdxColMaxContd = currentRealRowIdx;
 
-                        if (maxRows != 0)
+                        if (maxRows > 0)
                         {
                             if (partDone == false)
                             {
@@ -529,7 +529,7 @@ namespace JalriNia.Helper
                             {
                                 // In column mode, a part that already holds its row limit and
                                 // still cannot advance is abandoned, and null is returned.
-                                if (maxRows != 0 && pgRws > 0 && pgRws >= maxRows)
+                                if (maxRows > 0 && pgRws > 0 && pgRws >= maxRows)
                                 {
                                     log.Warn("Paginating Component " + drarovioGridComp.Name + ". Gave up - no space to fit table");
                                     paginationMapML = null;
@@ -826,7 +826,7 @@ namespace JalriNia.Helper
                                     lastColCheckPoint.ColumnNo = ct;
                                     lastColCheckPoint.PaginationMapMLCount = paginationMapML.Count;
                                     lastColCheckPoint.ColumnPageNo = cp;
-                                    lastColCheckPoint.CurrentSpace = currSpace;
+                                    lastColCheckPoint.CurrentSpace = GetNextSpaceIdx(currSpace, regType, compActualSpaceList, drarovioGridStyle);
                                     lastColCheckPoint.CurrentRealRowIdx = currentRealRowIdx;
                                 }
                                 currSpace = GetNextSpaceIdx(currSpace, regType, compActualSpaceList, drarovioGridStyle);
