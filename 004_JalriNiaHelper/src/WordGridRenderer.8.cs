@@ -55,17 +55,21 @@ namespace JalriNia.Helper
 							Found = true;
 
 						// Otherwise jump to the first space with a different, non-None page order;
-						// First throws if there is none. The filter reads nextSpace before it is
+						// the current space is kept if there is none. The filter reads nextSpace before it is
 						// reassigned, and the reset then clears used heights for every space of
 						// the new page order.
 						if (Found)
 						{
-							nextSpace = compActualSpaceList.IndexOf(compActualSpaceList.Where(space => space.PageOrder != CommonConstants.PageOrderType.None
-																									   && space.PageOrder != compActualSpaceList[nextSpace].PageOrder).First());
+							int diffIdx = compActualSpaceList.FindIndex(space => space.PageOrder != CommonConstants.PageOrderType.None
+																									   && space.PageOrder != compActualSpaceList[nextSpace].PageOrder);
+							if (diffIdx >= 0)
+							{
+								nextSpace = diffIdx;
 
-							//reset
-							compActualSpaceList.Where(s => s.PageOrder == compActualSpaceList[nextSpace].PageOrder).ToList().ForEach(s => 
+								//reset
+								compActualSpaceList.Where(s => s.PageOrder == compActualSpaceList[nextSpace].PageOrder).ToList().ForEach(s => 
                                                                                                           {s.UsedHeightTwips = 0; s.FixedUsedHeightTwips = 0;});
+							}
 						}
 					}
 			}
