@@ -1181,6 +1181,7 @@ namespace JalriNia.Helper
                                 }
                                 j++;
                             }
+                            sbsCount = -1;
 
                             
                             // Sset the variable spacing now
@@ -1786,7 +1787,10 @@ namespace JalriNia.Helper
                         {
                             // Caution Log ...
                             _reportDetails.HasCautions = true;
-                            dao.LogComponentErrToDB(_reportDetails, string.Format("Component ‘{0}’ in section ‘{1}’ does not fit in area‘{2}'", drarovioComp.Name, drarovioSection.Name, drarovioArea.Id));
+                            if (dao != null)
+                            {
+                                dao.LogComponentErrToDB(_reportDetails, string.Format("Component ‘{0}’ in section ‘{1}’ does not fit in area‘{2}'", drarovioComp.Name, drarovioSection.Name, drarovioArea.Id));
+                            }
                         }
                     }
                     finally
