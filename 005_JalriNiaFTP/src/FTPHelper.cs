@@ -430,8 +430,8 @@ namespace JalriNia.FTP
             {
                 bytes = socketData.Receive(buffer, buffer.Length, 0);
                 bufferMessage += ASCII.GetString(buffer, 0, bytes);
-                // A chunk shorter than the buffer is taken as the end of the listing.
-                if (bytes < buffer.Length)
+                // A zero-byte read means the server has closed the data connection.
+                if (bytes == 0)
                 {
                     break;
                 }
@@ -443,6 +443,11 @@ namespace JalriNia.FTP
             string[] files = bufferMessage.Split(seperator);
 
             socketData.Close();
+
+            if (returnValue != 226)
+            {
+                ReadReply();
+            }
 
             return files;
         }
@@ -580,6 +585,11 @@ namespace JalriNia.FTP
                 socketData.Close();
             }
 
+            if (returnValue != 226)
+            {
+                ReadReply();
+            }
+
             result = true;
 
             return result;
@@ -624,6 +634,12 @@ namespace JalriNia.FTP
                     catch (Exception)
                     {
                         offset = 0;
+                        if (!isLoggedIn)
+                        {
+                            socketSend.Close();
+                            OpenConnection();
+                            socketSend = CreateDataSocket();
+                        }
                     }
                 }
                 
@@ -810,23 +826,24 @@ namespace JalriNia.FTP
             // is the latest complete line.
             string[] mess = bufferMessage.Split(seperator);
 
-            if (bufferMessage.Length > 2)
+            if (mess.Length < 2)
             {
-                if (mess.Length - 2 < 0)
+                // No complete line yet: the reply was split across reads. Reading goes on unless
+                // the server has closed the connection.
+                if (bytes == 0)
                 {
                     log.Error("Error in FTP parsing welcome message, buffermessage=" + bufferMessage);
+                    throw new IOException(EXCEPTION_NOT_CONNECTED);
                 }
-                bufferMessage = mess[mess.Length - 2];
+                return readLine();
             }
-            else
-            {
-                bufferMessage = mess[0];
-            }
+            bufferMessage = mess[mess.Length - 2];
 
             // A line like "220-Welcome" continues a multi-line reply. Reading repeats until a line
             // has a space after the code, e.g. "220 Ready".
             if (!bufferMessage.Substring(3, 1).Equals(" "))
             {
+                bufferMessage = mess[mess.Length - 1];
                 return readLine();
             }
 
