@@ -123,14 +123,14 @@ namespace JalriNia.FTP
 
                     if (listOfImageFiles != null && listOfImageFiles.Length > 0)
                     {
-                        // The image folder is created under its local name, e.g. "report_files".
-                        // Each image is put inside it by relative path.
-                        sftp.Mkdir(imageDirWithoutPath);
+                        // The image folder is created under its local name, e.g. "report_files",
+                        // in the remote path. Each image is put inside it.
+                        sftp.Mkdir(remotePath + imageDirWithoutPath);
 
                         for (int i = 0; i < listOfImageFiles.Length; i++)
                         {
                             FileInfo imageFileInfo = new FileInfo(listOfImageFiles[i]);
-                            sftp.Put(listOfImageFiles[i], imageDirWithoutPath+ "/" + imageFileInfo.Name);
+                            sftp.Put(listOfImageFiles[i], remotePath + imageDirWithoutPath+ "/" + imageFileInfo.Name);
                         }
                     }
                 }
