@@ -17,7 +17,14 @@ namespace JalriNia.ThreadHelper
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private CleanupMonitor()
         {
-            cleanUpFolders();
+            try
+            {
+                cleanUpFolders();
+            }
+            catch (Exception ex)
+            {
+                log.Error("An error occured while trying to clean up folders", ex);
+            }
             var timesOfCleanUp = DateTime.Now.Date + TimeSpan.Parse(CLEANUP_TIME);
             // Steps forward a day at a time to the first CLEANUP_TIME still ahead. Started at
             // 09:30, that is 05:00 tomorrow, and the first wait is 19.5 hours.
@@ -32,7 +39,14 @@ namespace JalriNia.ThreadHelper
             cleanupTimer = new System.Timers.Timer { AutoReset = false, Interval = firstCleanupInterval };
             cleanupTimer.Elapsed += new ElapsedEventHandler((e, args) =>
             {
-                cleanUpFolders();
+                try
+                {
+                    cleanUpFolders();
+                }
+                catch (Exception ex)
+                {
+                    log.Error("An error occured while trying to clean up folders", ex);
+                }
                 cleanupTimer.Interval = CLEANUP_INTERVAL;
                 cleanupTimer.Start();
 
@@ -94,6 +108,9 @@ namespace JalriNia.ThreadHelper
 
         private System.Timers.Timer cleanupTimer;
         static CleanupMonitor _instance = new CleanupMonitor();
+        static CleanupMonitor()
+        {
+        }
         public static void StartMonitor()
         {
         }
