@@ -203,9 +203,9 @@ namespace JalriNia.ThreadHelper
 
                             if (_parent._nObjects == 0)
                             {
-                                // Wakes one thread waiting in waitForAll once nothing is queued or
+                                // Wakes every thread waiting in waitForAll once nothing is queued or
                                 // running.
-                                _parent._cvEmpty.cvSignal();
+                                _parent._cvEmpty.cvBroadcast();
                             }
                         }
                         finally
