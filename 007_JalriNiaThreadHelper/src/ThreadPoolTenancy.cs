@@ -63,9 +63,9 @@ namespace JalriNia.ThreadHelper
 
                 int numberOfAllPriorities = poolPriorityDic.Count;
                 int currentPriorityIndex = -1;
-                // Sized for every level, enabled or not, and filled from index 0 with enabled
-                // levels only. With counts 2, 0 and 3 for three keys, index 0 holds the first,
-                // index 1 the third, and index 2 stays null.
+                // Sized for every level, enabled or not; each level keeps its own index and a
+                // disabled level leaves its slot null. With counts 2, 0 and 3 for three keys,
+                // index 0 holds the first, index 1 stays null, and index 2 holds the third.
                 var tenancyThreadPools = new ThreadPoolFamily[numberOfAllPriorities];
 
                 // Registered before its pools are built; a tenancy listed twice makes
@@ -84,6 +84,7 @@ namespace JalriNia.ThreadHelper
 
                 foreach (var pair in orderedPriorites)
                 {
+                    currentPriorityIndex++;
                     string priorityName = Enum.GetName(typeof(ThreadPoolPriorityEnum), pair.Key);
 
                     string currentPriorityThreadPoolName = string.Format("{0}-{1}-{2}", tenancyID, poolName, priorityName);
@@ -95,13 +96,13 @@ namespace JalriNia.ThreadHelper
                         if (currentPriorityThreadPoolIndex == -1) // it's the first level of parent/child
                         {
                             log.Info(string.Format("Initialising ({0})'s ({1}) Thread Pool for tenancy ({2}) with ({3}) threads", poolName, priorityName, tenancyID, pair.Value.ToString()));
-                            tenancyThreadPools[++currentPriorityIndex] = new ThreadPoolFamily(pair.Value, currentPriorityThreadPoolName, globalFlag);
+                            tenancyThreadPools[currentPriorityIndex] = new ThreadPoolFamily(pair.Value, currentPriorityThreadPoolName, globalFlag);
                         }
                         else
                         {
                             log.Info(string.Format("Initialising ({0})'s ({1}) Thread Pool for tenancy ({2}) with ({3}) threads. Child pool is ({4})", poolName, priorityName, tenancyID, pair.Value.ToString(), childPoolName));
                             // The previous enabled pool becomes this pool's child.
-                            tenancyThreadPools[++currentPriorityIndex] = new ThreadPoolFamily(pair.Value, tenancyThreadPools[currentPriorityThreadPoolIndex], currentPriorityThreadPoolName, globalFlag);
+                            tenancyThreadPools[currentPriorityIndex] = new ThreadPoolFamily(pair.Value, tenancyThreadPools[currentPriorityThreadPoolIndex], currentPriorityThreadPoolName, globalFlag);
                         }
 
                         currentPriorityThreadPoolIndex = currentPriorityIndex;
@@ -161,17 +162,17 @@ namespace JalriNia.ThreadHelper
                 priority = (int)ThreadPoolPriorityEnum.Low;
             }
 
-            // Walks to lower indexes until a slot holds a pool. If every slot from priority down
-            // to 0 is null, the request is not queued.
-            for (int priorityLevel = priority; priorityLevel >= 0; priorityLevel--)
+            // Walks to lower indexes until a slot holds a pool. Disabled levels leave their slots
+            // null, so when no level from priority down to 0 is enabled, the lowest enabled level
+            // above takes the request.
+            int priorityLevel = priority;
+            while (priorityLevel > 0 && threadPoolsForTenancy[priorityLevel] == null) priorityLevel--;
+            while (priorityLevel < threadPoolsForTenancy.Length - 1 && threadPoolsForTenancy[priorityLevel] == null) priorityLevel++;
+            if (threadPoolsForTenancy[priorityLevel] != null)
             {
-                if (threadPoolsForTenancy[priorityLevel] != null)
-                {
-                    log.Info("Adding request to thread pool " + priorityLevel + ": " + requestToSchedule.ToString());
+                log.Info("Adding request to thread pool " + priorityLevel + ": " + requestToSchedule.ToString());
 
-                    threadPoolsForTenancy[priorityLevel].addRequestToPoolFamily(request);//Add to the pool or one of its children. If not possible add it to itself.
-                    break;
-                }
+                threadPoolsForTenancy[priorityLevel].addRequestToPoolFamily(request);//Add to the pool or one of its children. If not possible add it to itself.
             }
         }
 
