@@ -563,7 +563,7 @@ namespace JalriNia.Settings
                                             }
                                             else
                                             {
-                                                langVal = ".";
+                                                langVal = ((string)configSettings[locale + "_" + "dec"] == ",") ? "." : ",";
                                             }
                                             configSettings.Add(key, langVal);
 
