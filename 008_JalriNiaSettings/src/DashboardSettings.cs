@@ -103,9 +103,9 @@ namespace JalriNia.Settings
             }
             set
             {
-                // Change detection uses the value from the last read, not the last write. MinMax
+                // Change detection compares against the stored value. MinMax
                 // bounds only the editor, and this setter stores any integer.
-                if (!_MSMQRefreshRate.Equals(value))
+                if (!MSMQLRefreshRate.Equals(value))
                 {
                     base.SetSettingValueOrDefault(MSMQRefreshRateKey, value.ToString(), "-1");
                     base.NotifyPropertyChanged(MethodInfo.GetCurrentMethod().Name);
@@ -131,7 +131,7 @@ namespace JalriNia.Settings
             }
             set
             {
-                if (_JALVOROConfigPath == null || !_JALVOROConfigPath.Equals(value))
+                if (!string.Equals(JALVOROConfigPath, value))
                 {
                     base.SetSettingValueOrDefault(JALVOROConfigPathKey, value, "");
                     base.NotifyPropertyChanged(MethodInfo.GetCurrentMethod().Name);
@@ -155,11 +155,38 @@ namespace JalriNia.Settings
             }
             set
             {
-                if (!_JALVOROLogWatcher.Equals(value))
+                if (!JALVOROLogWatcher.Equals(value))
                 {
                     base.SetSettingValueOrDefault(JALVOROLogWatcherKey, ((value) ? bool.TrueString : bool.FalseString), bool.FalseString);
                     base.NotifyPropertyChanged(MethodInfo.GetCurrentMethod().Name);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Lists and converts log4net levels by name for the property grid.
+        /// </summary>
+        private class LevelTypeConverter : TypeConverter
+        {
+            public override bool GetStandardValuesSupported(ITypeDescriptorContext context) { return true; }
+            public override bool GetStandardValuesExclusive(ITypeDescriptorContext context) { return true; }
+            public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
+            {
+                return new StandardValuesCollection(LogManager.GetRepository().LevelMap.AllLevels);
+            }
+            public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+            {
+                return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+            }
+            public override object ConvertFrom(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
+            {
+                string name = value as string;
+                return (name != null) ? LogManager.GetRepository().LevelMap[name] : base.ConvertFrom(context, culture, value);
+            }
+            public override object ConvertTo(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
+            {
+                Level level = value as Level;
+                return (destinationType == typeof(string) && level != null) ? level.Name : base.ConvertTo(context, culture, value, destinationType);
             }
         }
 
@@ -169,7 +196,7 @@ namespace JalriNia.Settings
         [Category("JALVORO")]
         [DisplayName("Log Level")]
         [Description("Set the Logging Level being used by the Log Watcher")]
-        [TypeConverter(typeof(System.ComponentModel.EnumConverter))]
+        [TypeConverter(typeof(LevelTypeConverter))]
         public Level JALVOROLogLevel
         {
             get
@@ -181,7 +208,7 @@ namespace JalriNia.Settings
             }
             set
             {
-                if (_JALVOROLogLevel == null || !_JALVOROLogLevel.Equals(value))
+                if (!object.Equals(JALVOROLogLevel, value))
                 {
                     base.SetSettingValueOrDefault(JALVOROLogLevelKey, value.Name, Level.Info.Name);
                     base.NotifyPropertyChanged(MethodInfo.GetCurrentMethod().Name);
