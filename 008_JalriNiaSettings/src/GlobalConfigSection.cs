@@ -178,7 +178,7 @@ namespace JalriNia.Settings
         [Category("FTP Server")]
         [DisplayName("Port")]
         [Description("The FTP port number to connect to.")]
-        [TypeConverter(typeof(Int32Converter))]
+        [TypeConverter(typeof(StringConverter))]
         [XmlElement]
         public string FtpPortNumber { get; set; }
 
