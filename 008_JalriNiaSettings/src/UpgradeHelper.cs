@@ -367,7 +367,7 @@ namespace JalriNia.Settings
             {
                 try
                 {
-                    updateElement = new XElement(key, value);
+                    updateElement = new XElement("add", new XAttribute("key", key), new XAttribute("value", value));
                     xConfig.Element("configuration").Element("appSettings").Add(updateElement);
                 }
                 catch
