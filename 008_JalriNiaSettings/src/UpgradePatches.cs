@@ -645,10 +645,18 @@ namespace JalriNia.Settings
 					// NullReferenceException. TemplateFolderPath therefore has to exist, and the
 					// Global pre-processing patch adds it when missing.
 					var e = xdoc.Root.GetNode( "TemplateFolderPath", "" );
-					// TemplateFolderPath must hold an absolute URI that UriBuilder can parse;
-					// otherwise it throws UriFormatException.
-					var u = new UriBuilder( e.Value.ToString( ) );
-					var v = string.Format( "http://{0}:{1}/MidalinWeb/generated_reports", u.Host, u.Port );
+					// When TemplateFolderPath is not a URI that UriBuilder can parse, such as the
+					// default with its host and port placeholders, those placeholders are kept.
+					string v;
+					try
+					{
+						var u = new UriBuilder( e.Value.ToString( ) );
+						v = string.Format( "http://{0}:{1}/MidalinWeb/generated_reports", u.Host, u.Port );
+					}
+					catch ( UriFormatException )
+					{
+						v = "http://**DRAROVIO_HOST**:**DRAROVIO_PORT**/MidalinWeb/generated_reports";
+					}
 					var node = UpgradeHelper.GetOrCreateSibling( e, "GeneratedReportFolderPath", v, XmlExtension.SiblingNodeAddMode.After );
 					
 				}
