@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using JalriNia.Utility;
 
 namespace JalriNia.Domain
@@ -83,7 +84,7 @@ namespace JalriNia.Domain
             }
             public override void ValueTag(string value)
             {
-                // Null or empty text is ignored. Double.Parse follows the current culture and
+                // Null or empty text is ignored. Double.Parse uses the invariant culture and
                 // throws on text that is not a number.
                 if (value != null && value.Length > 0) 
                 {
@@ -106,11 +107,11 @@ namespace JalriNia.Domain
                         // becomes 120.
                         case "spBfr":
                         case "SpBfr":
-                            spBfrTwips = MeasureConverter.PointsToTwips(Double.Parse(value));
+                            spBfrTwips = MeasureConverter.PointsToTwips(Double.Parse(value, CultureInfo.InvariantCulture));
                             break;
                         case "spAft":
                         case "SpAftr":
-                            spAftTwips = MeasureConverter.PointsToTwips(Double.Parse(value));
+                            spAftTwips = MeasureConverter.PointsToTwips(Double.Parse(value, CultureInfo.InvariantCulture));
                             break;
                         case "FontName":
                             _font.FontName = value;
@@ -125,7 +126,7 @@ namespace JalriNia.Domain
                             break;
                         case "FontSize":
                         case "CpFntSz":
-                            _font.FontSize = Double.Parse(value);
+                            _font.FontSize = Double.Parse(value, CultureInfo.InvariantCulture);
                             break;
                         case "CpFntFGC":
                             _fontFGColourId = value.Trim();
