@@ -28,7 +28,7 @@ namespace JalriNia.Domain.Data
 
         public override bool Equals(object obj)
         {
-            return obj != null && (obj as DataItem).Value != "" && 0 == Value.CompareTo((obj as DataItem).Value);
+            return obj is DataItem && 0 == Value.CompareTo((obj as DataItem).Value);
         }
 
         public override int GetHashCode()
@@ -158,7 +158,7 @@ namespace JalriNia.Domain.Data
             int len = 0;
 
             /* Pattern {##hyperlink, title, style, height, width, alt##} */
-            if (value.Contains("{##") && value.Contains("##}"))
+            if (value.Contains("{##") && value.IndexOf("##}", value.IndexOf("{##", 0) + 3) >= 0)
             {
                 // pos1 is the index just past "{##", and len runs to the first "##}" after it. For
                 // "a{##p,t,s,1,2,x##}b", pos1 is 4 and len is 11.
@@ -212,22 +212,30 @@ namespace JalriNia.Domain.Data
                     if (picHeight.EndsWith("pt"))
                     {
                         picHeight = picHeight.Remove(picHeight.Length - 2);
-                        dataItemPicture.HeightEMU = (long)MeasureConverter.PointsToEMU(Double.Parse(picHeight));
+                        double parsedHeight;
+                        if (Double.TryParse(picHeight, out parsedHeight))
+                            dataItemPicture.HeightEMU = (long)MeasureConverter.PointsToEMU(parsedHeight);
                     }
                     else if (picHeight.EndsWith("px"))
                     {
                         picHeight = picHeight.Remove(picHeight.Length - 2);
-                        dataItemPicture.HeightEMU = (long)MeasureConverter.PixelsToEMU(Double.Parse(picHeight));
+                        double parsedHeight;
+                        if (Double.TryParse(picHeight, out parsedHeight))
+                            dataItemPicture.HeightEMU = (long)MeasureConverter.PixelsToEMU(parsedHeight);
                     }
                     else if (picHeight.EndsWith("in"))
                     {
                         picHeight = picHeight.Remove(picHeight.Length - 2);
-                        dataItemPicture.HeightEMU = (long)MeasureConverter.InchesToEMU(Double.Parse(picHeight));
+                        double parsedHeight;
+                        if (Double.TryParse(picHeight, out parsedHeight))
+                            dataItemPicture.HeightEMU = (long)MeasureConverter.InchesToEMU(parsedHeight);
                     }
                     else if (picHeight.EndsWith("cm"))
                     {
                         picHeight = picHeight.Remove(picHeight.Length - 2);
-                        dataItemPicture.HeightEMU = (long)MeasureConverter.CentimetersToEMU(Double.Parse(picHeight));
+                        double parsedHeight;
+                        if (Double.TryParse(picHeight, out parsedHeight))
+                            dataItemPicture.HeightEMU = (long)MeasureConverter.CentimetersToEMU(parsedHeight);
                     }
                     else
                     {
@@ -251,22 +259,30 @@ namespace JalriNia.Domain.Data
                     if (picWidth.EndsWith("pt"))
                     {
                         picWidth = picWidth.Remove(picWidth.Length - 2);
-                        dataItemPicture.WidthEMU = (long)MeasureConverter.PointsToEMU(Double.Parse(picWidth));
+                        double parsedWidth;
+                        if (Double.TryParse(picWidth, out parsedWidth))
+                            dataItemPicture.WidthEMU = (long)MeasureConverter.PointsToEMU(parsedWidth);
                     }
                     else if (picWidth.EndsWith("px"))
                     {
                         picWidth = picWidth.Remove(picWidth.Length - 2);
-                        dataItemPicture.WidthEMU = (long)MeasureConverter.PixelsToEMU(Double.Parse(picWidth));
+                        double parsedWidth;
+                        if (Double.TryParse(picWidth, out parsedWidth))
+                            dataItemPicture.WidthEMU = (long)MeasureConverter.PixelsToEMU(parsedWidth);
                     }
                     else if (picWidth.EndsWith("in"))
                     {
                         picWidth = picWidth.Remove(picWidth.Length - 2);
-                        dataItemPicture.WidthEMU = (long)MeasureConverter.InchesToEMU(Double.Parse(picWidth));
+                        double parsedWidth;
+                        if (Double.TryParse(picWidth, out parsedWidth))
+                            dataItemPicture.WidthEMU = (long)MeasureConverter.InchesToEMU(parsedWidth);
                     }
                     else if (picWidth.EndsWith("cm"))
                     {
                         picWidth = picWidth.Remove(picWidth.Length - 2);
-                        dataItemPicture.WidthEMU = (long)MeasureConverter.CentimetersToEMU(Double.Parse(picWidth));
+                        double parsedWidth;
+                        if (Double.TryParse(picWidth, out parsedWidth))
+                            dataItemPicture.WidthEMU = (long)MeasureConverter.CentimetersToEMU(parsedWidth);
                     }
                     else
                     {
