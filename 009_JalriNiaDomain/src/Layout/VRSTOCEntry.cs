@@ -309,12 +309,23 @@ namespace JalriNia.Domain.Layout
         }
 
         /// <summary>
-        /// This hash is per instance, so two levels that are Equal usually hash differently.
-        /// Hash-based collections will not merge them.
+        /// This hash is built from the tab stops, so two levels that are Equal hash the same.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            if (this.tabOverrides == null)
+            {
+                return 0;
+            }
+            unchecked
+            {
+                int hash = 17 * 31 + this.tabOverrides.Count;
+                foreach (double tab in this.tabOverrides)
+                {
+                    hash = hash * 31 + (tab + 0.0).GetHashCode();
+                }
+                return hash;
+            }
         }
     }
 
