@@ -48,9 +48,9 @@ namespace JalriNia.Domain.Layout
     {
       // Weights are left out, so equal borders still hash alike. Borders that differ only in
       // weight collide. With XOR, two members holding the same text cancel out.
-      return this.LType.GetHashCode() ^ this.LColour.GetHashCode() ^ this.RType.GetHashCode() ^
-        this.RColour.GetHashCode() ^ this.TType.GetHashCode() ^ this.TColour.GetHashCode() ^ 
-        this.BType.GetHashCode() ^ this.BColour.GetHashCode();
+      return (this.LType ?? string.Empty).GetHashCode() ^ (this.LColour ?? string.Empty).GetHashCode() ^ (this.RType ?? string.Empty).GetHashCode() ^
+        (this.RColour ?? string.Empty).GetHashCode() ^ (this.TType ?? string.Empty).GetHashCode() ^ (this.TColour ?? string.Empty).GetHashCode() ^ 
+        (this.BType ?? string.Empty).GetHashCode() ^ (this.BColour ?? string.Empty).GetHashCode();
     }
 
   }
