@@ -33,7 +33,7 @@ namespace JalriNia.Domain.Layout
         /// </summary>
         public override int GetHashCode()
         {
-            return this.Colour.GetHashCode();
+            return this.Colour == null ? 0 : this.Colour.GetHashCode();
         }
     }
 }
