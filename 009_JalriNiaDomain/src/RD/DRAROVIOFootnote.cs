@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Globalization;
 using JalriNia.Utility;
 using JalriNia.Settings;
 
@@ -161,7 +162,7 @@ namespace JalriNia.Domain.RD
 					break;
 				case "FnFntSz":
 				case "FontSize":
-					_font.FontSize = double.Parse(value);
+					_font.FontSize = double.Parse(value, CultureInfo.InvariantCulture);
 					break;
 				case "FnFntFGC":
 				//For LT3 other style attrubutes will be stored as a string for the moment and calculated when needed
@@ -245,6 +246,7 @@ namespace JalriNia.Domain.RD
                             case "I":
                                 _fnSymbolToUse = NumericConverter.ConvertToRomanNumerals((int)id).ToUpper();
                                 break;
+                            case null:
                             case "": //this is what we get with no tag, so probably should be normal number. Zero indexed starts at zero
                                 _fnSymbolToUse = id.ToString();
                                 break;
