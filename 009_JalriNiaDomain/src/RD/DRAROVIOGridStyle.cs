@@ -269,7 +269,7 @@ namespace JalriNia.Domain.RD
                     // unknown id is skipped. Values given later in the same cell overwrite these,
                     // so their order in the cell matters.
                     case "CellStyle":
-                        if (CellStyles.ContainsKey(value)) {
+                        if (CellStyles != null && CellStyles.ContainsKey(value)) {
                             DRAROVIOGridCellStyle cs = CellStyles[value];
                             this._currentGridCellStyle.CelHideDupVals = cs.CelHideDupVals;
                             this._currentGridCellStyle.CelRptValsOnPBr = cs.CelRptValsOnPBr;
@@ -298,6 +298,9 @@ namespace JalriNia.Domain.RD
                 else {
                     return this;
                 }
+            }
+            if (_isOriginalStyle) {
+                return this;
             }
             switch (tag) {
             case "Cell":
