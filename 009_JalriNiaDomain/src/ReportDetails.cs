@@ -731,7 +731,9 @@ namespace JalriNia.Domain
 
                 if (!UseJALVOROLegacySettings)
                 {
-                    sect.AreaList.OrderBy(area => area.ZOrder);
+                    List<DRAROVIOArea> orderedAreas = sect.AreaList.OrderBy(area => area.ZOrder).ToList();
+                    sect.AreaList.Clear();
+                    sect.AreaList.AddRange(orderedAreas);
                 }
 
 						}
