@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Neevia;
 using JalriNia.Utility;
 using log4net;
@@ -479,6 +480,7 @@ namespace JalriNia.PDFConverter
                 if (prevSpltFls.Length > 0) log.Info("Removing old file from " + outFolderNm + " for *" + fileNameWoExt + "-*.pdf");
                 foreach (FileInfo prevSpltFl in prevSpltFls)
                 {
+                    if (!Regex.IsMatch(prevSpltFl.Name, "^(\\d+_)?" + Regex.Escape(fileNameWoExt) + "-\\d+\\.pdf$", RegexOptions.IgnoreCase)) continue;
                     prevSpltFl.Delete();
                 }
                 log.Info("About to solit the imported file " + inPDFName + " from " + outFolderNm);
