@@ -265,8 +265,18 @@ namespace JalriNia.DAO
 
                 // Open runs under the retry policy set here, Attempt(3) and Every(3000). The empty
                 // OnException and OnFailure handlers add no logging of failed attempts.
-                Retryable.Execute(() => _dbConn.Open(),
-                         RetryableFactory.Factory().Attempt(3).Every(3000).ThrowOn(typeof(NotSupportedException)).OnException(()=>{ }).OnFailure(()=>{ }));
+                try
+                {
+                    Retryable.Execute(() => _dbConn.Open(),
+                             RetryableFactory.Factory().Attempt(3).Every(3000).ThrowOn(typeof(NotSupportedException)).OnException(()=>{ }).OnFailure(()=>{ }));
+                }
+                catch
+                {
+                    // An unopened connection is not kept, so the next call builds a fresh one.
+                    _dbConn.Dispose();
+                    _dbConn = null;
+                    throw;
+                }
 
 
             }
