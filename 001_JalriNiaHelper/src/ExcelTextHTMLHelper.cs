@@ -309,6 +309,11 @@ namespace JalriNia.Helper
                         cellUsed = false;
                     }
                     ValueTag("----------\n", sharedStringItem, currRun, ref runUsed, ref cellUsed, rpStack, drarovioTextStyle, reportDetails);
+                    if (isEmptyElement)
+                    {
+                        EndTag(tag, ref currRun, ref runUsed, rpStack, ref sharedStringItem, ref cellUsed, partWorkbook, shtData, cellFormatId, ref isFirst, reportDetails, partWorksheet);
+                        return;
+                    }
                     break;
                 case "strong":
                 case "b":
