@@ -37,12 +37,19 @@ namespace JalriNia.Helper
                 if (isShadow)
                 {
                     // The first link of the old chain becomes a text box of its own for the new area.
-                    var link = docHolder.Body.Descendants<WDS.LinkedTextBox>().Where(l => l.Id == areaToBreak.GUId).OrderBy(l => l.Sequence.Value).FirstOrDefault();
+                    var links = docHolder.Body.Descendants<WDS.LinkedTextBox>().Where(l => l.Id == areaToBreak.GUId).OrderBy(l => l.Sequence.Value).ToList();
+                    var link = links.FirstOrDefault();
                     if (link != null)
                     {
                         var info = link.InsertAfterSelf(new WDS.TextBoxInfo2() { Id = (ushort)areaToStart.GUId, TextBoxContent = new TextBoxContent() });
                         link.Remove();
                         docHolder.Root = info.TextBoxContent;
+                        // The later links follow the new text box.
+                        for (var j = 1; j < links.Count; j++)
+                        {
+                            links[j].Id = (ushort)areaToStart.GUId;
+                            links[j].Sequence = (ushort)j;
+                        }
                     }
                 }
                 else
