@@ -65,6 +65,13 @@ namespace JalriNia.Tests
                 Assert.Equal("item", item.InnerText);
                 Assert.Equal(listIds["b"], item.ParagraphProperties.NumberingProperties.NumberingId.Val.Value);
                 Assert.Equal("cell", holder.Body.Descendants<W.Table>().Single().Descendants<W.TableCell>().Single().InnerText);
+
+                // An ordered list inside a list item, whose paragraph has no left indent, gets its own numbering.
+                WordTextHTMLHelper.InsertHTML("<ul><li>a<ol><li>b</li></ol></li></ul>", -1, listIds, sec.ComList[0], rd, new List<string>(), ref doneToc,
+                    new List<ReportSpace> { new ReportSpace(sec.PWtTwips, sec.PHtTwips) }, 0, holder, null, null, false, sec, null,
+                    CommonConstants.RegionType.Body, false, ref part, null, null, false, null);
+                W.Paragraph nested = holder.Body.Descendants<W.Paragraph>().Single(p => p.InnerText == "b");
+                Assert.Equal(listIds["1"], nested.ParagraphProperties.NumberingProperties.NumberingId.Val.Value);
             }
         }
 
@@ -108,6 +115,10 @@ namespace JalriNia.Tests
                 Assert.Contains(paras.SelectMany(p => p.Elements<A.Run>()), r => r.InnerText == "bold" && r.RunProperties.Bold?.Value == true);
                 Assert.NotNull(paras.Single(p => p.InnerText == "item").ParagraphProperties.GetFirstChild<A.CharacterBullet>());
                 Assert.Contains(paras, p => p.InnerText.Contains("cell"));
+
+                // A line break inside bold text leaves the text after the bold element plain.
+                PPTTextHTMLHelper.InsertHTML("<p><b>a<br/>b</b> c</p>", sec.ComList[0], slide, box.TextBody, rd, new List<string>(), new Dictionary<string, ImagePart>(), null, 1, null);
+                Assert.NotEqual(true, box.TextBody.Descendants<A.Run>().Single(r => r.InnerText == " c").RunProperties.Bold?.Value);
             }
         }
     }

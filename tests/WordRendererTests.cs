@@ -29,8 +29,8 @@ namespace JalriNia.Tests
             "<Style><Hd><Show>0</Show></Hd><Default><Align>left</Align><FontName>Arial</FontName><FontSize>10</FontSize><FontFore><Color><R>0</R><G>0</G><B>0</B></Color></FontFore></Default>" +
             "<Lists><List>None</List></Lists></Style></Item>";
 
-        /// <summary>Loads and renders a report of one section (its inner XML; {cfg} is the configuration folder's URI; it holds grid.xml, a header and gridRows data rows of alternate records, Logo.png and tpl.docx) as WORD2010; returns the document's path.</summary>
-        private static string Render(string section, int gridRows = 2)
+        /// <summary>Loads and renders a report of one section (its inner XML; {cfg} is the configuration folder's URI; it holds grid.xml, a header and gridRows data rows of alternate records, Logo.png and tpl.docx) as WORD2010, with further Data elements data; returns the document's path.</summary>
+        private static string Render(string section, int gridRows = 2, string data = "")
         {
             string cfg = SampleConfig.Use();
             File.WriteAllText(Path.Combine(cfg, "grid.xml"), "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
@@ -47,7 +47,7 @@ namespace JalriNia.Tests
                 "<PHt>29.7</PHt><PWt>21</PWt><LInd>2</LInd><RInd>2</RInd><TInd>2</TInd><BInd>2</BInd>" + section.Replace("{cfg}", new System.Uri(cfg).AbsoluteUri) + "</Section></SecList></Report>";
             DaoTests.Exec("INSERT INTO TBL_RG_REPORT_XML (TID, REPORT_INSTANCE_ID, REVISION_NB, REPORT_PROPERTIES_TRANS_BLOB, REPORT_DATA_TRANS_BLOB) VALUES (@TID, @ID, @REV, @STYLE, @DATA)",
                 "TID", tid, "ID", id, "REV", 1, "STYLE", Encoding.UTF8.GetBytes(style), "DATA", Encoding.UTF8.GetBytes("<DRAROVIODataXML><EntityValues>[language='en']</EntityValues>" +
-                "<Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<p>Hello world</p>]]></Col></Record></Data></DRAROVIODataXML>"));
+                "<Data compid=\"C1\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<p>Hello world</p>]]></Col></Record></Data>" + data + "</DRAROVIODataXML>"));
             var rd = new ReportDetails(tid, "MASTER", id, 1);
             using (GeneralDAO dao = GeneralDAO.GetInstance())
             {
@@ -88,6 +88,22 @@ namespace JalriNia.Tests
                 Assert.Single(body.Descendants<W.Drawing>());
             }
             Assert.Equal(new[] { "RegionSales", "R11.5", "R22.5" }, Assert.Single(Tables(docx)));
+        }
+
+        /// <summary>Two text components side by side (SbyS 1) both render.</summary>
+        [Fact]
+        public void SideBySideTextComponentsBothRender()
+        {
+            string side = Text.Replace("<Type>Text</Type>", "<Type>Text</Type><SbyS>1</SbyS>");
+            string docx = Render("<ComList>" + side + side.Replace("C1", "C2").Replace("Intro", "Outro") + "</ComList>",
+                data: "<Data compid=\"C2\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<p>Second text</p>]]></Col></Record></Data>");
+            using (var doc = WordprocessingDocument.Open(docx, false))
+            {
+                string text = doc.MainDocumentPart.Document.Body.InnerText;
+                Assert.Contains("Hello world", text);
+                Assert.Contains("Second text", text);
+                Assert.DoesNotContain("X---", text);
+            }
         }
 
         /// <summary>A grid longer than the page is cut into parts after a page break, each further part repeating the header row.</summary>
