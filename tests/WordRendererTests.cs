@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using W = DocumentFormat.OpenXml.Wordprocessing;
@@ -114,6 +115,15 @@ namespace JalriNia.Tests
             Assert.True(parts.Length > 1);
             Assert.All(parts, p => Assert.Equal("RegionSales", p[0]));
             Assert.Equal(Enumerable.Range(1, 120).Select(i => "R" + i + i + ".5"), parts.SelectMany(p => p.Skip(1)));
+        }
+
+        /// <summary>A second paginated grid after one already spanning pages is paginated too; the render ends (it once kept adding page breaks forever).</summary>
+        [Fact(Timeout = 120000)]
+        public async Task SecondPaginatedGridAfterAMultiPageOneEnds()
+        {
+            string pg = "<GrdCanPgnt>1</GrdCanPgnt><CelsMayWrp>0</CelsMayWrp><RptHdrRwsOnPBr>1</RptHdrRwsOnPBr>";
+            string[][] parts = Tables(await Task.Run(() => Render("<ComList>" + Grid(pg) + Grid(pg).Replace("<Id>G1</Id>", "<Id>G2</Id>") + "</ComList>", 120)));
+            Assert.Equal(Enumerable.Range(1, 120).Concat(Enumerable.Range(1, 120)).Select(i => "R" + i + i + ".5"), parts.SelectMany(p => p.Skip(1)));
         }
 
         [Fact]
