@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using JalriNia.Crypt;
 using JalriNia.Domain;
@@ -77,6 +81,34 @@ namespace JalriNia.Tests
             {
                 ((Hierarchy)LogManager.GetRepository()).Root.RemoveAppender(logged);
             }
+        }
+
+        [Fact(Timeout = 5000)]
+        public async Task FtpLogsInWhenTheGreetingsLastLineComesInALaterRead()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            // A control connection that sends "220-Welcome", pauses, then "220 Ready".
+            Task server = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var reader = new StreamReader(client.GetStream()))
+                using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                {
+                    listener.Stop();
+                    writer.WriteLine("220-Welcome");
+                    Thread.Sleep(300);
+                    writer.WriteLine("220 Ready");
+                    for (string cmd; (cmd = reader.ReadLine()?.Split(' ')[0]) != null && cmd != "QUIT";)
+                    {
+                        writer.WriteLine(cmd == "USER" ? "331 Password" : cmd == "PASS" ? "230 Logged in" : "200 OK");
+                    }
+                    writer.WriteLine("221 Bye");
+                }
+            });
+            var ftp = new FTPHelper { Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, RemotePath = "/", UserName = "u", Password = "p" };
+            Assert.True(await Task.Run(() => ftp.OpenConnection() && ftp.CloseConnection()));
+            await server;
         }
 
         [Fact]

@@ -113,6 +113,10 @@ namespace JalriNia.Tests
                 Assert.Contains(rows, r => r.Contains("Hello world"));
                 Assert.Contains("North|12.5", rows);
                 Assert.Contains("South|7", rows);
+                // A cell without ss:Index follows the previous cell of its row: the second values are in column B.
+                var cells = doc.WorkbookPart.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<Cell>()).Select(c => c.CellReference.Value + "=" + c.InnerText).ToList();
+                Assert.Contains("B1=12.5", cells);
+                Assert.Contains("B2=7", cells);
             }
         }
 
@@ -137,6 +141,27 @@ namespace JalriNia.Tests
                 Assert.Equal("'Plot'!$B$2:$B$3", f);
                 Assert.Equal(new[] { "12.5", "7" }, new[] { "B2", "B3" }.Select(r => sheets[sheet][r]));
                 Assert.Empty(new OpenXmlValidator().Validate(part).Select(e => e.Description));
+            }
+        }
+
+        [Fact]
+        public void GroupedChartWithPrimaryAndSecondaryColumnsHasBothSeriesOfEachSeriesValue()
+        {
+            string axis = "<Show>1</Show><MajTick>outside</MajTick><MinTick>none</MinTick><ValLabPos>nextToAxis</ValLabPos>";
+            string chart = "<Item><ComDt><Id>3</Id><Name>Plot</Name><Type>ColumnChart</Type></ComDt><DataMap><Sr><Val>Region</Val></Sr><Gp><Val>Year</Val></Gp><Pa><Val>Sales</Val></Pa><Sa><Val>Costs</Val></Sa></DataMap><Style><Hd><Show>0</Show></Hd>" +
+                "<Default><Wd>300</Wd><Ht>200</Ht><BGWd>400</BGWd><BGHt>300</BGHt><BG><Color><R>255</R></Color></BG><ChArea><Color><R>255</R></Color></ChArea></Default>" +
+                "<Title><Show>0</Show></Title><Legend><Show>0</Show></Legend><VLabel><ShowVal>0</ShowVal></VLabel><GridLines><ShoHMaj>0</ShoHMaj></GridLines>" +
+                "<HAxis>" + axis + "</HAxis><PVAxis>" + axis + "</PVAxis><SVAxis>" + axis + "</SVAxis></Style></Item>";
+            string data = Data.Replace("</DRAROVIODataXML>", "<Data compid=\"3\"><Col dataType=\"string\">Region</Col><Col dataType=\"string\">Year</Col><Col dataType=\"decimal\">Sales</Col><Col dataType=\"decimal\">Costs</Col>" +
+                "<Record id=\"1\"><Col>North</Col><Col>2023</Col><Col>12.5</Col><Col>3</Col></Record><Record id=\"2\"><Col>North</Col><Col>2024</Col><Col>14</Col><Col>4</Col></Record>" +
+                "<Record id=\"3\"><Col>South</Col><Col>2023</Col><Col>7</Col><Col>2</Col></Record><Record id=\"4\"><Col>South</Col><Col>2024</Col><Col>9</Col><Col>5</Col></Record></Data></DRAROVIODataXML>");
+            string xlsx = Render(Style.Replace("</ComList>", chart + "</ComList>"), "EXCEL", "<Workbook xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\"><Styles><Style ss:ID=\"s1\"/></Styles><Worksheet ss:Name=\"G\"><Table>" +
+                "<Row><Cell ss:StyleID=\"s1\"><Data ss:Type=\"String\">North</Data></Cell></Row></Table></Worksheet></Workbook>", new string[0], data);
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(xlsx, false))
+            {
+                ChartPart part = doc.WorkbookPart.WorksheetParts.Single(w => w.DrawingsPart != null).DrawingsPart.ChartParts.Single();
+                // North and South, each with a Sales (primary) and a Costs (secondary) series.
+                Assert.Equal(4, part.ChartSpace.Descendants<C.Values>().Count());
             }
         }
 
