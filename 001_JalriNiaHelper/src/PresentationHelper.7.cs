@@ -1,6 +1,0 @@
-namespace JalriNia.Helper
-{
-    public static partial class PresentationHelper
-    {
-    }
-}
