@@ -60,7 +60,7 @@ namespace JalriNia.Helper
 
                     bool doneHeader = false;
                     bool doneFooter = false;
-                    // case 18730 subs var affecting HTML footnotes render
+                    // subs var affecting HTML footnotes render
                     bool doneSpecialFootNotes = false;
 
                     bool increaseSpacerForFooter = false;
@@ -147,7 +147,7 @@ namespace JalriNia.Helper
             //Documents are saved to disk
             //Step 2 the document will be saved to the output file name
             _reportDetails.OutFilePath = _reportDetails.InFilePath;
-            // case 15650 Creates files count and html for zipfile
+            // Creates files count and html for zipfile
             SaveFiles(htmlReport);
             if (log.IsInfoEnabled) log.Info("Report Document Created: " + _reportDetails);
             // This renderer always returns null and gives no render log.
@@ -456,8 +456,8 @@ namespace JalriNia.Helper
                 HTMLHelper.CreatePHComponentCaptionContainerWhenCompWidth(false, false, true, htmlReport, drarovioComp);
                 if ((drarovioComp.ComponentStyle.Caption != null) && drarovioComp.ComponentStyle.Caption.Show)
                 {
-                    // bug 21118: HTML Render Component Alert property not working for Caption after Narrative
-                    // case 28574 changed condition so that caption is not displayed when narrative HideCp is false.
+                    // HTML Render Component Alert property not working for Caption after Narrative
+                    // changed condition so that caption is not displayed when narrative HideCp is false.
                     if (drarovioComp.showNoDataMsg == false || (drarovioComp.showNoDataMsg == true && !drarovioComp.ComponentStyle.NoData.HideCp))
                     {
                         HTMLHelper.CreateCaption(htmlReport, drarovioComp.ComponentStyle.Caption, drarovioComp.ComponentStyle, dao, _reportDetails);
@@ -498,12 +498,12 @@ namespace JalriNia.Helper
             }
 
             //we check if the component does not fits.
-            // case 26218: non-sbs narrative case HTML does not take into account extra space for borders
+            // non-sbs narrative case HTML does not take into account extra space for borders
             if ((drarovioComp.ComponentStyle.ComponentFinalActualWidthTwips) > drarovioComp.ComponentStyle.ComponentAvailableWidthTwips
                 ||
                 (drarovioComp.ComponentStyle.ComponentFinalActualHeightTwips) > drarovioComp.ComponentStyle.ComponentAvailableHeightTwips
                 ||
-                (drarovioArea != null && drarovioArea.AvailableSpaceOveflow) // case 31828 Area AvailableSpace  
+                (drarovioArea != null && drarovioArea.AvailableSpaceOveflow) // Area AvailableSpace  
  )
             {
                 if (drarovioArea != null)
@@ -523,7 +523,7 @@ namespace JalriNia.Helper
                 // an area and the owning format is not PPT2010.
                 if (_reportDetails.RDOStyle.NotFitArea && regionType == CommonConstants.RegionType.Area && _reportDetails.OwningFormat != "PPT2010"
                     &&
-                    (drarovioArea.AvailableSpaceOveflow // case 31828 Area AvailableSpace 
+                    (drarovioArea.AvailableSpaceOveflow // Area AvailableSpace 
                     )
                     )
                 {
@@ -812,7 +812,6 @@ namespace JalriNia.Helper
                 css.Add("position:absolute");
                 // The inner div clips content that does not fit the area.
                 cssInside.Add("overflow:hidden");
-                //case 17713 changes
                 css.Add("width:" + MeasureConverter.TwipsToPoints(drarovioArea.WdTwips) + "pt");
                 css.Add("height:" + MeasureConverter.TwipsToPoints(drarovioArea.HtTwips) + "pt");
                 css.Add("top:" + MeasureConverter.TwipsToPoints(drarovioArea.PositionYTwips) + "pt");
@@ -826,7 +825,6 @@ namespace JalriNia.Helper
                 cssInside.Add("width:" + MeasureConverter.TwipsToPoints(drarovioArea.WdTwips - drarovioArea.RIndTwips - drarovioArea.LIndTwips) + "pt");
                 cssInside.Add("height:" + MeasureConverter.TwipsToPoints(drarovioArea.HtTwips - drarovioArea.TIndTwips - drarovioArea.BIndTwips) + "pt");
 
-                //case 17713 changes
                 css.Add("z-index:" + drarovioArea.ZOrder);
 
                 // A background color is written only when BG.A is false.
@@ -862,7 +860,7 @@ namespace JalriNia.Helper
                     css2.Add("position:absolute");
                     // The -1 z-index keeps the picture behind the area content. It goes in its own
                     // chunk after the area divs.
-                    css2.Add("z-index:-1");//case 26449 apply background picture to area on html render 
+                    css2.Add("z-index:-1");//apply background picture to area on html render 
                     css2.Add("top:0pt");
                     css2.Add("left:0pt");
                     css2.Add("width:" + MeasureConverter.TwipsToPoints(drarovioArea.WdTwips) + "pt");
@@ -908,7 +906,7 @@ namespace JalriNia.Helper
         //Converts the HTML document to its final form. For HTML, the documents are zipped here.
         public override void ConvertDocumentToFinalFormat(OfficeApps msApps, GeneralDAO dao)
         {
-            // case 15650 zip file name needs to be set to Zipfilename without extension and it is done by below method.
+            // zip file name needs to be set to Zipfilename without extension and it is done by below method.
             HTMLHelper.ZipFilesInFolder(ConfigurationHelper.GetOutputFolder(_reportDetails.ReportId), _reportDetails.InFilePath);
         }
         #endregion AbstractReportRenderer methods

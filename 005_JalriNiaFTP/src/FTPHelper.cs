@@ -110,7 +110,7 @@ namespace JalriNia.FTP
                 // send the output file to FTP
                 SendFTPFile(reportDetails.OutFilePath, reportDetails.TenancyCd, reportDetails);
 
-                // send the 'original' document if required PIE-3532
+                // send the 'original' document if required
                 if (!reportDetails.RDOStyle.IsPreview && reportDetails.RDOStyle.SendOriginal == "1")
                 {
                     // The original input is sent only for PDF and PDFPPT output, outside preview,

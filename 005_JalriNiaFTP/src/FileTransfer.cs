@@ -24,7 +24,7 @@ namespace JalriNia.FTP
             bool isSuccess = false;
             string directSavePath = ConfigurationHelper.GetLocalValue(reportDetails.TenancyCd, "DirectSavePath");
 
-            // Both the original (send original) and generated doc are sent - PIE-3532
+            // Both the original (send original) and generated doc are sent
 
             // if there is no direct local save path then upload
             if (directSavePath == null || directSavePath == string.Empty)
@@ -88,10 +88,10 @@ namespace JalriNia.FTP
                 FileInfo fileInfo = new FileInfo(reportDetails.OutFilePath);
                 File.Copy(reportDetails.OutFilePath, IOHelper.PathCombine(directSavePath, fileInfo.Name), true);
 
-                // send the original document if required PIE-3532
+                // send the original document if required
                 if (!reportDetails.RDOStyle.IsPreview && reportDetails.RDOStyle.SendOriginal == "1")
                 {
-                    if (reportDetails.FinalOutputFormat == "PDF" || reportDetails.FinalOutputFormat == "PDFPPT") // PIE-3785 
+                    if (reportDetails.FinalOutputFormat == "PDF" || reportDetails.FinalOutputFormat == "PDFPPT")
                     {
                         fileInfo = new FileInfo(reportDetails.InFilePath);
                         File.Copy(reportDetails.InFilePath, IOHelper.PathCombine(directSavePath, fileInfo.Name), true);

@@ -97,10 +97,10 @@ namespace JalriNia.FTP
                 
                 sftp.Put(reportDetails.OutFilePath, remotePath);
 
-                // send the 'original' document if required PIE-3532
+                // send the 'original' document if required
                 if (!reportDetails.RDOStyle.IsPreview && reportDetails.RDOStyle.SendOriginal == "1")
                 {
-                    if (reportDetails.FinalOutputFormat == "PDF" || reportDetails.FinalOutputFormat == "PDFPPT") // PIE-3785 
+                    if (reportDetails.FinalOutputFormat == "PDF" || reportDetails.FinalOutputFormat == "PDFPPT")
                     {
                         sftp.Put(reportDetails.InFilePath, remotePath);
                     }
