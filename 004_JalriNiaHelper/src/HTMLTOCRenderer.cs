@@ -97,9 +97,9 @@ namespace JalriNia.Helper
 			tocStyle.Add(marginDirectionR);
 
 			double lIndTwips = drarovioTOCDefault.LIndTwips;
-			if (toLevel.overrides.ContainsKey("LI"))
+			if (toLevel.overrides.ContainsKey(TOCLevel.LeftIndTwips))
 			{
-				lIndTwips = double.Parse(toLevel.overrides["LI"]);
+				lIndTwips = double.Parse(toLevel.overrides[TOCLevel.LeftIndTwips]);
 			}
 			var leftIndent = (int)MeasureConverter.TwipsToPoints(lIndTwips);
 			var marginDirectionL = "margin-left:" + leftIndent + "pt";
@@ -111,13 +111,13 @@ namespace JalriNia.Helper
 			double spaceBetween = drarovioTOCDefault.SpBfrTwips;
 			double spaceAfter = drarovioTOCDefault.SpAftTwips;
 
-			if (toLevel.overrides.ContainsKey("SP"))
+			if (toLevel.overrides.ContainsKey(TOCLevel.SPAboveTwips))
 			{
-				spaceBetween = Double.Parse(toLevel.overrides["SP"]);
+				spaceBetween = Double.Parse(toLevel.overrides[TOCLevel.SPAboveTwips]);
 			}
-			if (toLevel.overrides.ContainsKey("SB"))
+			if (toLevel.overrides.ContainsKey(TOCLevel.SPBelowTwips))
 			{
-				spaceAfter = Double.Parse(toLevel.overrides["SB"]);
+				spaceAfter = Double.Parse(toLevel.overrides[TOCLevel.SPBelowTwips]);
 			}
 
 			var sp = (int)MeasureConverter.TwipsToPoints(spaceBetween);
@@ -128,9 +128,9 @@ namespace JalriNia.Helper
 
 			//Font
 			double fontSize = drarovioTOCDefault.Font.FontSize;
-			if (lEntry.overrides.ContainsKey("FS"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.FontSize))
 			{
-				fontSize = double.Parse(lEntry.overrides["FS"]);
+				fontSize = double.Parse(lEntry.overrides[TOCLevel.FontSize]);
 			}
 			string fs = "font-size:" + fontSize + "pt";
 			tocStyle.Add(fs);
@@ -148,33 +148,33 @@ namespace JalriNia.Helper
 
 
 			//Now check for overrides based on the current level setup
-			if (lEntry.overrides.ContainsKey("BO"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.Bold))
 			{
 				fontBold = true;
 			}
-			if (lEntry.overrides.ContainsKey("IT"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.Italic))
 			{
 				fontItalic = true;
 			}
-			if (lEntry.overrides.ContainsKey("UL"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.Underline))
 			{
 				fontUnderline = true;
 			}
-			if (lEntry.overrides.ContainsKey("SS"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.Superscript))
 			{
 				fontSuperscript = true;
 			}
-			if (lEntry.overrides.ContainsKey("SU"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.Subscript))
 			{
 				fontSubscript = true;
 			}
-			if (lEntry.overrides.ContainsKey("SK"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.Strike))
 			{
 				fontStrike = true;
 			}
-			if (lEntry.overrides.ContainsKey("RG"))
+			if (lEntry.overrides.ContainsKey(TOCLevel.RGB))
 			{
-				fontFore = lEntry.overrides["RG"];
+				fontFore = lEntry.overrides[TOCLevel.RGB];
 			}
 
 			if (fontBold)

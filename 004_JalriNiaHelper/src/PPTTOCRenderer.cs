@@ -174,9 +174,9 @@ namespace JalriNia.Helper
             double indentWidthTwips = 0;
             // Level overrides are parsed with Double.Parse in the current culture. A non-numeric
             // value throws FormatException.
-            if (toLevel.overrides.ContainsKey("LI")) //LI
+            if (toLevel.overrides.ContainsKey(TOCLevel.LeftIndTwips)) //LI
             {
-                indentWidthTwips = Double.Parse(toLevel.overrides["LI"]);
+                indentWidthTwips = Double.Parse(toLevel.overrides[TOCLevel.LeftIndTwips]);
             }
 
             //Create paragraph attributes
@@ -231,14 +231,14 @@ namespace JalriNia.Helper
             double gapTwips = textBox.GapTwips;
 
             //The hierarchal attribute value of the heading will override the main default
-            if (toLevel.overrides.ContainsKey("SP"))//"SP"
+            if (toLevel.overrides.ContainsKey(TOCLevel.SPAboveTwips))//"SP"
             {
                 // "SP" replaces the space before and "SB" the space after.
-                beforeTwips = Double.Parse(toLevel.overrides["SP"]);
+                beforeTwips = Double.Parse(toLevel.overrides[TOCLevel.SPAboveTwips]);
             }
-            if (toLevel.overrides.ContainsKey("SB"))//"SB"
+            if (toLevel.overrides.ContainsKey(TOCLevel.SPBelowTwips))//"SB"
             {
-                afterTwips = Double.Parse(toLevel.overrides["SB"]);
+                afterTwips = Double.Parse(toLevel.overrides[TOCLevel.SPBelowTwips]);
             }
 
             //  Pre TOC paragraph spacing
@@ -300,9 +300,9 @@ namespace JalriNia.Helper
 
             double fontSize = textBox.Font.FontSize;
 
-            if (tocLevel.overrides.ContainsKey("FS"))//Font size = "FS"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.FontSize))//Font size = "FS"
             {
-                fontSize = double.Parse(tocLevel.overrides["FS"]);
+                fontSize = double.Parse(tocLevel.overrides[TOCLevel.FontSize]);
             }
 
             // Sizes below 1 pt, including zero or negative overrides, are clamped to 1 pt.
@@ -334,33 +334,33 @@ namespace JalriNia.Helper
 
             // Override keys can only switch attributes on; the value stored under them is ignored.
             // A level cannot turn off bold, italic and so on that the default font sets.
-            if (tocLevel.overrides.ContainsKey("BO"))//Font bold = "BO"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Bold))//Font bold = "BO"
             {
                 fontbold = true;
             }
-            if (tocLevel.overrides.ContainsKey("IT"))//Font italic = "IT"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Italic))//Font italic = "IT"
             {
                 fontitalic = true;
             }
-            if (tocLevel.overrides.ContainsKey("UL"))//Font underline = "UL"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Underline))//Font underline = "UL"
             {
                 fontunderline = true;
             }
-            if (tocLevel.overrides.ContainsKey("SS"))//Superscript = "SS"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Superscript))//Superscript = "SS"
             {
                 fontsuperscript = true;
             }
-            if (tocLevel.overrides.ContainsKey("SU")) //Subscript = "SU"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Subscript)) //Subscript = "SU"
             {
                 fontsubscript = true;
             }
-            if (tocLevel.overrides.ContainsKey("SK"))//Strike-out = "SK"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Strike))//Strike-out = "SK"
             {
                 fontstrike = true;
             }
-            if (tocLevel.overrides.ContainsKey("RG"))//Font Colour = "RG"
+            if (tocLevel.overrides.ContainsKey(TOCLevel.RGB))//Font Colour = "RG"
             {
-                fontforeground = tocLevel.overrides["RG"];
+                fontforeground = tocLevel.overrides[TOCLevel.RGB];
             }
 
             if (fontbold)

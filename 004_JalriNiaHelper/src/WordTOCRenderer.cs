@@ -124,10 +124,10 @@ namespace JalriNia.Helper {
             double LI = drarovioTOCDefault.LIndTwips;
 
             // Override paragraph attributes
-            if (toLevel.overrides.ContainsKey("LI")) {
+            if (toLevel.overrides.ContainsKey(TOCLevel.LeftIndTwips)) {
                 // Overrides are stored as strings and parsed with the current culture. A
                 // non-numeric value throws FormatException.
-                LI = double.Parse(toLevel.overrides["LI"]);
+                LI = double.Parse(toLevel.overrides[TOCLevel.LeftIndTwips]);
             }
 
             // Override font attributes
@@ -190,11 +190,11 @@ namespace JalriNia.Helper {
             double SP = drarovioTOCDefault.SpBfrTwips;
             double SA = drarovioTOCDefault.SpAftTwips;
             // "SP" overrides the space before and "SB" the space after.
-            if (toLevel.overrides.ContainsKey("SP")) {
-                SP = double.Parse(toLevel.overrides["SP"]);
+            if (toLevel.overrides.ContainsKey(TOCLevel.SPAboveTwips)) {
+                SP = double.Parse(toLevel.overrides[TOCLevel.SPAboveTwips]);
             }
-            if (toLevel.overrides.ContainsKey("SB")) {
-                SA = double.Parse(toLevel.overrides["SB"]);
+            if (toLevel.overrides.ContainsKey(TOCLevel.SPBelowTwips)) {
+                SA = double.Parse(toLevel.overrides[TOCLevel.SPBelowTwips]);
             }
             para.ParagraphProperties.SpacingBetweenLines =
                 new SpacingBetweenLines {
@@ -220,8 +220,8 @@ namespace JalriNia.Helper {
             VRSTOCDefault drarovioTOCDefault = drarovioTOCStyle.Default;
             // FS is in points and is written as half-points, so 11 pt becomes "22".
             double FS = drarovioTOCDefault.Font.FontSize;
-            if (tocLevel.overrides.ContainsKey("FS")) {
-                FS = double.Parse(tocLevel.overrides["FS"]);
+            if (tocLevel.overrides.ContainsKey(TOCLevel.FontSize)) {
+                FS = double.Parse(tocLevel.overrides[TOCLevel.FontSize]);
             }
             // Create run with correct override attribs
             Run run = new Run();
@@ -246,26 +246,26 @@ namespace JalriNia.Helper {
             string fontColor = drarovioTOCDefault.Font.FontFore.GetRGB();
             // Each override only switches an attribute on, and the key's presence is enough. No
             // override can switch off an attribute set in the default font.
-            if (tocLevel.overrides.ContainsKey("BO")) {
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Bold)) {
                 bo = true;
             }
-            if (tocLevel.overrides.ContainsKey("IT")) {
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Italic)) {
                 it = true;
             }
-            if (tocLevel.overrides.ContainsKey("UL")) {
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Underline)) {
                 ul = true;
             }
-            if (tocLevel.overrides.ContainsKey("SS")) {
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Superscript)) {
                 ss = true;
             }
-            if (tocLevel.overrides.ContainsKey("SU")) {
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Subscript)) {
                 su = true;
             }
-            if (tocLevel.overrides.ContainsKey("SK")) {
+            if (tocLevel.overrides.ContainsKey(TOCLevel.Strike)) {
                 sk = true;
             }
-            if (tocLevel.overrides.ContainsKey("RG")) {
-                fontColor = tocLevel.overrides["RG"];
+            if (tocLevel.overrides.ContainsKey(TOCLevel.RGB)) {
+                fontColor = tocLevel.overrides[TOCLevel.RGB];
             }
             if (bo) {
                 run.RunProperties.Bold = new Bold();

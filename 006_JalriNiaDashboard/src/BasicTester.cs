@@ -122,7 +122,7 @@ namespace JalriNia.Dashboard
                 {
                     for (int i = 0; i < arrReportID.Length; i++)
                     {
-                        MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg("RG", 1, "MASTER", Int32.Parse(arrReportID[i]), 2,1, 0, true));
+                        MSMQHelper.SendMessageToQueue("InQueueName", new ReportMsg(CommonConstants.MessageType.Generate, SettingsConstants.MasterTenancyId, SettingsConstants.MasterTenancyCode, Int32.Parse(arrReportID[i]), 2,1, 0, true));
                     }
                 }
 

@@ -172,10 +172,10 @@ namespace JalriNia.ThreadHelper
             ReportMsg msg = ReportMsg.FromString((string)args.Message.Body);
             switch (msg.MsgType)
             {
-                case "RG":
+                case CommonConstants.MessageType.Generate:
                     rendererlistener_MessageReceived(msg);
                     break;
-                case "CV":
+                case CommonConstants.MessageType.Convert:
                     convertListener_MessageReceived(msg);
                     break;
                 default:
@@ -208,7 +208,7 @@ namespace JalriNia.ThreadHelper
 
                         using (GeneralDAO dao = GeneralDAO.GetInstance())
                         {
-                            dao.LogReportStatusToDB(requestToSchedule, "4");
+                            dao.LogReportStatusToDB(requestToSchedule, GeneralDAO.ReportStatus.Aborted);
                             dao.CloseConnection();
                         }
                         return;

@@ -208,7 +208,7 @@ namespace JalriNia.ThreadHelper
             {
                 // Both drop paths log the abort and write status 4 on the caller's DAO.
                 dao.LogComponentErrToDB(currentRequest, "JALVORO Rendering Aborted.");
-                dao.LogReportStatusToDB(currentRequest, "4");
+                dao.LogReportStatusToDB(currentRequest, GeneralDAO.ReportStatus.Aborted);
             }
             return isMessageValid;
         }

@@ -76,26 +76,26 @@ namespace JalriNia.ThreadHelper
                     {
                         dao.LogComponentLogToDB(_reportDetails, "JALVORO Rendering Completed with Warnings");
 
-                        dao.LogReportStatusToDB(_reportDetails, "6");
+                        dao.LogReportStatusToDB(_reportDetails, GeneralDAO.ReportStatus.CompletedWarnErr);
 
                     }
                     else if (_reportDetails.HasCautions)
                     {
                         dao.LogComponentLogToDB(_reportDetails, "JALVORO Rendering Completed with Cautions");
 
-                        dao.LogReportStatusToDB(_reportDetails, "5.1");
+                        dao.LogReportStatusToDB(_reportDetails, GeneralDAO.ReportStatus.CompletedCaution);
 
                     }
                     else
                     {
                         dao.LogComponentLogToDB(_reportDetails, "JALVORO Rendering Completed");
 
-                        dao.LogReportStatusToDB(_reportDetails, "5");
+                        dao.LogReportStatusToDB(_reportDetails, GeneralDAO.ReportStatus.Completed);
                     }
 
                     // The type is fixed to RG because finalising only follows a render request.
                     // This removes the copy the processor put on the processing queue.
-                    MSMQHelper.RemoveMessageFromQueue("ProcessingQueueName", "RG", _requestToSchedule.ReportID);
+                    MSMQHelper.RemoveMessageFromQueue("ProcessingQueueName", CommonConstants.MessageType.Generate, _requestToSchedule.ReportID);
 
                     if (log.IsInfoEnabled) log.Info("Removed complete report from ProcQueue: " + _reportDetails.ToString());
                 }
@@ -108,7 +108,7 @@ namespace JalriNia.ThreadHelper
                     dao.LogComponentErrToDB(_reportDetails, "JALVORO Rendering Aborted. Resubmitting.");
 
                     //Remove from ProcQue
-                    MSMQHelper.RemoveMessageFromQueue("ProcessingQueueName", "RG", _requestToSchedule.ReportID);
+                    MSMQHelper.RemoveMessageFromQueue("ProcessingQueueName", CommonConstants.MessageType.Generate, _requestToSchedule.ReportID);
 
                     if (log.IsInfoEnabled) log.Info("Removed failed report from ProcQueue: " + _reportDetails.ToString());
 

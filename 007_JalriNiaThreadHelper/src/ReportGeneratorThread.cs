@@ -91,7 +91,7 @@ namespace JalriNia.ThreadHelper
                     if (!isFKError)
                     {
                         // Status 3.4 is written only after the start log has succeeded.
-                        dao.LogReportStatusToDB(reportDetails, "3.4");
+                        dao.LogReportStatusToDB(reportDetails, GeneralDAO.ReportStatus.Rendering);
 
                         try
                         {
@@ -206,7 +206,7 @@ namespace JalriNia.ThreadHelper
                 try
                 {
                     dao.LogComponentErrToDB(currentRequest, "JALVORO Rendering Aborted.");
-                    dao.LogReportStatusToDB(currentRequest, "4");
+                    dao.LogReportStatusToDB(currentRequest, GeneralDAO.ReportStatus.Aborted);
                 }
                 catch (Exception ex)
                 {

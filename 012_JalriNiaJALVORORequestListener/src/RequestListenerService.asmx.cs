@@ -98,7 +98,7 @@ namespace JalriNia.JALVORORequestListener
                 return (false).ToString();
             }
 
-            return JALVORORequestHandler.PostMessageToQueue("InQueueName", new ReportMsg("RG", tid, tenancyCode, reportID, reportPriority, revisionNumber, 0, true)).ToString();
+            return JALVORORequestHandler.PostMessageToQueue("InQueueName", new ReportMsg(CommonConstants.MessageType.Generate, tid, tenancyCode, reportID, reportPriority, revisionNumber, 0, true)).ToString();
         }
 
         [WebMethod]
@@ -131,7 +131,7 @@ namespace JalriNia.JALVORORequestListener
                 return 0;
             }
 
-            bool reqPosted = JALVORORequestHandler.PostMessageToQueue("InQueueName", new ReportMsg("CV", tid, tenancyCode, reportID, reportPriority, revisionNumber, 0, true, reportFileName, outputFmt));
+            bool reqPosted = JALVORORequestHandler.PostMessageToQueue("InQueueName", new ReportMsg(CommonConstants.MessageType.Convert, tid, tenancyCode, reportID, reportPriority, revisionNumber, 0, true, reportFileName, outputFmt));
             if(!reqPosted)
                 return 0;
             else
