@@ -64,22 +64,22 @@ namespace JalriNia.Helper.OfficeAutomation
                     {
                         sheet = (MSExcel.Worksheet)worksheets[(object)excelColumnMap.SheetName];
                         cells = sheet.Cells;
-                        List<int> intList = new List<int>();
+                        List<int> textColumns = new List<int>();
                         // At most rows 2 to 20 are sampled, which is no more than 19 data rows.
                         // For example, LastRow 500 samples rows 2 to 20, and LastRow 8 samples
                         // rows 2 to 8.
-                        int num1 = excelColumnMap.LastRow;
-                        if (num1 > 20)
-                            num1 = 20;
+                        int lastSampledRow = excelColumnMap.LastRow;
+                        if (lastSampledRow > 20)
+                            lastSampledRow = 20;
                         // Column numbers are 1-based and follow the order of ColumnTypes. The
                         // first entry maps to column 1.
-                        int num2 = 1;
+                        int columnNumber = 1;
                         foreach (string columnType in excelColumnMap.ColumnTypes)
                         {
-                            object col = (object)num2;
-                            int num3 = 0;
-                            int num4 = 0;
-                            for (int index = 2; index <= num1; ++index)
+                            object col = (object)columnNumber;
+                            int textCount = 0;
+                            int numericCount = 0;
+                            for (int index = 2; index <= lastSampledRow; ++index)
                             {
                                 row = (object)index;
                                 testCell = (MSExcel.Range)cells[row, col];
@@ -90,25 +90,25 @@ namespace JalriNia.Helper.OfficeAutomation
                                     // counts as numeric, including numbers stored as text. Empty
                                     // cells count as neither numeric nor text.
                                     if (double.TryParse(value2.ToString(), out double _))
-                                        ++num4;
+                                        ++numericCount;
                                     else
-                                        ++num3;
+                                        ++textCount;
                                 }
                             }
                             // A column is left out of AutoFit only when its text cells outnumber
                             // its numeric cells. Ties and all-empty samples are still fitted. For
                             // example, a column sampled as 7 words and 12 numbers is fitted, but
                             // 12 words and 7 numbers is not.
-                            if (num3 > num4)
-                                intList.Add(num2);
-                            ++num2;
+                            if (textCount > numericCount)
+                                textColumns.Add(columnNumber);
+                            ++columnNumber;
                         }
-                        int num5 = 1;
-                        foreach (string str in excelColumnMap.ColumnTypes)
+                        int fitColumnNumber = 1;
+                        foreach (string columnType in excelColumnMap.ColumnTypes)
                         {
                             // Only columns typed exactly "A" are fitted, because the comparison is
                             // ordinal and case-sensitive.
-                            if (str == "A" && !intList.Contains(num5))
+                            if (columnType == "A" && !textColumns.Contains(fitColumnNumber))
                             {
                                 // The previous column's references are dropped before new ones are
                                 // taken. The finally block only sees the last value held in each
@@ -123,12 +123,12 @@ namespace JalriNia.Helper.OfficeAutomation
                                     OfficeHelper.NAR((object)selectedColumn);
                                     selectedColumn = (MSExcel.Range)null;
                                 }
-                                object col = (object)num5;
+                                object col = (object)fitColumnNumber;
                                 testCell = (MSExcel.Range)cells[row, col];
                                 selectedColumn = testCell.EntireColumn;
                                 selectedColumn.AutoFit();
                             }
-                            ++num5;
+                            ++fitColumnNumber;
                         }
                     }
                 }
@@ -252,13 +252,13 @@ namespace JalriNia.Helper.OfficeAutomation
                     // The clipboard copy and paste are tried up to 10 times, 100 ms apart, so the
                     // wait is about one second in total. Any exception type counts as a failure,
                     // and the tenth one is rethrown.
-                    int num = 10;
-                    while (num > 0)
+                    int attemptsLeft = 10;
+                    while (attemptsLeft > 0)
                     {
                         try
                         {
-                            object obj = ThreadLockHelper.Instance.GetGlobalMutex();
-                            Monitor.Enter(obj);
+                            object copyPasteMutex = ThreadLockHelper.Instance.GetGlobalMutex();
+                            Monitor.Enter(copyPasteMutex);
                             try
                             {
                                 // Copy and paste run inside one hold of the global lock. This
@@ -266,18 +266,18 @@ namespace JalriNia.Helper.OfficeAutomation
                                 // between the two steps.
                                 wordRange.Copy();
                                 target.PasteSpecial(ref msApps._missing, ref msApps._missing, ref msApps._floatOverText, ref msApps._false, ref msApps._pasteEnhancedMetafile, ref msApps._missing, ref msApps._missing);
-                                num = 0;
+                                attemptsLeft = 0;
                             }
                             finally
                             {
-                                Monitor.Exit(obj);
+                                Monitor.Exit(copyPasteMutex);
                             }
                         }
                         catch (Exception ex)
                         {
-                            --num;
+                            --attemptsLeft;
                             Thread.Sleep(100);
-                            if (num == 0)
+                            if (attemptsLeft == 0)
                                 throw ex;
                         }
                     }
@@ -382,8 +382,8 @@ namespace JalriNia.Helper.OfficeAutomation
                             OfficeHelper.NAR((object)shape);
                             shape = (MSPowerPoint.Shape)null;
                         }
-                        object obj = ThreadLockHelper.Instance.GetGlobalMutex();
-                        Monitor.Enter(obj);
+                        object embedMutex = ThreadLockHelper.Instance.GetGlobalMutex();
+                        Monitor.Enter(embedMutex);
                         try
                         {
                             // The position is 0,0 and width and height are -1, so PowerPoint uses
@@ -402,7 +402,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         }
                         finally
                         {
-                            Monitor.Exit(obj);
+                            Monitor.Exit(embedMutex);
                         }
                     }
                     presentation.SaveAs(str, msApps._savePPTXMLFormat, Microsoft.Office.Core.MsoTriState.msoFalse);
@@ -520,7 +520,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         // Each file gets up to 5 attempts, 500 ms apart, and only COMException is
                         // retried; any other exception leaves at once. On the fifth failure the
                         // error is logged and passed to CheckForOfficeError, then rethrown.
-                        int num = 5;
+                        int attemptsLeft = 5;
                         if (wordShape != null)
                         {
                             OfficeHelper.NAR((object)wordShape);
@@ -531,7 +531,7 @@ namespace JalriNia.Helper.OfficeAutomation
                             OfficeHelper.NAR((object)inlineShape);
                             inlineShape = (MSWord.InlineShape)null;
                         }
-                        while (num > 0)
+                        while (attemptsLeft > 0)
                         {
                             try
                             {
@@ -539,25 +539,25 @@ namespace JalriNia.Helper.OfficeAutomation
                                     OfficeHelper.log.Debug((object)("Embedding Grid:" + docFile.FileName));
                                 // AddOLEObject takes its anchor as a ref object, so the range is
                                 // boxed first.
-                                object obj1 = (object)target;
-                                object obj2 = ThreadLockHelper.Instance.GetGlobalMutex();
-                                Monitor.Enter(obj2);
+                                object anchor = (object)target;
+                                object embedMutex = ThreadLockHelper.Instance.GetGlobalMutex();
+                                Monitor.Enter(embedMutex);
                                 try
                                 {
                                     // Link and display-as-icon are both false, so the file's
                                     // content is embedded directly.
-                                    inlineShape = inlineShapes.AddOLEObject(ref ProgID, ref FileName, ref msApps._false, ref msApps._false, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref obj1);
+                                    inlineShape = inlineShapes.AddOLEObject(ref ProgID, ref FileName, ref msApps._false, ref msApps._false, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref anchor);
                                 }
                                 finally
                                 {
-                                    Monitor.Exit(obj2);
+                                    Monitor.Exit(embedMutex);
                                 }
-                                num = 0;
+                                attemptsLeft = 0;
                             }
                             catch (COMException ex)
                             {
-                                --num;
-                                if (num > 0)
+                                --attemptsLeft;
+                                if (attemptsLeft > 0)
                                 {
                                     OfficeHelper.log.Warn((object)("COM Exception inserting Word document object.  Will try again:" + docFile.FileName));
                                     Thread.Sleep(500);
@@ -711,8 +711,8 @@ namespace JalriNia.Helper.OfficeAutomation
                         logFileList.Add(docFile);
                         stringList.Add(fileInfo.Name);
                         Filename = (object)docFile.FileName;
-                        int num = 5;
-                        while (num > 0)
+                        int attemptsLeft = 5;
+                        while (attemptsLeft > 0)
                         {
                             try
                             {
@@ -736,12 +736,12 @@ namespace JalriNia.Helper.OfficeAutomation
                                 {
                                     Monitor.Exit(globalMutex1);
                                 }
-                                num = 0;
+                                attemptsLeft = 0;
                             }
                             catch (COMException ex)
                             {
-                                --num;
-                                if (num > 0)
+                                --attemptsLeft;
+                                if (attemptsLeft > 0)
                                 {
                                     OfficeHelper.log.Warn((object)("COM Exception inserting Word document object.  Will try again:" + docFile.FileName));
                                     Thread.Sleep(500);
@@ -870,9 +870,9 @@ namespace JalriNia.Helper.OfficeAutomation
                 window = windows[1];
                 view = window.View;
                 pptSlides = presentation.Slides;
-                int num1 = 0;
+                int slideIndex = 0;
                 // Slides are visited from 1 to Count, and Count is read again on each pass.
-                while (++num1 <= pptSlides.Count)
+                while (++slideIndex <= pptSlides.Count)
                 {
                     if (pptSlide != null)
                     {
@@ -884,7 +884,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         OfficeHelper.NAR((object)pptShapes);
                         pptShapes = (MSPowerPoint.Shapes)null;
                     }
-                    pptSlide = pptSlides[(object)num1];
+                    pptSlide = pptSlides[(object)slideIndex];
                     pptShapes = pptSlide.Shapes;
                     // Shapes are 1-based as well. The previous shape's references are dropped at
                     // the top of each pass.
@@ -924,7 +924,7 @@ namespace JalriNia.Helper.OfficeAutomation
                                     // cleared so the activated object is not left selected.
                                     window.ViewType = MSPowerPoint.PpViewType.ppViewSlide;
                                     window.Activate();
-                                    view.GotoSlide(num1);
+                                    view.GotoSlide(slideIndex);
                                     oleFormat.DoVerb(1);
                                     selection = window.Selection;
                                     selection.Unselect();
