@@ -547,9 +547,9 @@ namespace JalriNia.Helper
         {
             // A layout without a cSld name is never counted. A named one matches on "title"
             // anywhere in the name, ignoring case.
-            var t1 = slp.SlideLayout.CommonSlideData.Name != null;
-            var t2 = t1 && slp.SlideLayout.CommonSlideData.Name.Value.ToLower().Contains("title");
-            return t1 && t2;
+            var hasName = slp.SlideLayout.CommonSlideData.Name != null;
+            var nameContainsTitle = hasName && slp.SlideLayout.CommonSlideData.Name.Value.ToLower().Contains("title");
+            return hasName && nameContainsTitle;
         }
 
         /// <summary>
@@ -558,13 +558,13 @@ namespace JalriNia.Helper
         /// </summary>
         private static bool ShapeIsTitle(Shape s)
         {
-            var t1 = s.NonVisualShapeProperties != null;
-            var t2 = t1 && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties != null;
-            var t3 = t2 && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties.PlaceholderShape != null;
-            var t4 = t3 && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties.PlaceholderShape.Type != null;
-            var t5 = t4 && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties.PlaceholderShape.Type == PlaceholderValues.SlideNumber;
+            var hasNonVisualProperties = s.NonVisualShapeProperties != null;
+            var hasAppProperties = hasNonVisualProperties && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties != null;
+            var hasPlaceholder = hasAppProperties && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties.PlaceholderShape != null;
+            var hasPlaceholderType = hasPlaceholder && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties.PlaceholderShape.Type != null;
+            var isSlideNumber = hasPlaceholderType && s.NonVisualShapeProperties.ApplicationNonVisualDrawingProperties.PlaceholderShape.Type == PlaceholderValues.SlideNumber;
 
-            return (t1 && t2 && t3 && t4 && t5);
+            return (hasNonVisualProperties && hasAppProperties && hasPlaceholder && hasPlaceholderType && isSlideNumber);
         }
 
         #endregion

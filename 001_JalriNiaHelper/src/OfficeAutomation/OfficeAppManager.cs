@@ -227,7 +227,7 @@ namespace JalriNia.Helper.OfficeAutomation
             }
         }
 
-        private static readonly Predicate<string> me = item => item == "Resiliency";
+        private static readonly Predicate<string> isResiliencyKey = item => item == "Resiliency";
 
         //check for resiliency keys and delete if present
         public enum OfficeComponent {Word, Excel, PowerPoint, Outlook};
@@ -319,7 +319,7 @@ namespace JalriNia.Helper.OfficeAutomation
                                         // DeleteSubKeyTree throws when the subkey is absent, so
                                         // the name is checked first. The predicate matches
                                         // "Resiliency" exactly, including case.
-                                        if (Array.Exists(localMachine.GetSubKeyNames(), me))
+                                        if (Array.Exists(localMachine.GetSubKeyNames(), isResiliencyKey))
                                         {
                                             localMachine.DeleteSubKeyTree("Resiliency");
 

@@ -830,7 +830,7 @@ namespace JalriNia.Helper.OfficeAutomation
 
 				// determine the sheet and range
 				String[] arrResults = drarovioRawDefault.SlideNumber.Split(new Char[] { '!' });
-				String nexus;
+				String itemName;
 				if (arrResults.Length == 2)
 				{
 					for (Int32 i = 1; i <= xlSheets.Count; i++)
@@ -857,7 +857,7 @@ namespace JalriNia.Helper.OfficeAutomation
 						throw new MidalinNonFatalException(error);
 					}
 
-					nexus = arrResults[1];
+					itemName = arrResults[1];
 				}
 				else
 				{
@@ -885,7 +885,7 @@ namespace JalriNia.Helper.OfficeAutomation
 							break;
 						}
 					}
-					nexus = drarovioRawDefault.SlideNumber;
+					itemName = drarovioRawDefault.SlideNumber;
 				}
 
 				// determine if the item is a chart(object) or just a range
@@ -903,7 +903,7 @@ namespace JalriNia.Helper.OfficeAutomation
 					}
 
 					xlChartObject = (Microsoft.Office.Interop.Excel.ChartObject)xlChartObjects.Item(i);
-					if (xlChartObject.Name.ToLower() == nexus.ToLower())
+					if (xlChartObject.Name.ToLower() == itemName.ToLower())
 					{
 						isChart = true;
 						xlLocatedChartObject = xlChartObject;
@@ -932,7 +932,7 @@ namespace JalriNia.Helper.OfficeAutomation
 				{
 					try
 					{
-						xlRange = xlPrimarySheet.get_Range(nexus, msApps._missing);
+						xlRange = xlPrimarySheet.get_Range(itemName, msApps._missing);
 					}
 					catch (COMException)
 					{
