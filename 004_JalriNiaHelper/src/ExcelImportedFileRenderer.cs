@@ -249,10 +249,10 @@ namespace JalriNia.Helper
                 bool fileSearchFinished = false;
                 do
                 {
-                    string xxx = wordmlFilePath + "_" + curPage + ".emf";
-                    if (File.Exists(xxx))
+                    string pageEmfPath = wordmlFilePath + "_" + curPage + ".emf";
+                    if (File.Exists(pageEmfPath))
                     {
-                        ProcessImage(xxx, CommonConstants.RawFileFormat.EMF, drarovioRawStyle,
+                        ProcessImage(pageEmfPath, CommonConstants.RawFileFormat.EMF, drarovioRawStyle,
                              partWorksheet, reportDetails, imageParts);
                         curPage++;
                     }

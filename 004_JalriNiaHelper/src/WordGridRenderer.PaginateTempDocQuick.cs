@@ -662,7 +662,7 @@ namespace JalriNia.Helper
                                     }
 
                                     var printedHeaders = false;
-                                    var ghadded = false;
+                                    var groupHeaderAdded = false;
                                     var localStringBuilder = new StringBuilder();
                                     // Group headers repeat from the outermost level inward. They
                                     // stop at the level of the break row itself when that row is a
@@ -681,9 +681,9 @@ namespace JalriNia.Helper
                                                 var myPagBreakRealRow = drarovioGridStyle.RealRows[j];
                                                 foreach (var tmpMLRow in myPagBreakRealRow.MLRows)
                                                 {
-                                                    var rrss = myPagBreakRealRow.StyleRows.Where(style => style.rowNo == tmpMLRow.drarovioRow).First();
+                                                    var rowStyle = myPagBreakRealRow.StyleRows.Where(style => style.rowNo == tmpMLRow.drarovioRow).First();
 
-                                                    if ((compActualSpaceList[currSpace].IsAtPageTop && rrss.HideIfPgTop) || (!compActualSpaceList[currSpace].IsAtPageTop && rrss.HideIfNotPgTop))
+                                                    if ((compActualSpaceList[currSpace].IsAtPageTop && rowStyle.HideIfPgTop) || (!compActualSpaceList[currSpace].IsAtPageTop && rowStyle.HideIfNotPgTop))
                                                     {
                                                         drarovioGridStyle.MLRowsToHide.Add(tmpMLRow.mlRow);
                                                     }
@@ -712,9 +712,9 @@ namespace JalriNia.Helper
                                             for (var j1 = 0; j1 < gh.MLRows.Count; j1++)
                                             {
                                                 var headerMLRow = gh.MLRows[j1];
-                                                var rrss = gh.StyleRows.Where(style => style.rowNo == headerMLRow.drarovioRow).First();
+                                                var rowStyle = gh.StyleRows.Where(style => style.rowNo == headerMLRow.drarovioRow).First();
 
-                                                var isHidden = (compActualSpaceList[currSpace].IsAtPageTop && rrss.HideIfPgTop) || (!compActualSpaceList[currSpace].IsAtPageTop && rrss.HideIfNotPgTop);
+                                                var isHidden = (compActualSpaceList[currSpace].IsAtPageTop && rowStyle.HideIfPgTop) || (!compActualSpaceList[currSpace].IsAtPageTop && rowStyle.HideIfNotPgTop);
                                                 if (!isHidden)
                                                 {
                                                     if (!printedHeaders)
@@ -726,7 +726,7 @@ namespace JalriNia.Helper
                                                     headerDisplayed = true;
                                                     colRowHeight += gh.heightTwips[j1];
                                                     pgRws++;
-                                                    ghadded = true;
+                                                    groupHeaderAdded = true;
                                                     localStringBuilder.Append("|");
                                                     localStringBuilder.Append(headerMLRow.mlRow);
 
@@ -751,7 +751,7 @@ namespace JalriNia.Helper
 
                                     if (printedHeaders)
                                     {
-                                        if (ghadded)
+                                        if (groupHeaderAdded)
                                         {
                                             paginationMapML.Add(localStringBuilder.ToString());
                                         }
