@@ -79,7 +79,7 @@ namespace JalriNia.Helper
 			{
 				drarovioDataRow = drarovioTextComp.ComponentData.RowList[row];
 				var sortable = drarovioDataRow.SortableValue(colIndex, colDataType, drarovioTextStyle.Default.Font.FontCase);
-				var item = ((object) sortable).ToString();
+				var item = sortable.ToString();
 
 				// Resolve system variables in the data text
 				item = HTMLHelper.ResolveSystemVariables(htmlReport, item, dao, reportDetails);

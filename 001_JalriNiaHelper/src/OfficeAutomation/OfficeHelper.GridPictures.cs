@@ -55,14 +55,14 @@ namespace JalriNia.Helper.OfficeAutomation
                 worksheets = excelWorkbook.Worksheets;
                 // row ends the sampling loop holding the last sampled row index, and the AutoFit
                 // pass reuses it. EntireColumn is the same whichever row of the column is picked.
-                object row = (object)1;
+                object row = 1;
                 foreach (ExcelColumnMap excelColumnMap in gridColTypes)
                 {
                     // A sheet whose LastRow is 1 or less has only a header row and no data to
                     // sample, so it is skipped entirely.
                     if (excelColumnMap.LastRow > 1)
                     {
-                        sheet = (MSExcel.Worksheet)worksheets[(object)excelColumnMap.SheetName];
+                        sheet = (MSExcel.Worksheet)worksheets[excelColumnMap.SheetName];
                         cells = sheet.Cells;
                         List<int> textColumns = new List<int>();
                         // At most rows 2 to 20 are sampled, which is no more than 19 data rows.
@@ -76,12 +76,12 @@ namespace JalriNia.Helper.OfficeAutomation
                         int columnNumber = 1;
                         foreach (string columnType in excelColumnMap.ColumnTypes)
                         {
-                            object col = (object)columnNumber;
+                            object col = columnNumber;
                             int textCount = 0;
                             int numericCount = 0;
                             for (int index = 2; index <= lastSampledRow; ++index)
                             {
-                                row = (object)index;
+                                row = index;
                                 testCell = (MSExcel.Range)cells[row, col];
                                 object value2 = testCell.Value2;
                                 if (value2 != null)
@@ -115,15 +115,15 @@ namespace JalriNia.Helper.OfficeAutomation
                                 // variable.
                                 if (testCell != null)
                                 {
-                                    OfficeHelper.NAR((object)testCell);
-                                    testCell = (MSExcel.Range)null;
+                                    OfficeHelper.NAR(testCell);
+                                    testCell = null;
                                 }
                                 if (selectedColumn != null)
                                 {
-                                    OfficeHelper.NAR((object)selectedColumn);
-                                    selectedColumn = (MSExcel.Range)null;
+                                    OfficeHelper.NAR(selectedColumn);
+                                    selectedColumn = null;
                                 }
-                                object col = (object)fitColumnNumber;
+                                object col = fitColumnNumber;
                                 testCell = (MSExcel.Range)cells[row, col];
                                 selectedColumn = testCell.EntireColumn;
                                 selectedColumn.AutoFit();
@@ -149,57 +149,57 @@ namespace JalriNia.Helper.OfficeAutomation
                     {
                         // false means close without saving, because the save above has already
                         // run.
-                        excelWorkbook.Close((object)false, msApps._missing, msApps._missing);
+                        excelWorkbook.Close(false, msApps._missing, msApps._missing);
                     }
                     finally
                     {
                         Monitor.Exit(globalMutex);
                     }
-                    OfficeHelper.NAR((object)excelWorkbook);
-                    excelWorkbook = (MSExcel.Workbook)null;
+                    OfficeHelper.NAR(excelWorkbook);
+                    excelWorkbook = null;
                     // excelWorkbook and _chartBook can refer to the same workbook, and both
                     // references go to NAR. The cache is cleared so that the next call opens the
                     // file again.
                     if (msApps._chartBook != null)
                     {
-                        OfficeHelper.NAR((object)msApps._chartBook);
-                        msApps._chartBook = (MSExcel.Workbook)null;
+                        OfficeHelper.NAR(msApps._chartBook);
+                        msApps._chartBook = null;
                     }
                 }
                 if (excelWorkbooks != null)
                 {
-                    OfficeHelper.NAR((object)excelWorkbooks);
-                    excelWorkbooks = (MSExcel.Workbooks)null;
+                    OfficeHelper.NAR(excelWorkbooks);
+                    excelWorkbooks = null;
                 }
                 if (worksheets != null)
                 {
-                    OfficeHelper.NAR((object)worksheets);
-                    worksheets = (MSExcel.Sheets)null;
+                    OfficeHelper.NAR(worksheets);
+                    worksheets = null;
                 }
                 if (sheet != null)
                 {
-                    OfficeHelper.NAR((object)sheet);
-                    sheet = (MSExcel.Worksheet)null;
+                    OfficeHelper.NAR(sheet);
+                    sheet = null;
                 }
                 if (testCell != null)
                 {
-                    OfficeHelper.NAR((object)testCell);
-                    testCell = (MSExcel.Range)null;
+                    OfficeHelper.NAR(testCell);
+                    testCell = null;
                 }
                 if (selectedColumn != null)
                 {
-                    OfficeHelper.NAR((object)selectedColumn);
-                    selectedColumn = (MSExcel.Range)null;
+                    OfficeHelper.NAR(selectedColumn);
+                    selectedColumn = null;
                 }
                 if (fullColumnTargetRange != null)
                 {
-                    OfficeHelper.NAR((object)fullColumnTargetRange);
-                    fullColumnTargetRange = (MSExcel.Range)null;
+                    OfficeHelper.NAR(fullColumnTargetRange);
+                    fullColumnTargetRange = null;
                 }
                 if (cells != null)
                 {
-                    OfficeHelper.NAR((object)cells);
-                    cells = (MSExcel.Range)null;
+                    OfficeHelper.NAR(cells);
+                    cells = null;
                 }
             }
         }
@@ -221,10 +221,10 @@ namespace JalriNia.Helper.OfficeAutomation
             // that looks current.
             UtilityHelper.DeleteFile(imgFilePath);
             MSWord.Application wordApp = msApps.GetNewWordApp();
-            MSWord.Documents wordDocs = (MSWord.Documents)null;
-            MSWord.Document wordDoc = (MSWord.Document)null;
-            MSWord.Range target = (MSWord.Range)null;
-            MSWord.StoryRanges storyRanges = (MSWord.StoryRanges)null;
+            MSWord.Documents wordDocs = null;
+            MSWord.Document wordDoc = null;
+            MSWord.Range target = null;
+            MSWord.StoryRanges storyRanges = null;
             try
             {
                 try
@@ -282,7 +282,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         }
                     }
                     // This variable holds the temporary .docx path that is handed to SaveAs.
-                    object missing = (object)DOC_TEMP_FILE;
+                    object missing = DOC_TEMP_FILE;
                     wordDoc.SaveAs(ref missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing);
                 }
                 finally
@@ -301,23 +301,23 @@ namespace JalriNia.Helper.OfficeAutomation
                         {
                             Monitor.Exit(globalMutex);
                         }
-                        OfficeHelper.NAR((object)wordDoc);
-                        wordDoc = (MSWord.Document)null;
+                        OfficeHelper.NAR(wordDoc);
+                        wordDoc = null;
                     }
                     if (wordDocs != null)
                     {
-                        OfficeHelper.NAR((object)wordDocs);
-                        wordDocs = (MSWord.Documents)null;
+                        OfficeHelper.NAR(wordDocs);
+                        wordDocs = null;
                     }
                     if (storyRanges != null)
                     {
-                        OfficeHelper.NAR((object)storyRanges);
-                        storyRanges = (MSWord.StoryRanges)null;
+                        OfficeHelper.NAR(storyRanges);
+                        storyRanges = null;
                     }
                     if (target != null)
                     {
-                        OfficeHelper.NAR((object)target);
-                        target = (MSWord.Range)null;
+                        OfficeHelper.NAR(target);
+                        target = null;
                     }
                 }
                 // This runs only after the inner finally has closed the document, and only if the
@@ -342,13 +342,13 @@ namespace JalriNia.Helper.OfficeAutomation
             // An empty list returns before any Office application is started.
             if (docFiles.Count == 0)
                 return;
-            MSPowerPoint.Presentations presentations = (MSPowerPoint.Presentations)null;
-            MSPowerPoint.Presentation presentation = (MSPowerPoint.Presentation)null;
-            MSPowerPoint.Slides slides = (MSPowerPoint.Slides)null;
-            MSPowerPoint.Slide slide = (MSPowerPoint.Slide)null;
-            MSPowerPoint.Shapes shapes = (MSPowerPoint.Shapes)null;
-            MSPowerPoint.Shape shape = (MSPowerPoint.Shape)null;
-            string str = (string)null;
+            MSPowerPoint.Presentations presentations = null;
+            MSPowerPoint.Presentation presentation = null;
+            MSPowerPoint.Slides slides = null;
+            MSPowerPoint.Slide slide = null;
+            MSPowerPoint.Shapes shapes = null;
+            MSPowerPoint.Shape shape = null;
+            string str = null;
             try
             {
                 try
@@ -379,8 +379,8 @@ namespace JalriNia.Helper.OfficeAutomation
                         logFileList.Add(docFile);
                         if (shape != null)
                         {
-                            OfficeHelper.NAR((object)shape);
-                            shape = (MSPowerPoint.Shape)null;
+                            OfficeHelper.NAR(shape);
+                            shape = null;
                         }
                         object embedMutex = ThreadLockHelper.Instance.GetGlobalMutex();
                         Monitor.Enter(embedMutex);
@@ -421,33 +421,33 @@ namespace JalriNia.Helper.OfficeAutomation
                         {
                             Monitor.Exit(globalMutex);
                         }
-                        OfficeHelper.NAR((object)presentation);
-                        presentation = (MSPowerPoint.Presentation)null;
+                        OfficeHelper.NAR(presentation);
+                        presentation = null;
                     }
                     if (shape != null)
                     {
-                        OfficeHelper.NAR((object)shape);
-                        shape = (MSPowerPoint.Shape)null;
+                        OfficeHelper.NAR(shape);
+                        shape = null;
                     }
                     if (shapes != null)
                     {
-                        OfficeHelper.NAR((object)shapes);
-                        shapes = (MSPowerPoint.Shapes)null;
+                        OfficeHelper.NAR(shapes);
+                        shapes = null;
                     }
                     if (slides != null)
                     {
-                        OfficeHelper.NAR((object)slides);
-                        slides = (MSPowerPoint.Slides)null;
+                        OfficeHelper.NAR(slides);
+                        slides = null;
                     }
                     if (slide != null)
                     {
-                        OfficeHelper.NAR((object)slide);
-                        slide = (MSPowerPoint.Slide)null;
+                        OfficeHelper.NAR(slide);
+                        slide = null;
                     }
                     if (presentations != null)
                     {
-                        OfficeHelper.NAR((object)presentations);
-                        presentations = (MSPowerPoint.Presentations)null;
+                        OfficeHelper.NAR(presentations);
+                        presentations = null;
                     }
                 }
             }
@@ -467,22 +467,22 @@ namespace JalriNia.Helper.OfficeAutomation
             List<RenderLogHelper.RenderLogEntry> docFiles)
         {
             if (OfficeHelper.log.IsDebugEnabled)
-                OfficeHelper.log.DebugFormat("Starting {0}", (object)MethodBase.GetCurrentMethod().Name);
+                OfficeHelper.log.DebugFormat("Starting {0}", MethodBase.GetCurrentMethod().Name);
             List<RenderLogHelper.RenderLogEntry> logFileList = new List<RenderLogHelper.RenderLogEntry>();
             if (docFiles.Count == 0)
                 return;
-            MSWord.Documents wordDocs = (MSWord.Documents)null;
-            MSWord.Document wordDoc = (MSWord.Document)null;
-            MSWord.Range target = (MSWord.Range)null;
-            MSWord.StoryRanges storyRanges = (MSWord.StoryRanges)null;
-            MSWord.InlineShapes inlineShapes = (MSWord.InlineShapes)null;
-            MSWord.InlineShape inlineShape = (MSWord.InlineShape)null;
-            MSWord.Shapes wordShapes = (MSWord.Shapes)null;
-            MSWord.Shape wordShape = (MSWord.Shape)null;
+            MSWord.Documents wordDocs = null;
+            MSWord.Document wordDoc = null;
+            MSWord.Range target = null;
+            MSWord.StoryRanges storyRanges = null;
+            MSWord.InlineShapes inlineShapes = null;
+            MSWord.InlineShape inlineShape = null;
+            MSWord.Shapes wordShapes = null;
+            MSWord.Shape wordShape = null;
             // "Word.Document.12" is the ProgID for Word documents in the Open XML format.
-            object ProgID = (object)"Word.Document.12";
+            object ProgID = "Word.Document.12";
             object FileName;
-            string str = (string)null;
+            string str = null;
             List<string> stringList = new List<string>();
             try
             {
@@ -516,30 +516,30 @@ namespace JalriNia.Helper.OfficeAutomation
                         // Bare file names without folders are collected here. They are passed to
                         // CloseTempWordDocs once the document is closed.
                         stringList.Add(fileInfo.Name);
-                        FileName = (object)docFile.FileName;
+                        FileName = docFile.FileName;
                         // Each file gets up to 5 attempts, 500 ms apart, and only COMException is
                         // retried; any other exception leaves at once. On the fifth failure the
                         // error is logged and passed to CheckForOfficeError, then rethrown.
                         int attemptsLeft = 5;
                         if (wordShape != null)
                         {
-                            OfficeHelper.NAR((object)wordShape);
-                            wordShape = (MSWord.Shape)null;
+                            OfficeHelper.NAR(wordShape);
+                            wordShape = null;
                         }
                         if (inlineShape != null)
                         {
-                            OfficeHelper.NAR((object)inlineShape);
-                            inlineShape = (MSWord.InlineShape)null;
+                            OfficeHelper.NAR(inlineShape);
+                            inlineShape = null;
                         }
                         while (attemptsLeft > 0)
                         {
                             try
                             {
                                 if (OfficeHelper.log.IsDebugEnabled)
-                                    OfficeHelper.log.Debug((object)("Embedding Grid:" + docFile.FileName));
+                                    OfficeHelper.log.Debug("Embedding Grid:" + docFile.FileName);
                                 // AddOLEObject takes its anchor as a ref object, so the range is
                                 // boxed first.
-                                object anchor = (object)target;
+                                object anchor = target;
                                 object embedMutex = ThreadLockHelper.Instance.GetGlobalMutex();
                                 Monitor.Enter(embedMutex);
                                 try
@@ -559,12 +559,12 @@ namespace JalriNia.Helper.OfficeAutomation
                                 --attemptsLeft;
                                 if (attemptsLeft > 0)
                                 {
-                                    OfficeHelper.log.Warn((object)("COM Exception inserting Word document object.  Will try again:" + docFile.FileName));
+                                    OfficeHelper.log.Warn("COM Exception inserting Word document object.  Will try again:" + docFile.FileName);
                                     Thread.Sleep(500);
                                 }
                                 else
                                 {
-                                    OfficeHelper.log.Error((object)("COM Exception inserting Word document object:" + docFile.FileName), (Exception)ex);
+                                    OfficeHelper.log.Error("COM Exception inserting Word document object:" + docFile.FileName, ex);
                                     RestartHelper.CheckForOfficeError(ex);
                                     throw ex;
                                 }
@@ -591,7 +591,7 @@ namespace JalriNia.Helper.OfficeAutomation
                             Monitor.Exit(globalMutex1);
                         }
                     }
-                    FileName = (object)str;
+                    FileName = str;
                     wordDoc.SaveAs(ref FileName, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing);
                 }
                 finally
@@ -608,38 +608,38 @@ namespace JalriNia.Helper.OfficeAutomation
                         {
                             Monitor.Exit(globalMutex);
                         }
-                        OfficeHelper.NAR((object)wordDoc);
-                        wordDoc = (MSWord.Document)null;
+                        OfficeHelper.NAR(wordDoc);
+                        wordDoc = null;
                     }
                     if (wordDocs != null)
                     {
-                        OfficeHelper.NAR((object)wordDocs);
-                        wordDocs = (MSWord.Documents)null;
+                        OfficeHelper.NAR(wordDocs);
+                        wordDocs = null;
                     }
                     if (inlineShapes != null)
                     {
-                        OfficeHelper.NAR((object)inlineShapes);
-                        inlineShapes = (MSWord.InlineShapes)null;
+                        OfficeHelper.NAR(inlineShapes);
+                        inlineShapes = null;
                     }
                     if (inlineShape != null)
                     {
-                        OfficeHelper.NAR((object)inlineShape);
-                        inlineShape = (MSWord.InlineShape)null;
+                        OfficeHelper.NAR(inlineShape);
+                        inlineShape = null;
                     }
                     if (wordShapes != null)
                     {
-                        OfficeHelper.NAR((object)wordShapes);
-                        wordShapes = (MSWord.Shapes)null;
+                        OfficeHelper.NAR(wordShapes);
+                        wordShapes = null;
                     }
                     if (storyRanges != null)
                     {
-                        OfficeHelper.NAR((object)storyRanges);
-                        storyRanges = (MSWord.StoryRanges)null;
+                        OfficeHelper.NAR(storyRanges);
+                        storyRanges = null;
                     }
                     if (target != null)
                     {
-                        OfficeHelper.NAR((object)target);
-                        target = (MSWord.Range)null;
+                        OfficeHelper.NAR(target);
+                        target = null;
                     }
                     OfficeHelper.CloseTempWordDocs(msApps, stringList);
                 }
@@ -663,19 +663,19 @@ namespace JalriNia.Helper.OfficeAutomation
             List<RenderLogHelper.RenderLogEntry> docFiles)
         {
             if (OfficeHelper.log.IsDebugEnabled)
-                OfficeHelper.log.DebugFormat("Starting {0}", (object)MethodBase.GetCurrentMethod().Name);
+                OfficeHelper.log.DebugFormat("Starting {0}", MethodBase.GetCurrentMethod().Name);
             List<RenderLogHelper.RenderLogEntry> logFileList = new List<RenderLogHelper.RenderLogEntry>();
             if (docFiles.Count == 0)
                 return;
-            MSExcel.Workbooks excelWorkbooks = (MSExcel.Workbooks)null;
-            MSExcel.Workbook excelWorkbook = (MSExcel.Workbook)null;
-            MSExcel.Sheets worksheets = (MSExcel.Sheets)null;
-            MSExcel.Worksheet sheet = (MSExcel.Worksheet)null;
-            MSExcel.OLEObjects workbookOLEObjects = (MSExcel.OLEObjects)null;
-            MSExcel.OLEObject workbookOLEObject = (MSExcel.OLEObject)null;
+            MSExcel.Workbooks excelWorkbooks = null;
+            MSExcel.Workbook excelWorkbook = null;
+            MSExcel.Sheets worksheets = null;
+            MSExcel.Worksheet sheet = null;
+            MSExcel.OLEObjects workbookOLEObjects = null;
+            MSExcel.OLEObject workbookOLEObject = null;
             object Filename;
             int Left;
-            string str = (string)null;
+            string str = null;
             List<string> stringList = new List<string>();
             try
             {
@@ -696,7 +696,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         Monitor.Exit(globalMutex);
                     }
                     worksheets = excelWorkbook.Worksheets;
-                    sheet = (MSExcel.Worksheet)worksheets[(object)1];
+                    sheet = (MSExcel.Worksheet)worksheets[1];
                     workbookOLEObjects = (MSExcel.OLEObjects)sheet.OLEObjects(msApps._missing);
                     // The value in Left is passed in the Top position of OLEObjects.Add, and the
                     // fixed 10 is the left offset. The objects therefore run down the sheet at
@@ -710,7 +710,7 @@ namespace JalriNia.Helper.OfficeAutomation
                             str = fileInfo.DirectoryName + "\\Grids.xlsx";
                         logFileList.Add(docFile);
                         stringList.Add(fileInfo.Name);
-                        Filename = (object)docFile.FileName;
+                        Filename = docFile.FileName;
                         int attemptsLeft = 5;
                         while (attemptsLeft > 0)
                         {
@@ -721,16 +721,16 @@ namespace JalriNia.Helper.OfficeAutomation
                                 // variable.
                                 if (workbookOLEObject != null)
                                 {
-                                    OfficeHelper.NAR((object)workbookOLEObject);
-                                    workbookOLEObject = (MSExcel.OLEObject)null;
+                                    OfficeHelper.NAR(workbookOLEObject);
+                                    workbookOLEObject = null;
                                 }
                                 if (OfficeHelper.log.IsDebugEnabled)
-                                    OfficeHelper.log.Debug((object)("Embedding Grid:" + docFile.FileName));
+                                    OfficeHelper.log.Debug("Embedding Grid:" + docFile.FileName);
                                 object globalMutex1 = ThreadLockHelper.Instance.GetGlobalMutex();
                                 Monitor.Enter(globalMutex1);
                                 try
                                 {
-                                    workbookOLEObject = workbookOLEObjects.Add(msApps._missing, Filename, msApps._false, msApps._false, msApps._missing, msApps._missing, msApps._missing, (object)10, (object)Left, msApps._missing, msApps._missing);
+                                    workbookOLEObject = workbookOLEObjects.Add(msApps._missing, Filename, msApps._false, msApps._false, msApps._missing, msApps._missing, msApps._missing, 10, Left, msApps._missing, msApps._missing);
                                 }
                                 finally
                                 {
@@ -743,12 +743,12 @@ namespace JalriNia.Helper.OfficeAutomation
                                 --attemptsLeft;
                                 if (attemptsLeft > 0)
                                 {
-                                    OfficeHelper.log.Warn((object)("COM Exception inserting Word document object.  Will try again:" + docFile.FileName));
+                                    OfficeHelper.log.Warn("COM Exception inserting Word document object.  Will try again:" + docFile.FileName);
                                     Thread.Sleep(500);
                                 }
                                 else
                                 {
-                                    OfficeHelper.log.Error((object)("COM Exception inserting Word document object:" + docFile.FileName), (Exception)ex);
+                                    OfficeHelper.log.Error("COM Exception inserting Word document object:" + docFile.FileName, ex);
                                     RestartHelper.CheckForOfficeError(ex);
                                     throw ex;
                                 }
@@ -756,14 +756,14 @@ namespace JalriNia.Helper.OfficeAutomation
                         }
                         Left += 30;
                     }
-                    Filename = (object)str;
+                    Filename = str;
                     object globalMutex2 = ThreadLockHelper.Instance.GetGlobalMutex();
                     Monitor.Enter(globalMutex2);
                     try
                     {
                         // xlOpenXMLWorkbook is the .xlsx format, which matches the Grids.xlsx
                         // name.
-                        excelWorkbook.SaveAs(Filename, (object)MSExcel.XlFileFormat.xlOpenXMLWorkbook, msApps._missing, msApps._missing, msApps._missing, msApps._missing, MSExcel.XlSaveAsAccessMode.xlNoChange, msApps._missing, msApps._missing, msApps._missing, msApps._missing, msApps._missing);
+                        excelWorkbook.SaveAs(Filename, MSExcel.XlFileFormat.xlOpenXMLWorkbook, msApps._missing, msApps._missing, msApps._missing, msApps._missing, MSExcel.XlSaveAsAccessMode.xlNoChange, msApps._missing, msApps._missing, msApps._missing, msApps._missing, msApps._missing);
                     }
                     finally
                     {
@@ -779,39 +779,39 @@ namespace JalriNia.Helper.OfficeAutomation
                         try
                         {
                             // msoFalse is 0, so this closes the workbook without saving again.
-                            excelWorkbook.Close((object)Microsoft.Office.Core.MsoTriState.msoFalse, msApps._missing, msApps._missing);
+                            excelWorkbook.Close(Microsoft.Office.Core.MsoTriState.msoFalse, msApps._missing, msApps._missing);
                         }
                         finally
                         {
                             Monitor.Exit(globalMutex);
                         }
-                        OfficeHelper.NAR((object)excelWorkbook);
-                        excelWorkbook = (MSExcel.Workbook)null;
+                        OfficeHelper.NAR(excelWorkbook);
+                        excelWorkbook = null;
                     }
                     if (excelWorkbooks != null)
                     {
-                        OfficeHelper.NAR((object)excelWorkbooks);
-                        excelWorkbooks = (MSExcel.Workbooks)null;
+                        OfficeHelper.NAR(excelWorkbooks);
+                        excelWorkbooks = null;
                     }
                     if (worksheets != null)
                     {
-                        OfficeHelper.NAR((object)worksheets);
-                        worksheets = (MSExcel.Sheets)null;
+                        OfficeHelper.NAR(worksheets);
+                        worksheets = null;
                     }
                     if (sheet != null)
                     {
-                        OfficeHelper.NAR((object)sheet);
-                        sheet = (MSExcel.Worksheet)null;
+                        OfficeHelper.NAR(sheet);
+                        sheet = null;
                     }
                     if (workbookOLEObject != null)
                     {
-                        OfficeHelper.NAR((object)workbookOLEObject);
-                        workbookOLEObject = (MSExcel.OLEObject)null;
+                        OfficeHelper.NAR(workbookOLEObject);
+                        workbookOLEObject = null;
                     }
                     if (workbookOLEObjects != null)
                     {
-                        OfficeHelper.NAR((object)workbookOLEObjects);
-                        workbookOLEObjects = (MSExcel.OLEObjects)null;
+                        OfficeHelper.NAR(workbookOLEObjects);
+                        workbookOLEObjects = null;
                     }
                     OfficeHelper.CloseTempWordDocs(msApps, stringList);
                 }
@@ -831,17 +831,17 @@ namespace JalriNia.Helper.OfficeAutomation
         /// </summary>
         public static void ActivatePPTGrids(OfficeApps msApps, string filePath, bool keepOpen)
         {
-            MSPowerPoint.Presentation presentation = (MSPowerPoint.Presentation)null;
-            MSPowerPoint.Presentations presentations = (MSPowerPoint.Presentations)null;
-            MSPowerPoint.Slides pptSlides = (MSPowerPoint.Slides)null;
-            MSPowerPoint.Slide pptSlide = (MSPowerPoint.Slide)null;
-            MSPowerPoint.Shapes pptShapes = (MSPowerPoint.Shapes)null;
-            MSPowerPoint.Shape pptShape = (MSPowerPoint.Shape)null;
-            MSPowerPoint.OLEFormat oleFormat = (MSPowerPoint.OLEFormat)null;
-            MSPowerPoint.DocumentWindows windows = (MSPowerPoint.DocumentWindows)null;
-            MSPowerPoint.DocumentWindow window = (MSPowerPoint.DocumentWindow)null;
-            MSPowerPoint.View view = (MSPowerPoint.View)null;
-            MSPowerPoint.Selection selection = (MSPowerPoint.Selection)null;
+            MSPowerPoint.Presentation presentation = null;
+            MSPowerPoint.Presentations presentations = null;
+            MSPowerPoint.Slides pptSlides = null;
+            MSPowerPoint.Slide pptSlide = null;
+            MSPowerPoint.Shapes pptShapes = null;
+            MSPowerPoint.Shape pptShape = null;
+            MSPowerPoint.OLEFormat oleFormat = null;
+            MSPowerPoint.DocumentWindows windows = null;
+            MSPowerPoint.DocumentWindow window = null;
+            MSPowerPoint.View view = null;
+            MSPowerPoint.Selection selection = null;
             try
             {
                 msApps.GetNewWordApp();
@@ -876,15 +876,15 @@ namespace JalriNia.Helper.OfficeAutomation
                 {
                     if (pptSlide != null)
                     {
-                        OfficeHelper.NAR((object)pptSlide);
-                        pptSlide = (MSPowerPoint.Slide)null;
+                        OfficeHelper.NAR(pptSlide);
+                        pptSlide = null;
                     }
                     if (pptShapes != null)
                     {
-                        OfficeHelper.NAR((object)pptShapes);
-                        pptShapes = (MSPowerPoint.Shapes)null;
+                        OfficeHelper.NAR(pptShapes);
+                        pptShapes = null;
                     }
-                    pptSlide = pptSlides[(object)slideIndex];
+                    pptSlide = pptSlides[slideIndex];
                     pptShapes = pptSlide.Shapes;
                     // Shapes are 1-based as well. The previous shape's references are dropped at
                     // the top of each pass.
@@ -892,20 +892,20 @@ namespace JalriNia.Helper.OfficeAutomation
                     {
                         if (pptShape != null)
                         {
-                            OfficeHelper.NAR((object)pptShape);
-                            pptShape = (MSPowerPoint.Shape)null;
+                            OfficeHelper.NAR(pptShape);
+                            pptShape = null;
                         }
                         if (oleFormat != null)
                         {
-                            OfficeHelper.NAR((object)oleFormat);
-                            oleFormat = (MSPowerPoint.OLEFormat)null;
+                            OfficeHelper.NAR(oleFormat);
+                            oleFormat = null;
                         }
                         if (selection != null)
                         {
-                            OfficeHelper.NAR((object)selection);
-                            selection = (MSPowerPoint.Selection)null;
+                            OfficeHelper.NAR(selection);
+                            selection = null;
                         }
-                        pptShape = pptShapes[(object)index];
+                        pptShape = pptShapes[index];
                         // Only embedded OLE shapes are considered. Linked objects and all other
                         // shape types are skipped.
                         if (pptShape.Type == Microsoft.Office.Core.MsoShapeType.msoEmbeddedOLEObject)
@@ -967,65 +967,65 @@ namespace JalriNia.Helper.OfficeAutomation
                     {
                         Monitor.Exit(globalMutex);
                     }
-                    OfficeHelper.NAR((object)presentation);
-                    presentation = (MSPowerPoint.Presentation)null;
+                    OfficeHelper.NAR(presentation);
+                    presentation = null;
                     // presentation and _pptPres can refer to the same object. Both go to NAR and
                     // the cache is cleared, so the next call prepares the file again.
                     if (msApps._pptPres != null)
                     {
-                        OfficeHelper.NAR((object)msApps._pptPres);
-                        msApps._pptPres = (MSPowerPoint.Presentation)null;
+                        OfficeHelper.NAR(msApps._pptPres);
+                        msApps._pptPres = null;
                     }
                 }
                 if (selection != null)
                 {
-                    OfficeHelper.NAR((object)selection);
-                    selection = (MSPowerPoint.Selection)null;
+                    OfficeHelper.NAR(selection);
+                    selection = null;
                 }
                 if (view != null)
                 {
-                    OfficeHelper.NAR((object)view);
-                    view = (MSPowerPoint.View)null;
+                    OfficeHelper.NAR(view);
+                    view = null;
                 }
                 if (window != null)
                 {
-                    OfficeHelper.NAR((object)window);
-                    window = (MSPowerPoint.DocumentWindow)null;
+                    OfficeHelper.NAR(window);
+                    window = null;
                 }
                 if (windows != null)
                 {
-                    OfficeHelper.NAR((object)windows);
-                    windows = (MSPowerPoint.DocumentWindows)null;
+                    OfficeHelper.NAR(windows);
+                    windows = null;
                 }
                 if (oleFormat != null)
                 {
-                    OfficeHelper.NAR((object)oleFormat);
-                    oleFormat = (MSPowerPoint.OLEFormat)null;
+                    OfficeHelper.NAR(oleFormat);
+                    oleFormat = null;
                 }
                 if (pptShape != null)
                 {
-                    OfficeHelper.NAR((object)pptShape);
-                    pptShape = (MSPowerPoint.Shape)null;
+                    OfficeHelper.NAR(pptShape);
+                    pptShape = null;
                 }
                 if (pptShapes != null)
                 {
-                    OfficeHelper.NAR((object)pptShapes);
-                    pptShapes = (MSPowerPoint.Shapes)null;
+                    OfficeHelper.NAR(pptShapes);
+                    pptShapes = null;
                 }
                 if (pptSlide != null)
                 {
-                    OfficeHelper.NAR((object)pptSlide);
-                    pptSlide = (MSPowerPoint.Slide)null;
+                    OfficeHelper.NAR(pptSlide);
+                    pptSlide = null;
                 }
                 if (pptSlides != null)
                 {
-                    OfficeHelper.NAR((object)pptSlides);
-                    pptSlides = (MSPowerPoint.Slides)null;
+                    OfficeHelper.NAR(pptSlides);
+                    pptSlides = null;
                 }
                 if (presentations != null)
                 {
-                    OfficeHelper.NAR((object)presentations);
-                    presentations = (MSPowerPoint.Presentations)null;
+                    OfficeHelper.NAR(presentations);
+                    presentations = null;
                 }
             }
         }
@@ -1045,12 +1045,12 @@ namespace JalriNia.Helper.OfficeAutomation
             string EPS_TEMP_FILE = imgFilePath + ".docx";
             UtilityHelper.DeleteFile(imgFilePath);
             MSWord.Application wordApp = msApps.GetNewWordApp();
-            MSWord.Documents wordDocs = (MSWord.Documents)null;
-            MSWord.Document wordDoc = (MSWord.Document)null;
-            MSWord.PageSetup docPageSetup = (MSWord.PageSetup)null;
-            MSWord.PageSetup picturePageSetup = (MSWord.PageSetup)null;
-            MSWord.Range target = (MSWord.Range)null;
-            MSWord.StoryRanges storyRanges = (MSWord.StoryRanges)null;
+            MSWord.Documents wordDocs = null;
+            MSWord.Document wordDoc = null;
+            MSWord.PageSetup docPageSetup = null;
+            MSWord.PageSetup picturePageSetup = null;
+            MSWord.Range target = null;
+            MSWord.StoryRanges storyRanges = null;
             try
             {
                 try
@@ -1072,7 +1072,7 @@ namespace JalriNia.Helper.OfficeAutomation
                     // Link is false and save-with-document is true, so the picture is stored
                     // inside the .docx that extraction reads.
                     target.InlineShapes.AddPicture(epsFilePath, ref msApps._false, ref msApps._true, ref msApps._missing);
-                    object missing = (object)EPS_TEMP_FILE;
+                    object missing = EPS_TEMP_FILE;
                     wordDoc.SaveAs(ref missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing, ref msApps._missing);
                 }
                 finally
@@ -1089,33 +1089,33 @@ namespace JalriNia.Helper.OfficeAutomation
                         {
                             Monitor.Exit(globalMutex);
                         }
-                        OfficeHelper.NAR((object)wordDoc);
-                        wordDoc = (MSWord.Document)null;
+                        OfficeHelper.NAR(wordDoc);
+                        wordDoc = null;
                     }
                     if (wordDocs != null)
                     {
-                        OfficeHelper.NAR((object)wordDocs);
-                        wordDocs = (MSWord.Documents)null;
+                        OfficeHelper.NAR(wordDocs);
+                        wordDocs = null;
                     }
                     if (docPageSetup != null)
                     {
-                        OfficeHelper.NAR((object)docPageSetup);
-                        docPageSetup = (MSWord.PageSetup)null;
+                        OfficeHelper.NAR(docPageSetup);
+                        docPageSetup = null;
                     }
                     if (picturePageSetup != null)
                     {
-                        OfficeHelper.NAR((object)picturePageSetup);
-                        picturePageSetup = (MSWord.PageSetup)null;
+                        OfficeHelper.NAR(picturePageSetup);
+                        picturePageSetup = null;
                     }
                     if (storyRanges != null)
                     {
-                        OfficeHelper.NAR((object)storyRanges);
-                        storyRanges = (MSWord.StoryRanges)null;
+                        OfficeHelper.NAR(storyRanges);
+                        storyRanges = null;
                     }
                     if (target != null)
                     {
-                        OfficeHelper.NAR((object)target);
-                        target = (MSWord.Range)null;
+                        OfficeHelper.NAR(target);
+                        target = null;
                     }
                 }
                 // This runs after the document has been closed and only if SaveAs did not throw.

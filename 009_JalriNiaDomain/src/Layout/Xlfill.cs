@@ -19,7 +19,7 @@ namespace JalriNia.Domain.Layout
                 return false;
 
             XLFill xlf = obj as XLFill;
-            if ((object)xlf == null)
+            if (xlf == null)
                 return false;
 
             if (this.Colour == xlf.Colour)
