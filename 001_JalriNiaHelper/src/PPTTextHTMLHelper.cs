@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Xml.Linq;
 using System.Xml;
-using Validation = System.ComponentModel;
 using HtmlAgilityPack;
 using System.Web;
 

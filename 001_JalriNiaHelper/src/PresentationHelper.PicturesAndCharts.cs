@@ -15,7 +15,7 @@ using JalriNia.Settings;
 using JalriNia.Domain;
 using JalriNia.Domain.RD;
 using P = DocumentFormat.OpenXml.Presentation;
-using W = DocumentFormat.OpenXml.Drawing;
+using A = DocumentFormat.OpenXml.Drawing;
 
 namespace JalriNia.Helper
 {
@@ -69,28 +69,28 @@ namespace JalriNia.Helper
             P.Picture image = new P.Picture(
                     new P.NonVisualPictureProperties(
                         new P.NonVisualDrawingProperties() { Id = uId, Name = "Picture" + uId },
-                        new P.NonVisualPictureDrawingProperties(new W.PictureLocks() { NoChangeAspect = true }),
+                        new P.NonVisualPictureDrawingProperties(new A.PictureLocks() { NoChangeAspect = true }),
                         new P.ApplicationNonVisualDrawingProperties()
                         ),
-                    new P.BlipFill(new W.Stretch() { FillRectangle = new W.FillRectangle() })
+                    new P.BlipFill(new A.Stretch() { FillRectangle = new A.FillRectangle() })
                     {
-                        Blip = new W.Blip() { Embed = presentationImageId }
+                        Blip = new A.Blip() { Embed = presentationImageId }
                     },
                     new P.ShapeProperties(
-                        new W.Transform2D
+                        new A.Transform2D
                         {
-                            Offset = new W.Offset()
+                            Offset = new A.Offset()
                             {
                                 X = MeasureConverter.TwipsToEMU(itemPos.xTwips),
                                 Y = MeasureConverter.TwipsToEMU(itemPos.yTwips)
                             },
-                            Extents = new W.Extents()
+                            Extents = new A.Extents()
                             {
                                 Cx = (Int64Value)widthEMU,
                                 Cy = (Int64Value)heightEMU
                             }
                         },
-                        new W.PresetGeometry() { Preset = W.ShapeTypeValues.Rectangle, AdjustValueList = new W.AdjustValueList() }
+                        new A.PresetGeometry() { Preset = A.ShapeTypeValues.Rectangle, AdjustValueList = new A.AdjustValueList() }
                         )
                 );
             // On import, the "ungroup" marker replaces the numbered "Picture" name.
@@ -107,7 +107,7 @@ namespace JalriNia.Helper
             RenderLogHelper.ItemPosition itemPos = new RenderLogHelper.ItemPosition(drarovioArea.PositionXTwips, drarovioArea.PositionYTwips, drarovioArea.HtTwips, drarovioArea.WdTwips);
             var shape = CreateTextBox(uId, "Area" + uId, itemPos);
             // A text body must contain at least one paragraph, so an empty one is added.
-            shape.TextBody.AppendChild(new W.Paragraph(new W.EndParagraphRunProperties()));
+            shape.TextBody.AppendChild(new A.Paragraph(new A.EndParagraphRunProperties()));
 
             // A null component is passed because the fill comes only from the area background.
             OpenXMLHelper.CreateShapeFill(shape.ShapeProperties, drarovioArea.BG, (DRAROVIOComponent)null, reportDetails, partRoot, imageParts, resourceCache, msApps);
@@ -203,19 +203,19 @@ namespace JalriNia.Helper
                         new P.ApplicationNonVisualDrawingProperties()
                         ),
                     new P.Transform(
-                        new W.Offset()
+                        new A.Offset()
                         {
                             X = MeasureConverter.TwipsToEMU(chartPos.xTwips),
                             Y = MeasureConverter.TwipsToEMU(chartPos.yTwips)
                         },
-                        new W.Extents()
+                        new A.Extents()
                         {
                             Cx = MeasureConverter.TwipsToEMU(chartPos.wTwips),
                             Cy = MeasureConverter.TwipsToEMU(chartPos.hTwips)
                         }
                         ),
-                    new W.Graphic(
-                        new W.GraphicData(
+                    new A.Graphic(
+                        new A.GraphicData(
                             new ChartReference() { Id = partRoot.GetIdOfPart(newWorksheetChartPart) }
                             ) { Uri = "http://schemas.openxmlformats.org/drawingml/2006/chart" }
                         )

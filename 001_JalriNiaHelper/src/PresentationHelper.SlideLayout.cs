@@ -3,7 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using Ap = DocumentFormat.OpenXml.Presentation;
+using P = DocumentFormat.OpenXml.Presentation;
 using A = DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml;
@@ -52,9 +52,9 @@ namespace JalriNia.Helper
                     // Get relevant slidepart from file
                     PresentationPart presPart = pack.PresentationPart;
                     if (presPart == null) throw new ArgumentNullException("presPart");
-                    Ap.Presentation pres = presPart.Presentation;
+                    P.Presentation pres = presPart.Presentation;
                     if (pres == null) throw new ArgumentNullException("pres");
-                    Ap.SlideSize slideSize = pres.SlideSize;
+                    P.SlideSize slideSize = pres.SlideSize;
                     if (slideSize == null) throw new ArgumentNullException("slideSize");
                     // The parameters arrive as height then width, but Cx is the width and Cy is
                     // the height, so keep these pairings when editing.
@@ -128,13 +128,13 @@ namespace JalriNia.Helper
                         }
                     }
                     // This is the Transform inside of the CSldSlide (Common Slide) where the tags <a: do not appear.
-                    if (slidePart.Slide.CommonSlideData.ShapeTree.Descendants<Ap.Transform>().Any())
+                    if (slidePart.Slide.CommonSlideData.ShapeTree.Descendants<P.Transform>().Any())
                     {
                         // Graphic frames such as tables and charts keep their position in p:xfrm
                         // instead of a:xfrm, so the first pass does not move them. This second
                         // pass does.
-                        var nTfrms = slidePart.Slide.CommonSlideData.ShapeTree.Descendants<Ap.Transform>().ToList();
-                        foreach (Ap.Transform nTfrm in nTfrms)
+                        var nTfrms = slidePart.Slide.CommonSlideData.ShapeTree.Descendants<P.Transform>().ToList();
+                        foreach (P.Transform nTfrm in nTfrms)
                         {
                             // There are two offset entities per node.
                             // The first represents the off element, 
@@ -226,27 +226,27 @@ namespace JalriNia.Helper
                 SlidePart slidePart = GetSlidePart(presentationDoc, slideIdx);
                 if (slidePart == null) throw new ArgumentNullException("slidePart");
 
-                Ap.ShapeTree slideShapeTree = slidePart.Slide.CommonSlideData.ShapeTree;
+                P.ShapeTree slideShapeTree = slidePart.Slide.CommonSlideData.ShapeTree;
                 if (slideShapeTree == null) throw new ArgumentNullException("slideShapeTree");
 
                 // Get / validate SlideLayout
                 SlideLayoutPart slideLayoutPart = slidePart.SlideLayoutPart;
                 if (slideLayoutPart == null) throw new ArgumentNullException("slideLayoutPart");
 
-                Ap.SlideLayout slideLayout = slidePart.SlideLayoutPart.SlideLayout;
+                P.SlideLayout slideLayout = slidePart.SlideLayoutPart.SlideLayout;
                 if (slideLayout == null) throw new ArgumentNullException("slideLayout");
 
-                Ap.ShapeTree slideLayoutShapeTree = slideLayout.CommonSlideData.ShapeTree;
+                P.ShapeTree slideLayoutShapeTree = slideLayout.CommonSlideData.ShapeTree;
                 if (slideLayoutShapeTree == null) throw new ArgumentNullException("slideLayoutShapeTree");
 
                 // Get / validate SlideMaster
                 SlideMasterPart slideMasterPart = slideLayoutPart.SlideMasterPart;
                 if (slideMasterPart == null) throw new ArgumentNullException("slideMasterPart");
 
-                Ap.SlideMaster slideMaster = slidePart.SlideLayoutPart.SlideMasterPart.SlideMaster;
+                P.SlideMaster slideMaster = slidePart.SlideLayoutPart.SlideMasterPart.SlideMaster;
                 if (slideMaster == null) throw new ArgumentNullException("slideMaster");
 
-                Ap.ShapeTree masterSlideShapeTree = slideMaster.CommonSlideData.ShapeTree;
+                P.ShapeTree masterSlideShapeTree = slideMaster.CommonSlideData.ShapeTree;
                 if (masterSlideShapeTree == null) throw new ArgumentNullException("masterSlideShapeTree");
 
                 // Flatten SlideLayout into Slide, highest precedence loaded last

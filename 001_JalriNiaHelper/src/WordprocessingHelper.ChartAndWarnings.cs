@@ -14,7 +14,6 @@ using X = DocumentFormat.OpenXml.Spreadsheet;
 using Xdr = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 using WP = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 
-using V = JalriNia.Settings;
 using JalriNia.Settings;
 using JalriNia.Domain.RD;
 using JalriNia.Utility;

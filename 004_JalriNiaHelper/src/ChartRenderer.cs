@@ -20,7 +20,6 @@ using Data = JalriNia.Domain.Data;
 using DS = JalriNia.Domain.DS;
 using Excel = Microsoft.Office.Interop.Excel;
 using RD = JalriNia.Domain.RD;
-using MidalinComponent = JalriNia.Domain.RD.DRAROVIOComponent;
 
 using JalriNia.Domain;
 using JalriNia.Helper;

@@ -15,7 +15,7 @@ namespace JalriNia.Helper
 
     using log4net;
 
-    using Office = Microsoft.Office.Interop.Word;
+    using Word = Microsoft.Office.Interop.Word;
 
     using JalriNia.DAO;
     using JalriNia.Domain;
@@ -52,23 +52,23 @@ namespace JalriNia.Helper
 
             msApps.GetNewWordApp();
 
-            Office.Document docNew = null;
-            Office.Range rng = null;
-            Office.Range newRange = null;
-            Office.Range insertRange = null;
-            Office.Selection selection = null;
-            Office.Table currTable = null;
-            Office.Table newTable = null;
-            Office.Tables wordTables = null;
-            Office.Cells wordCells = null;
-            Office.Cell wordCell = null;
-            Office.Rows wordRows = null;
-            Office.Column wordCol = null;
-            Office.Columns wordCols = null;
-            Office.Paragraph vParagraph = null;
-            Office.Paragraphs wordPara = null;
-            Office.PageSetup wordPgSetup = null;
-            Office.Font wordFont = null;
+            Word.Document docNew = null;
+            Word.Range rng = null;
+            Word.Range newRange = null;
+            Word.Range insertRange = null;
+            Word.Selection selection = null;
+            Word.Table currTable = null;
+            Word.Table newTable = null;
+            Word.Tables wordTables = null;
+            Word.Cells wordCells = null;
+            Word.Cell wordCell = null;
+            Word.Rows wordRows = null;
+            Word.Column wordCol = null;
+            Word.Columns wordCols = null;
+            Word.Paragraph vParagraph = null;
+            Word.Paragraphs wordPara = null;
+            Word.PageSetup wordPgSetup = null;
+            Word.Font wordFont = null;
             object wordRngStart = null;
             object wordRngEnd = null;
             try
@@ -169,7 +169,7 @@ namespace JalriNia.Helper
                         OfficeHelper.NAR(newRange);
                         newRange = null;
                     }
-                    newRange = rng.GoToNext(Office.WdGoToItem.wdGoToPage);
+                    newRange = rng.GoToNext(Word.WdGoToItem.wdGoToPage);
                     if (rng != null)
                     {
                         OfficeHelper.NAR(rng);
@@ -730,7 +730,7 @@ namespace JalriNia.Helper
                                                         repeatDataList[r.Key] = wordRows[iRow].Cells[r.Key].Range.Text.Replace("\r", "").Replace(((char)0x07).ToString(), "");
                                                         wordRows[1].Cells[int.Parse(r.Key.ToString())].Select();
                                                         wordCol = msApps.WordApp.Selection.Columns[1];
-                                                        wordCol.PreferredWidthType = Office.WdPreferredWidthType.wdPreferredWidthPercent;
+                                                        wordCol.PreferredWidthType = Word.WdPreferredWidthType.wdPreferredWidthPercent;
                                                         wordCol.PreferredWidth = 100;
                                                     });
                                                 }
@@ -965,7 +965,7 @@ namespace JalriNia.Helper
                                                             try
                                                             {
                                                                 object oCount = 1;
-                                                                object oType = Office.WdUnits.wdWord;
+                                                                object oType = Word.WdUnits.wdWord;
                                                                 rng.Delete(ref oType, ref oCount);
                                                                 docNew.UndoClear();
                                                                 docNew.Repaginate();
@@ -1070,7 +1070,7 @@ namespace JalriNia.Helper
                                                         newTable = wordTables[inTableIdx];
                                                         wordCols = newTable.Columns;
 
-                                                        newTable.PreferredWidthType = Office.WdPreferredWidthType.wdPreferredWidthPoints;
+                                                        newTable.PreferredWidthType = Word.WdPreferredWidthType.wdPreferredWidthPoints;
                                                         newTable.PreferredWidth = (float)tmpWidth;
 
                                                         // Widths are applied last column first.
@@ -1096,7 +1096,7 @@ namespace JalriNia.Helper
                                                                 }
 
                                                                 wordCol = wordCols[i];
-                                                                wordCol.PreferredWidthType = Office.WdPreferredWidthType.wdPreferredWidthPoints;
+                                                                wordCol.PreferredWidthType = Word.WdPreferredWidthType.wdPreferredWidthPoints;
                                                                 wordCol.PreferredWidth = (float)MeasureConverter.TwipsToPoints(drarovioGridStyle.CurrColWdTwips[i - 1]);
                                                             }
                                                             catch (Exception e)

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.ServiceProcess;
 using JalriNia.ThreadHelper;
-using ShutdownClass = JalriNia.ThreadHelper.JALVOROFramework;
 using log4net;
 using System.Reflection;
 using System.Configuration.Install;

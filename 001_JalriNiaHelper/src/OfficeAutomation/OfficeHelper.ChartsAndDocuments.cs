@@ -6,7 +6,6 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Interop.PowerPoint;
 using Microsoft.Office.Interop.Word;
 using JalriNia.Domain.RD;
-using VWRSUT = JalriNia.Utility;
 using Chart = Microsoft.Office.Interop.Excel.Chart;
 using ChartArea = Microsoft.Office.Interop.Excel.ChartArea;
 using Characters = Microsoft.Office.Interop.Excel.Characters;
@@ -533,7 +532,7 @@ namespace JalriNia.Helper.OfficeAutomation
                         txtMX.MarginRight = 0;
                         txtMX.MarginTop = 0;
                         txtCX = txtMX.Characters(msApps._missing, msApps._missing);
-                        txtCX.Text = VWRSUT.StringExtension.ApplyFontCase(drarovioCT.Text, drarovioCT.Font.FontCase);
+                        txtCX.Text = Utility.StringExtension.ApplyFontCase(drarovioCT.Text, drarovioCT.Font.FontCase);
                         txtFX = txtCX.Font;
                         txtFX.Name = drarovioCT.Font.FontName;
                         txtFX.Size = drarovioCT.Font.FontSize;
