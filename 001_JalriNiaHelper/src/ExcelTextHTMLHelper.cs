@@ -427,14 +427,12 @@ namespace JalriNia.Helper
         {
             rpStack.Push(runProps.CloneNode(true) as RunProperties);
 
-            Run r = new Run { RunProperties = runProps.CloneNode(true) as RunProperties };
-            return r;
+            return new Run { RunProperties = runProps.CloneNode(true) as RunProperties };
         }
 
         private static Run PopNewRun(Stack<RunProperties> rpStack)
         {
-            Run r = new Run { RunProperties = rpStack.Pop() };
-            return r;
+            return new Run { RunProperties = rpStack.Pop() };
         }
 
         public static SharedStringItem CreateCell(WorkbookPart partWorkbook, WorksheetPart partWorksheet, SheetData shtData, int cellFormatId, ref bool isFirst, ReportDetails reportDetails)

@@ -806,8 +806,7 @@ namespace JalriNia.Helper {
         /// </summary>
         /// <returns>A table row</returns>
         public static string OpenTableRow() {
-            string row = "<tr>";
-            return row;
+            return "<tr>";
         }
 
         /// <summary>
@@ -815,8 +814,7 @@ namespace JalriNia.Helper {
         /// </summary>
         /// <returns>A table cell</returns>
         public static string OpenTableCell() {
-            string cell = "<td>";
-            return cell;
+            return "<td>";
         }
 
         /// <summary>
@@ -825,8 +823,7 @@ namespace JalriNia.Helper {
         /// <param name="className">The class name</param>
         /// <returns>A table cell</returns>
         public static string OpenTableCell(string className) {
-            string cell = "<td class=\"" + className + "\">";
-            return cell;
+            return "<td class=\"" + className + "\">";
         }
 
         /// <summary>
@@ -840,8 +837,7 @@ namespace JalriNia.Helper {
             if (rowClassName == null) {
                 return OpenTableRow();
             } else {
-                string row = "<tr><td class=\"" + rowClassName + "\">";
-                return row;
+                return "<tr><td class=\"" + rowClassName + "\">";
             }
         }
 
@@ -1841,8 +1837,7 @@ namespace JalriNia.Helper {
         }
 
         private static string CreateCDATAElement(string value) {
-            string cdata = "<![CDATA[" + value + "]]>";
-            return cdata;
+            return "<![CDATA[" + value + "]]>";
         }
 
         #endregion FilesXML

@@ -422,8 +422,7 @@ namespace JalriNia.Helper
             string relId = slideId.RelationshipId;
 
             // Get the slide part from the relationship ID.
-            SlidePart slidePart = (SlidePart)presentationPart.GetPartById(relId);
-            return slidePart;
+            return (SlidePart)presentationPart.GetPartById(relId);
         }
         #endregion
 

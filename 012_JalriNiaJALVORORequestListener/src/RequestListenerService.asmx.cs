@@ -177,8 +177,7 @@ namespace JalriNia.JALVORORequestListener
 
                 using (StreamReader sr = new StreamReader(Path.Combine(appBasePath, "JalvoroVersion.txt")))
                 {
-                    String line = sr.ReadToEnd();
-                    return line;
+                    return sr.ReadToEnd();
                 }
             }
             catch (Exception ex)
