@@ -239,24 +239,24 @@ namespace JalriNia.Helper.OfficeAutomation
             {
                 try
                 {
-                    string powerPointVersion = string.Empty;
+                    string officeAppName = string.Empty;
                     string clsId = string.Empty;
                     string subKey1 = string.Empty;
 
                     switch (officeApp)
                     {
                         case OfficeComponent.PowerPoint:
-                            powerPointVersion = @"PowerPoint";
+                            officeAppName = @"PowerPoint";
                             subKey1 = "PowerPoint.Application";
                             break;
 
                         case OfficeComponent.Excel:
-                            powerPointVersion = @"Excel";
+                            officeAppName = @"Excel";
                             subKey1 = "Excel.Application";
                             break;
 
                         case OfficeComponent.Word:
-                            powerPointVersion = @"Word";
+                            officeAppName = @"Word";
                             subKey1 = "Word.Application";
                             break;
                     }
@@ -312,7 +312,7 @@ namespace JalriNia.Helper.OfficeAutomation
                                 // "Software\Microsoft\Office\15.0\Excel". The key is opened
                                 // writable because the subtree below it is deleted; a path that
                                 // does not exist returns null and is skipped.
-                                using (RegistryKey localMachine = baseRegistryKey.OpenSubKey(string.Format(subKeyItem, clsId, powerPointVersion), true))
+                                using (RegistryKey localMachine = baseRegistryKey.OpenSubKey(string.Format(subKeyItem, clsId, officeAppName), true))
                                 {
                                     if (localMachine != null)
                                     {
@@ -324,7 +324,7 @@ namespace JalriNia.Helper.OfficeAutomation
                                             localMachine.DeleteSubKeyTree("Resiliency");
 
                                             if (log.IsWarnEnabled)
-                                                log.WarnFormat("{0} safe mode has been disabled. Please check the last generated report.", powerPointVersion);
+                                                log.WarnFormat("{0} safe mode has been disabled. Please check the last generated report.", officeAppName);
                                         }
                                         localMachine.Close();
                                     }
