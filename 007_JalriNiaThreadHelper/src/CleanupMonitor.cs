@@ -17,14 +17,7 @@ namespace JalriNia.ThreadHelper
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private CleanupMonitor()
         {
-            try
-            {
-                cleanUpFolders();
-            }
-            catch (Exception ex)
-            {
-                log.Error("An error occured while trying to clean up folders", ex);
-            }
+            cleanUpFolders();
             var timesOfCleanUp = DateTime.Now.Date + TimeSpan.Parse(CLEANUP_TIME);
             // Steps forward a day at a time to the first CLEANUP_TIME still ahead. Started at
             // 09:30, that is 05:00 tomorrow, and the first wait is 19.5 hours.
@@ -39,14 +32,7 @@ namespace JalriNia.ThreadHelper
             cleanupTimer = new System.Timers.Timer { AutoReset = false, Interval = firstCleanupInterval };
             cleanupTimer.Elapsed += new ElapsedEventHandler((e, args) =>
             {
-                try
-                {
-                    cleanUpFolders();
-                }
-                catch (Exception ex)
-                {
-                    log.Error("An error occured while trying to clean up folders", ex);
-                }
+                cleanUpFolders();
                 cleanupTimer.Interval = CLEANUP_INTERVAL;
                 cleanupTimer.Start();
 
@@ -55,10 +41,18 @@ namespace JalriNia.ThreadHelper
         }
         private void cleanUpFolders()
         {
-            // Clean up old Output files
-            cleanUpOuputFolder();
-            // Clean up tenant's generated files
-            cleanUpGeneratedReportFolder();
+            // A failed clean-up is logged, so neither the start nor the daily timer stops on it.
+            try
+            {
+                // Clean up old Output files
+                cleanUpOuputFolder();
+                // Clean up tenant's generated files
+                cleanUpGeneratedReportFolder();
+            }
+            catch (Exception ex)
+            {
+                log.Error("An error occured while trying to clean up folders", ex);
+            }
         }
         private void cleanUpOuputFolder()
         {
