@@ -276,6 +276,9 @@ namespace JalriNia.Helper
                                     {
                                         sharedStringItem = CreateCell(partWorkbook, partWorksheet, shtData, cellFormatId, ref isFirst, reportDetails);
                                         ValueTag("", sharedStringItem, currRun, ref runUsed, ref cellUsed, rpStack, drarovioTextStyle, reportDetails);
+                                        currRun = PushNewRun(rpStack, currRun.RunProperties); //That run stays in this cell; the text after the image starts a new one
+                                        currRun = PopNewRun(rpStack);
+                                        runUsed = false;
                                         cellUsed = false;
                                     }
                                     SpreadsheetHelper.InsertImage(reportDetails.CurrrentXLRow, 1, sizeX, sizeY, fi.DirectoryName, fi.Name, partWorksheet, shtData, imageParts, reportDetails, true);
