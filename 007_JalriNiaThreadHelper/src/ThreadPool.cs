@@ -48,7 +48,7 @@ namespace JalriNia.ThreadHelper
         /// <summary>
         /// Object which works as traffic light to determine the pool when there are no _objects
         /// </summary>
-        private CondVar _cvEmpty;
+        protected CondVar _cvEmpty;
 
         /// <summary>
         /// Priority level of threads in this pool
@@ -629,8 +629,13 @@ namespace JalriNia.ThreadHelper
                     if (tpi != null)
                     {
                         // Moves the count off this pool; the pool whose worker runs the request
-                        // adds it back to its own count.
+                        // adds it back to its own count. A worker of a child pool may take the
+                        // last one, so a waitForAll on this pool is woken here too.
                         _nObjects--;
+                        if (_nObjects == 0)
+                        {
+                            _cvEmpty.cvBroadcast();
+                        }
                     }
                 }
 
