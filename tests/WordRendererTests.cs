@@ -39,7 +39,7 @@ namespace JalriNia.Tests
             File.WriteAllBytes(Path.Combine(cfg, "Logo.png"), System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg=="));
             using (var tpl = WordprocessingDocument.Create(Path.Combine(cfg, "tpl.docx"), WordprocessingDocumentType.Document))
             {
-                tpl.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Title"))), new W.Paragraph(new W.Run(new W.Text("$Intro$")))));
+                tpl.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Title"))), new W.Paragraph(new W.Run(new W.Text("$Intro$"))), new W.Paragraph(new W.Run(new W.Text(" $Dates.At.1$")))));
             }
             int tid = DaoTests.NewId(), id = DaoTests.NewId();
             DaoTests.InsertReport(tid, id);
@@ -129,10 +129,13 @@ namespace JalriNia.Tests
         [Fact]
         public void WordTemplateTagTakesTheRenderedComponent()
         {
-            string docx = Render("<Template>{cfg}/tpl.docx</Template><ComList>" + Text + "</ComList>");
+            // A template data column's date and time in its format: lower-case m is the month, but minutes after an hour.
+            string docx = Render("<Template>{cfg}/tpl.docx</Template><ComList>" + Text + "<Item><ComDt><Id>D1</Id><Name>Dates</Name><Type>TemplateData</Type><Tag>Dates</Tag></ComDt>" +
+                "<DataMap><Col><Name>When</Name><Tag>At</Tag><Format>dd/mm/yyyy HH:mm</Format></Col></DataMap></Item></ComList>",
+                data: "<Data compid=\"D1\"><Col dataType=\"datetime\">When</Col><Record id=\"1\"><Col>2026-03-04T05:06:00</Col></Record></Data>");
             using (var doc = WordprocessingDocument.Open(docx, false))
             {
-                Assert.Equal("Title", doc.MainDocumentPart.Document.Body.InnerText);
+                Assert.Equal("Title 04/03/2026 05:06", doc.MainDocumentPart.Document.Body.InnerText);
                 Assert.Single(doc.MainDocumentPart.Document.Body.Elements<W.AltChunk>());
                 using (var part = WordprocessingDocument.Open(doc.MainDocumentPart.AlternativeFormatImportParts.Single().GetStream(), false))
                 {

@@ -123,8 +123,9 @@ namespace JalriNia.Domain.Data
             {
                 try
                 {
-                    // Every lower-case m becomes M, so "dd/mm/yyyy" is applied as "dd/MM/yyyy".
-                    format = format.Replace("m", "M");
+                    // A lower-case m becomes M, so "dd/mm/yyyy" is applied as "dd/MM/yyyy", except
+                    // after an hour or before seconds, where it is minutes ("HH:mm", "mm:ss").
+                    format = Regex.Replace(format, @"(?<![hH]\W?|m)(?>m+)(?!\W?s)", m => m.Value.ToUpper());
                     formattedData = ((DateTime)Value).ToString(format);
                 }
                 catch (Exception e)
