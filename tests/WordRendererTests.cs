@@ -107,6 +107,27 @@ namespace JalriNia.Tests
             }
         }
 
+        /// <summary>A cell spanning the two columns after the first of a justified grid takes the width of those two.</summary>
+        [Fact]
+        public void SpanningCellTakesTheWidthOfTheColumnsItSpans()
+        {
+            string grid = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
+            string cells = "<w:tr drarovioRow=\"1\">" + string.Format(Cell, 1, "Region") + string.Format(Cell, 2, "Sales") + string.Format(Cell, 3, "Costs") + "</w:tr>" +
+                "<w:tr drarovioRow=\"2\">" + string.Format(Cell, 1, "North") + string.Format(Cell, 2, "n/a").Replace("<w:p>", "<w:tcPr><w:gridSpan w:val=\"2\"/></w:tcPr><w:p>") + "</w:tr>";
+            File.WriteAllText(grid, "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
+                "<w:tblGrid><w:gridCol w:w=\"1000\"/><w:gridCol w:w=\"2000\"/><w:gridCol w:w=\"2000\"/></w:tblGrid>" + cells.Replace("\"><w:p>", "\"><w:tcPr/><w:p>") + "</w:tbl></WordML>");
+            string docx = Render("<ComList>" + Grid("").Replace("{cfg}/grid.xml", new System.Uri(grid).AbsoluteUri).Replace("<GrdWd>5000</GrdWd>", "<GrdWd>5000</GrdWd><GrdAlgn>justified</GrdAlgn>")
+                .Replace("<Col col=\"2\"><ColWdFix>2500</ColWdFix></Col>", "<Col col=\"2\"><ColWdFix>2000</ColWdFix></Col><Col col=\"3\"><ColAutoWd>Y</ColAutoWd></Col>") + "</ComList>");
+            using (var doc = WordprocessingDocument.Open(docx, false))
+            {
+                var table = doc.MainDocumentPart.Document.Body.Elements<W.Table>().Single();
+                int[] cols = table.GetFirstChild<W.TableGrid>().Elements<W.GridColumn>().Select(c => int.Parse(c.Width)).ToArray();
+                W.TableCell spanning = table.Elements<W.TableRow>().Last().Elements<W.TableCell>().Last();
+                Assert.Equal("n/a", spanning.InnerText);
+                Assert.Equal((cols[1] + cols[2]).ToString(), spanning.TableCellProperties.TableCellWidth.Width.Value);
+            }
+        }
+
         /// <summary>A grid longer than the page is cut into parts after a page break, each further part repeating the header row.</summary>
         [Fact]
         public void PaginatedGridRepeatsHeaderOnEachPart()

@@ -88,9 +88,9 @@ namespace JalriNia.Helper
             Dictionary<string, XElement> styleDict = new Dictionary<string, XElement>();
             foreach (XElement tr in xMainDoc.Element(nsW.WordML).Element(nsW.tbl).Elements(nsW.tr))
             {
-                // iExtra is the running total of extra grid columns taken by spans, including the
-                // current cell's own span. For cell spans 1, 2, 1 the offsets iCol + iExtra come
-                // out as 0, 2 and 3.
+                // iExtra is the running total of extra grid columns taken by the spans of the
+                // cells before the current one. For cell spans 1, 2, 1 the offsets iCol + iExtra
+                // come out as 0, 1 and 3.
                 int iCol = 0, iExtra = 0, iSpan = 1;
                 foreach (XElement tc in tr.Elements(nsW.tc))
                 {
@@ -113,7 +113,6 @@ namespace JalriNia.Helper
                         // int.Parse throws if the gridSpan val is not an integer. Spans are only
                         // counted for drarovioData cells here, yet iCol advances for every tc.
                         iSpan = (xGridSpan != null) ? int.Parse(xGridSpan.Attribute(nsW.val).Value) : 1;
-                        iExtra += (iSpan - 1);
                         if (iCol >= 0 && (iCol + iExtra) < drarovioGridStyle.ColsIsAutoWd.Count)
                         {
                             // Spanned cells are always rewritten, because their width is a sum of
@@ -140,6 +139,7 @@ namespace JalriNia.Helper
                                 }
                             }
                         }
+                        iExtra += (iSpan - 1);
                     }
                     iCol++;
                 }
@@ -194,7 +194,6 @@ namespace JalriNia.Helper
                     // Unlike the WordML path, spans are counted for every cell here, whether or
                     // not it is a drarovioData cell.
                     iSpan = (gs != null) ? int.Parse(gs.Val) : 1;
-                    iExtra += (iSpan - 1);
                     if (iCol >= 0 && (iCol + iExtra) < drarovioGridStyle.ColsIsAutoWd.Count)
                     {
                         if (drarovioGridStyle.ColsIsAutoWd[iCol + iExtra] || iSpan > 1)
@@ -209,6 +208,7 @@ namespace JalriNia.Helper
                             tcp.TableCellWidth.Type = TableWidthUnitValues.Dxa;
                         }
                     }
+                    iExtra += (iSpan - 1);
                     iCol++;
                 }
             }
