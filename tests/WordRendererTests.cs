@@ -128,6 +128,24 @@ namespace JalriNia.Tests
             }
         }
 
+        /// <summary>A footnote of the heading and one of the text, written without a symbol type, are both noted.</summary>
+        [Fact]
+        public void HeadingAndTextFootnotesBothRender()
+        {
+            string font = "<FontName>Arial</FontName><FontSize>8</FontSize><FontFore><Color><R>0</R><G>0</G><B>0</B></Color></FontFore><FontBG><Color><A>1</A></Color></FontBG>";
+            string fn = System.Uri.EscapeDataString("<FnTxt>Text note</FnTxt><Symbol>+</Symbol><Pos>PageEnd</Pos>" + font);
+            string docx = Render("<ComList>" + Text.Replace("<Hd><Show>0</Show></Hd>", "<Hd><Show>1</Show><Text>Intro</Text><HAlign>left</HAlign><VAlign>top</VAlign>" + font +
+                "<Left><Line><Type>none</Type></Line></Left><Right><Line><Type>none</Type></Line></Right><Top><Line><Type>none</Type></Line></Top><Bottom><Line><Type>none</Type></Line></Bottom>" +
+                "<Footnote><FnTxt>Heading note</FnTxt><Symbol>*</Symbol><SymType>Symbol</SymType><Pos>PageEnd</Pos>" + font + "</Footnote></Hd>") +
+                Text.Replace("C1", "C2").Replace("Intro", "Outro") + "</ComList>",
+                data: "<Data compid=\"C2\"><Col dataType=\"html\">Body</Col><Record id=\"1\"><Col><![CDATA[<p>Second text<img src=\"vrsfootnote.gif\" alt=\"" + fn + "\"/></p>]]></Col></Record></Data>");
+            using (var doc = WordprocessingDocument.Open(docx, false))
+            {
+                Assert.Equal("Intro*Hello worldSecond text+", doc.MainDocumentPart.Document.Body.InnerText);
+                Assert.Equal("* Heading note+ Text note", doc.MainDocumentPart.FootnotesPart.RootElement.InnerText);
+            }
+        }
+
         /// <summary>A grid longer than the page is cut into parts after a page break, each further part repeating the header row.</summary>
         [Fact]
         public void PaginatedGridRepeatsHeaderOnEachPart()

@@ -295,8 +295,8 @@ namespace JalriNia.Domain.RD
 			if (_parent == null)
 			{
                 // Matches the content comparison in Equals, so equal template footnotes hash
-                // alike. All four fields must be set here.
-                return (Pos.GetHashCode() ^ Symbol.GetHashCode() ^ SymType.GetHashCode() ^ FnTxt.GetHashCode());
+                // alike. A missing field hashes as an empty one.
+                return ((Pos ?? "").GetHashCode() ^ (Symbol ?? "").GetHashCode() ^ (SymType ?? "").GetHashCode() ^ (FnTxt ?? "").GetHashCode());
 			}
 
 			return base.GetHashCode();
