@@ -113,8 +113,8 @@ namespace JalriNia.Settings
 					LocalConfigSection conf = LocalConfigSection.Load(tenantCd);
 					_Locals.Add(tenantCd, conf);
 				}
+				return _Locals[tenantCd];
 			}
-			return _Locals[tenantCd];
 		}
 	}
 }
