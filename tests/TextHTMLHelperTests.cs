@@ -98,7 +98,7 @@ namespace JalriNia.Tests
 
                 // Text, a picture of the tenancy's and more text in one paragraph: the text after the picture gets a cell of its own.
                 string pictures = Directory.CreateDirectory(ConfigurationHelper.GetLocalRootPath("MASTER") + CommonConstants.PictureLocalPath).FullName;
-                File.WriteAllBytes(Path.Combine(pictures, "Logo.png"), System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg=="));
+                File.WriteAllBytes(Path.Combine(pictures, "Logo.png"), System.Convert.FromBase64String(WordRendererTests.Png));
                 ExcelTextHTMLHelper.InsertHTML("<p>before<img src=\"Logo.png\" width=\"1\" height=\"1\"/>after</p>", rd.RDOStyle.SecList[0].ComList[0], xl.WorkbookPart, sheet,
                     sheet.Worksheet.GetFirstChild<S.SheetData>(), ref first, rd, new List<string>(), new Dictionary<string, ImagePart>(), null);
                 Assert.Contains(xl.WorkbookPart.SharedStringTablePart.SharedStringTable.Elements<S.SharedStringItem>(), i => i.InnerText == "after");

@@ -21,6 +21,9 @@ namespace JalriNia.Tests
     {
         private const string Cell = "<w:tc drarovioData=\"Y\" drarovioCol=\"{0}\"><w:p><w:r><w:t>{1}</w:t></w:r></w:p></w:tc>";
 
+        /// <summary>A 1x1 PNG picture.</summary>
+        internal const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg==";
+
         private static string Row(int row, string a, string b)
         {
             return "<w:tr drarovioRow=\"" + row + "\">" + string.Format(Cell, 1, a) + string.Format(Cell, 2, b) + "</w:tr>";
@@ -36,7 +39,7 @@ namespace JalriNia.Tests
             string cfg = SampleConfig.Use();
             File.WriteAllText(Path.Combine(cfg, "grid.xml"), "<WordML xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:tbl><w:tblPr><w:tblW w:w=\"5000\" w:type=\"dxa\"/></w:tblPr>" +
                 "<w:tblGrid><w:gridCol w:w=\"2500\"/><w:gridCol w:w=\"2500\"/></w:tblGrid>" + Row(1, "Region", "Sales") + string.Concat(Enumerable.Range(1, gridRows).Select(i => Row(2 + i % 2, "R" + i, i + ".5"))) + "</w:tbl></WordML>");
-            File.WriteAllBytes(Path.Combine(cfg, "Logo.png"), System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg=="));
+            File.WriteAllBytes(Path.Combine(cfg, "Logo.png"), System.Convert.FromBase64String(Png));
             using (var tpl = WordprocessingDocument.Create(Path.Combine(cfg, "tpl.docx"), WordprocessingDocumentType.Document))
             {
                 tpl.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Title"))), new W.Paragraph(new W.Run(new W.Text("$Intro$"))), new W.Paragraph(new W.Run(new W.Text(" $Dates.At.1$")))));
